@@ -1,0 +1,23 @@
+using System;
+using Fennelia.Cartography.Common;
+using Fennelia.Cartography.Rendering;
+using Fennelia.Cartography.Internal.Utilities;
+using UnityEngine;
+using UnityEngine.Serialization;
+
+namespace Fennelia.Cartography.Internal.TileBrushes
+{
+    /// <summary>
+    /// Render settings passed on to each combined mesh container.
+    /// </summary>
+    [Serializable]
+    public class AbstractMeshTileBrushSettings
+    {
+        [SingleLayer]
+        public int layer;
+        
+        [Header("Shadows")]
+        public bool castShadows;
+        public bool receiveShadows;
+    }
+}

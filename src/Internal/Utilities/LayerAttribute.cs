@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Fennelia.Cartography.Internal.Utilities
+{
+    /// <summary>
+    /// Marker attribute with no data; it only tags a field.
+    /// </summary>
+    public class LayerAttribute : PropertyAttribute
+    {
+    }
+}
