@@ -115,7 +115,7 @@ namespace Fennelia.Cartography
         public override string ToString()
         {
             var builder = new StringBuilder();
-            builder.Append("===== Chunk Statistics ====");
+            builder.AppendLine("===== Chunk Statistics ====");
             builder.AppendLine($"Count: {Count}");
 
             for (var theme = 0; theme < ThemeCounts.Length; theme++)
@@ -127,7 +127,7 @@ namespace Fennelia.Cartography
                 {
                     builder.AppendLine(
                         $"Type {type}: {this.GetTypeCount(theme, type)} (Value: "
-                        + $"{$"Value: {this.GetTypePercent(theme, type):P2}."})"
+                        + $"{this.GetTypePercent(theme, type):P2})"
                     );
                 }
 
@@ -135,7 +135,7 @@ namespace Fennelia.Cartography
                 {
                     builder.AppendLine(
                         $"Decoration {decoration}: {this.GetDecorationCount(theme, decoration)} (Value:"
-                        + $"{$"Value: {this.GetDecorationPercent(theme, decoration):P2}."}"
+                        + $" {this.GetDecorationPercent(theme, decoration):P2})"
                     );
                 }
             }
@@ -145,7 +145,7 @@ namespace Fennelia.Cartography
             {
                 builder.AppendLine(
                     $"Effect {effect}: {this.GetEffectCount(effect)} (Value:"
-                    + $"{$"Value: {this.GetEffectPercent(effect):P2}."}"
+                    + $" {this.GetEffectPercent(effect):P2})"
                 );
             }
 
@@ -154,7 +154,7 @@ namespace Fennelia.Cartography
             {
                 builder.AppendLine(
                     $"Decoration {decoration}: {this.GetStandaloneDecorationCount(decoration)} (Value:"
-                    + $"{$"Value: {this.GetStandaloneDecorationPercent(decoration):P2}."}"
+                    + $" {this.GetStandaloneDecorationPercent(decoration):P2})"
                 );
             }
 
@@ -163,7 +163,7 @@ namespace Fennelia.Cartography
             {
                 builder.AppendLine(
                     $"Custom Type {customType}: {this.GetCustomTypeCount(customType)} (Value:"
-                    + $"{$"Value: {this.GetCustomTypePercent(customType):P2}."}"
+                    + $" {this.GetCustomTypePercent(customType):P2})"
                 );
             }
 

@@ -1,5 +1,4 @@
 using Fennelia.Cartography.Internal.ChunkBrushes;
-using Fennelia.Cartography.Internal.ComputeShaders;
 using Fennelia.Cartography.Internal.TileBrushes;
 
 namespace Fennelia.Cartography
@@ -11,6 +10,10 @@ namespace Fennelia.Cartography
     public interface ICartographyVisualProvider : ICartographyProvider, IMinimapGeneratorProvider
     {
         int TypesPerThemeCount { get; }
+
+        TextureSet GetTextureSet(byte theme, byte type, byte road);
+        int GetTerrainTextureIndex(byte theme, byte type);
+        int GetTerrainCustomTextureIndex(byte customType);
 
         ChunkBrush[] GetThemeChunkBrushes(byte theme);
         WorldBrush[] GetThemeWorldBrushes(byte theme);

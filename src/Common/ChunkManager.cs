@@ -327,7 +327,7 @@ namespace Fennelia.Cartography.Common
             _stopwatch.Restart();
 
             // Forced queues are served first and may use up the whole budget.
-            for (int i = 0; i < _forceUpdateEntries.Count; i++)
+            for (int i = 0; i < _forceUpdateEntries.Count;)
             {
                 ForceUpdateEntry entry = _forceUpdateEntries[i];
 

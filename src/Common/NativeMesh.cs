@@ -74,10 +74,10 @@ namespace Fennelia.Cartography.Common
 
             if (wantedVertexCount > 0)
             {
-                if(wantedTriangleCount > Vertices.Length)
-                    throw new IndexOutOfRangeException($"wantedTriangleCount ({wantedTriangleCount}) is larger than vertex count ({Vertices.Length})");
+                if(wantedVertexCount > Vertices.Length)
+                    throw new IndexOutOfRangeException($"wantedVertexCount ({wantedVertexCount}) is larger than vertex count ({Vertices.Length})");
 
-                m.SetVertices(Vertices.AsArray(), 0, wantedTriangleCount);
+                m.SetVertices(Vertices.AsArray(), 0, wantedVertexCount);
 
                 if (Uv1.Length == Vertices.Length) m.SetUVs(0, Uv1.AsArray(), 0, wantedVertexCount);
                 if (Uv2.Length == Vertices.Length) m.SetUVs(1, Uv2.AsArray(), 0, wantedVertexCount);
@@ -106,7 +106,7 @@ namespace Fennelia.Cartography.Common
             if (wantedTriangleCount > 0)
                 m.SetIndices(Triangles.AsArray(), 0, wantedTriangleCount, MeshTopology.Triangles, 0, false);
             else
-                m.SetIndices(Triangles, MeshTopology.Triangles, 0, false);
+                m.SetIndices(Triangles.AsArray(), MeshTopology.Triangles, 0, false);
 
             // Normals not supplied per vertex are computed from the built mesh at the smoothing
             // angle. They are written back into Normals, so a later ToMesh reuses them.

@@ -32,7 +32,7 @@ namespace Fennelia.Cartography.Grid
 			_provider = provider;
 			// In the editor no camera is passed to the chunk manager; at runtime the main camera
 			// is used. Chunks are 8 by 8 cells.
-			_chunkManager = new ChunkManager<Chunk>(Application.isEditor ? null : Camera.main, converter, _chunkSize, 16, 0, UpdateChunk);
+			_chunkManager = new ChunkManager<Chunk>(Application.isEditor ? null : Camera.main, converter, _chunkSize, 16, 0, UpdateChunk, null, null);
 
 			_normalUpdater			= new ChunkUpdater(converter, provider, _settings.generatorSettings, GridBlend.Normal, _settings.Normal);
 			_decalUpdater			= new ChunkUpdater(converter, provider, _settings.generatorSettings, GridBlend.Decal, _settings.Decal);

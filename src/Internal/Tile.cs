@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Fennelia.Cartography.TileSet;
 using Unity.Mathematics;
 using UnityEngine;
 

@@ -1,11 +1,3 @@
-using Fennelia.Cartography.Biome;
-using Fennelia.Cartography.Settings;
-using Fennelia.Cartography.Weather;
-using Fennelia.Grid;
-using Fennelia.Grid.TerrainGrid;
-using UnityEngine;
-using UnityEngine.Rendering;
-using UnityEngine.Rendering.Universal;
 
 namespace Fennelia.Cartography.Rendering
 {

@@ -3,7 +3,6 @@ using UnityEngine;
 using Unity.Mathematics;
 using Fennelia.Cartography.Rendering;
 using Fennelia.Cartography.Internal.Generators;
-using static UnityEngine.ParticleSystem;
 
 namespace Fennelia.Cartography.Internal.ChunkBrushes
 {

@@ -1,6 +1,5 @@
 using Fennelia.Cartography.Internal.Generators;
 using Fennelia.Cartography.Rendering;
-using Fennelia.Utilities.Particles;
 using System;
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using Fennelia.Cartography.Common;
 using Fennelia.Cartography.Rendering;
 using Fennelia.Cartography.Internal.Utilities;
 using UnityEngine;
-using UnityEngine.Serialization;
 
 namespace Fennelia.Cartography.Internal.TileBrushes
 {

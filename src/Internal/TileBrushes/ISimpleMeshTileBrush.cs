@@ -1,7 +1,5 @@
 using UnityEngine;
 using Fennelia.Cartography.Rendering;
-using Fennelia.Utilities;
-using Fennelia.Grid;
 
 namespace Fennelia.Cartography.Internal.TileBrushes
 {

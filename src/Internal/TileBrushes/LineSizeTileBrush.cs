@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Fennelia.Cartography.Common;
-using Fennelia.Utilities;
 using Unity.Mathematics;
 using UnityEngine;
-using UnityEngine.Serialization;
 
 using Random = UnityEngine.Random;
 

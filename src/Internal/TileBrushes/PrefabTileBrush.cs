@@ -1,6 +1,5 @@
 using Fennelia.Cartography.Internal.Utilities;
 using Fennelia.Cartography.Rendering;
-using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
 using Random = UnityEngine.Random;
@@ -66,7 +65,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes {
                 int variation = tile.Variation % _prefabs.Length;
 
                 if (index > 0) {
-                    variation = (Random.Range(0, _prefabs.Length) + (int)tile.GetRandomSeed(AllowVariations)) % _prefabs.Length;
+                    variation = (int)(((uint)Random.Range(0, _prefabs.Length) + tile.GetRandomSeed(AllowVariations)) % (uint)_prefabs.Length);
                 }
 
                 index++;

@@ -7,9 +7,7 @@ using Unity.Collections;
 using UnityEngine;
 using Unity.Mathematics;
 using Random = UnityEngine.Random;
-using static Fennelia.Utilities.CustomMath;
 
-using UnityEngine.Serialization;
 
 namespace Fennelia.Cartography.Internal.TileBrushes
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Fennelia.Cartography.Internal.Utilities;
 using Fennelia.Cartography.Rendering;
-using Fennelia.Grid;
 using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;

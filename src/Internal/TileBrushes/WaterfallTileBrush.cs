@@ -65,7 +65,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
             }
             // Variation plus seed picks the prefab; for example variation 3, seed 10 and 4 prefabs
             // gives index 1.
-            int variationIndex = (int)(centerTile.Variation + centerTile.GetRandomSeed(AllowVariations)) % settings.prefabs.Length;
+            int variationIndex = (int)((centerTile.Variation + centerTile.GetRandomSeed(AllowVariations)) % (uint)settings.prefabs.Length);
             GameObject prefab = settings.prefabs[variationIndex];
 
             GameObject instance = GameObject.Instantiate(prefab, parent, true);

@@ -1,7 +1,6 @@
 using System;
 using Fennelia.Cartography.Internal.Utilities;
 using Fennelia.Cartography.Rendering;
-using Fennelia.Utilities;
 using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;

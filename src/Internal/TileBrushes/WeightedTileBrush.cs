@@ -1,6 +1,5 @@
 using Fennelia.Cartography.Converter;
 using Fennelia.Cartography.Rendering;
-using Fennelia.Cartography.Utilities;
 using Fennelia.Grid;
 using Unity.Collections;
 using Unity.Mathematics;

@@ -32,10 +32,10 @@ namespace Fennelia.Cartography.Internal.Utilities
         /// vertices following that order, with vertexCount vertices per mesh. The constructor's
         /// scale multiplies each per-mesh scale.
         /// </summary>
-        public void Add(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale, Color vertexColor, int subMeshIndex = 0) {
+        public void Add(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale, Color color, int subMeshIndex = 0) {
             entries.Add(new MeshEntry {
                 vertexCount = mesh.vertexCount,
-                color = vertexColor,
+                color = color,
                 position = position
             });
             CombineInstance ci = new CombineInstance {

@@ -96,7 +96,7 @@ namespace Fennelia.Cartography.Internal.Utilities
 
 				IWeightedValue<TIdentifier, TValue> result = GetRandom(_currentValues, cumulatives, out int index);
 
-				_currentValues.Remove(result);
+				_currentValues.RemoveAt(index);
 
 				_tempList.Add(result);
 			}

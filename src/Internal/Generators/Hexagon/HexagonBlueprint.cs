@@ -223,7 +223,7 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
         public SplatVertice GetTop(Side side, float size, float height, float blend, float occlusionAdd, float3 tintColor)
         {
             SplatVertice c = (side == Side.Left) ? v1 : v2;
-            SplatVertice result = Lerp(v0, c, blend);
+            SplatVertice result = v0.Lerp(c, blend);
             result.position = math.lerp(v0.position, c.position, size);
             result.position.y = v0.position.y + height;
 
@@ -249,7 +249,7 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             SplatVertice a = (side == Side.Left) ? v3 : v6;
             SplatVertice b = (side == Side.Left) ? v4 : v5;
             SplatVertice c = (side == Side.Left) ? v1 : v2;
-            SplatVertice result = Lerp(a, b, blend);
+            SplatVertice result = a.Lerp(b, blend);
             result.position = math.lerp(v0.position, c.position, size);
             result.position.y = v0.position.y + height;
 
@@ -275,7 +275,7 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             SplatVertice a = (side == Side.Left) ? v7 : v10;
             SplatVertice b = (side == Side.Left) ? v8 : v9;
             SplatVertice c = (side == Side.Left) ? v1 : v2;
-            SplatVertice result = Lerp(a, b, blend);
+            SplatVertice result = a.Lerp(b, blend);
             result.position = math.lerp(v0.position, c.position, size);
             result.position.y = v0.position.y + height;
 

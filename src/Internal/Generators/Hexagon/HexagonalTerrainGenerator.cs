@@ -1,17 +1,14 @@
 using System;
 using System.Runtime.CompilerServices;
 using Fennelia.Cartography.Common;
-using Fennelia.Cartography.Decoration;
 using Fennelia.Cartography.Internal.Generators.Shared;
 using Fennelia.Cartography.Rendering;
-using Fennelia.Extensions;
 using Fennelia.Grid;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;
 using Unity.Mathematics;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Debug = UnityEngine.Debug;
 using float2 = Unity.Mathematics.float2;
 using float3 = Unity.Mathematics.float3;
@@ -73,7 +70,7 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             var job = new HexagonalTerrainJob
             {
                 translator = _converter.Translator,
-                terrainPoints = nativePoints,
+                terrainPoints = nativePoints.AsArray(),
                 corners = _nativeCorners,
                 wantedPointCount = wantedPointCount,
                 settings = _settings,

@@ -1,6 +1,5 @@
 using Fennelia.Cartography.Common;
 using Fennelia.Cartography.Internal.Generators.Shared;
-using Fennelia.Cartography.Internal.Rendering.MaterialExtensions;
 using Fennelia.Grid;
 using Unity.Burst;
 using Unity.Collections;
@@ -273,24 +272,24 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             byte t2 = neighbour1.isWithinMap ? neighbour1.baseTopTexture : neighbour1.topTexture;
             byte t3 = neighbour2.isWithinMap ? neighbour2.baseTopTexture : neighbour2.topTexture;
 
-            v0 = v0.SetTextures((int)t1, (int)t2, (int)t3);
-            v1 = v1.SetTextures((int)t1, (int)t2, (int)t3);
-            v2 = v2.SetTextures((int)t1, (int)t2, (int)t3);
+            v0 = v0.SetTextures((int)t1, (int)t2, (int)t3, 0);
+            v1 = v1.SetTextures((int)t1, (int)t2, (int)t3, 0);
+            v2 = v2.SetTextures((int)t1, (int)t2, (int)t3, 0);
 
-            v3 = v3.SetTextures((int)t1, (int)t2, (int)t3);
-            v4 = v4.SetTextures((int)t1, (int)t2, (int)t3);
-            v5 = v5.SetTextures((int)t1, (int)t2, (int)t3);
+            v3 = v3.SetTextures((int)t1, (int)t2, (int)t3, 0);
+            v4 = v4.SetTextures((int)t1, (int)t2, (int)t3, 0);
+            v5 = v5.SetTextures((int)t1, (int)t2, (int)t3, 0);
 
             // Blend weights pick texture slot 1 for the inner vertices, slot 2 for neighbour1's
             // side and slot 3 for neighbour2's, so the shader fades between the three across the
             // bridge.
-            v0 = v0.SetBlends(1, 0, 0);
-            v1 = v1.SetBlends(1, 0, 0);
-            v2 = v2.SetBlends(1, 0, 0);
+            v0 = v0.SetBlends(1, 0, 0, 0);
+            v1 = v1.SetBlends(1, 0, 0, 0);
+            v2 = v2.SetBlends(1, 0, 0, 0);
 
-            v3 = v3.SetBlends(0, 1, 0);
-            v4 = v4.SetBlends(0, 1, 0);
-            v5 = v5.SetBlends(0, 0, 1);
+            v3 = v3.SetBlends(0, 1, 0, 0);
+            v4 = v4.SetBlends(0, 1, 0, 0);
+            v5 = v5.SetBlends(0, 0, 1, 0);
             
             v0 = v0.SetProjection(up, up, up, up, zero, zero, zero, zero).ProjectNormals(settings.uvScale);
             v1 = v1.SetProjection(up, up, up, up, zero, zero, zero, zero).ProjectNormals(settings.uvScale);
@@ -337,16 +336,15 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             v5.channel4.extras = neighbour2.tintColor.z;
 
             AddTriangle(v0, v1, v2);
-            // Directions run from NE through NW, so only the first three draw the shared bridge
-            // and each edge between two map tiles is drawn once. A neighbour outside the map never
-            // draws its own side, so the bridge is always drawn then.
-            if (direction <= HexDirection.SE || !neighbour1.isWithinMap)
+            // Each bridge and corner is drawn once. Among tiles on one side of the map border the
+            // owner draws it (bridges NE, E and SE; corners NE and E); across the border only the
+            // map tile does, for a corner the one whose neighbour2 lies outside the map.
+            if (c.isWithinMap != neighbour1.isWithinMap ? c.isWithinMap : direction <= HexDirection.SE)
             {
                 AddQuad(v1, v3, v4, v2);
             }
-            // The corner triangle is shared by three tiles, so only NE and E draw it, plus any
-            // case where neighbour2 lies outside the map.
-            if (direction <= HexDirection.E || !neighbour2.isWithinMap)
+            if ((c.isWithinMap && !neighbour2.isWithinMap) || (direction <= HexDirection.E
+                && neighbour1.isWithinMap == c.isWithinMap && neighbour2.isWithinMap == c.isWithinMap))
             {
                 AddTriangle(v2, v4, v5);
             }
@@ -618,13 +616,13 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
                 
                 // These sit 0.12 above the full side depth, so the base rings below can flare
                 // outward from that line.
-                SplatVertice bottomRight = blueprintLerped.GetSide(HexagonBlueprint.Side.Left, 1.0f, sideHeight + 0.12f,
+                SplatVertice bottomLeftSide = blueprintLerped.GetSide(HexagonBlueprint.Side.Left, 1.0f, sideHeight + 0.12f,
                     1f, uvs, 0, tintColor);
-                SplatVertice bottomLeft = blueprintLerped.GetSide(HexagonBlueprint.Side.Right, 1.0f, sideHeight + 0.12f,
+                SplatVertice bottomRightSide = blueprintLerped.GetSide(HexagonBlueprint.Side.Right, 1.0f, sideHeight + 0.12f,
                     1f, uvs, 0, tintColor);
                 
                 AddQuad(top4Left, top5Left, top5Right, top4Right);
-                AddQuad(top5Left, bottomRight, bottomLeft, top5Right);
+                AddQuad(top5Left, bottomLeftSide, bottomRightSide, top5Right);
 
                 SplatVertice edgeLeft = blueprintLerped.GetBase(HexagonBlueprint.Side.Left, 1.0f, sideHeight + 0.12f,
                     0.3f, uvs, 0, tintColor);

@@ -1,8 +1,6 @@
 using System;
 using Fennelia.Cartography.Common;
-using Fennelia.Cartography.Inspection;
 using Fennelia.Cartography.Internal.Generators.Shared;
-using Fennelia.Cartography.Placements;
 using Fennelia.Cartography.Rendering;
 using Fennelia.Grid;
 using Unity.Burst;
@@ -68,7 +66,7 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             HexagonalWaterJob job = new HexagonalWaterJob()
             {
                 translator = _converter.Translator,
-                terrainPoints = nativePoints,
+                terrainPoints = nativePoints.AsArray(),
                 corners = this._nativeCorners,
                 wantedPointCount = wantedPointCount,
                 settings = _settings,

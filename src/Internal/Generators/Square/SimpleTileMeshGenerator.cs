@@ -1,7 +1,6 @@
 using System;
 using Fennelia.Cartography.Common;
 using Fennelia.Grid;
-using Fennelia.Cartography.Model;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;

@@ -1,7 +1,6 @@
 using System;
 using Fennelia.Cartography.Common;
 using Fennelia.Grid;
-using Fennelia.Cartography.Model;
 using Fennelia.Cartography.Rendering;
 using Unity.Burst;
 using Unity.Collections;
@@ -290,7 +289,7 @@ namespace Fennelia.Cartography.Internal.Generators.Square
             _nativeMesh.Clear();
             var job = new SquareRoadGeneratorJob
             {
-                roadTiles = _nativeTiles,
+                roadTiles = _nativeTiles.AsArray(),
                 groundOffset = _groundOffset,
                 noiseFrequency = _settings.Noise.GlobalScale,
                 noiseStrength = _settings.Noise.GlobalStrength,
@@ -339,7 +338,7 @@ namespace Fennelia.Cartography.Internal.Generators.Square
             {
                 position = tile.position,
                 //We multiply by 4 as there is 4 roads for each tileset aka Theme. (Dirt - Coal - Snow - Pavement)
-                texture = (byte) (tile.Theme * 4 + (tile.Road - 1) * 2),
+                texture = (byte) (tile.Theme * 4 + math.max(tile.Road - 1, 0) * 2),
                 road = !_canGenerateRoadUnderBridge && tile.Bridge > 0 ? (byte) 0 : tile.Road
             };
         }

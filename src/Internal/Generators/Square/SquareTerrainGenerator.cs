@@ -7,7 +7,6 @@ using Fennelia.Cartography.Internal.Generators.Shared;
 using Fennelia.Cartography.Rendering;
 using Unity.Burst;
 using Unity.Collections;
-using Unity.Collections.LowLevel.Unsafe;
 using Unity.Jobs;
 using Unity.Mathematics;
 using UnityEngine;

@@ -102,7 +102,7 @@ namespace Fennelia.Cartography.Internal.Generators.Square
                 return new Tile(
                     point: p,
                     position: new float3(wp.x, elevation, wp.y),
-                    pointPosition: new float3(wp.x, elevation, wp.y),
+                    worldPositionWithoutLean: new float3(wp.x, elevation, wp.y),
                     elevation: origin.Elevation,
                     theme: origin.Theme,
                     type: origin.Type,
@@ -116,9 +116,9 @@ namespace Fennelia.Cartography.Internal.Generators.Square
                     variation: origin.Variation,
                     isWithinMap: origin.IsWithinMap,
                     tintColor: origin.TintColor,
-                    teamColourIndex: origin.TeamColorIndex,
+                    teamColorIndex: origin.TeamColorIndex,
                     allowBrushes: origin.AllowBrushes,
-                    seed: _map.GetSeedOffset()
+                    seedOffset: _map.GetSeedOffset()
                 );
             }
         }
