@@ -78,8 +78,8 @@ namespace Fennelia.Cartography.Internal.Generators
         }
 
         /// <summary>
-        /// Reads one tile like SquareTerrainGenerator does: points past the map edge are clamped
-        /// to the nearest edge tile's data but keep their own position.
+        /// Reads one tile like SquareTerrainGenerator does: points past the provider's edge are
+        /// clamped to the nearest edge tile's data but keep their own position.
         /// </summary>
         private TerrainPoint GetTerrainPoint(int2 point)
         {
