@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Fennelia.Cartography;
 using Fennelia.Cartography.Internal.ChunkBrushes;
@@ -44,9 +43,9 @@ namespace Example
         public readonly Dictionary<string, ChunkBrush[]> ChunkBrushes = new();
         public readonly Dictionary<string, WorldBrush[]> WorldBrushes = new();
 
-        public MapProvider(string path)
+        public MapProvider(params string[] fileLines)
         {
-            var lines = File.ReadAllLines(path).Where(l => l.Trim().Length > 0 && !l.StartsWith("#")).ToList();
+            var lines = fileLines.Select(l => l.Trim()).Where(l => l.Trim().Length > 0 && !l.StartsWith("#")).ToList();
             var header = lines[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
             Type = header[0].ToLowerInvariant() == "hexagonal" ? TranslatorType.Hexagonal : TranslatorType.Square;
             Width = int.Parse(header[1]);
@@ -55,7 +54,7 @@ namespace Example
                 _layers[name] = new byte[Width * Height];
             for (var i = 1; i < lines.Count; i += Height + 1)
             {
-                var layer = _layers[lines[i].Trim().ToLowerInvariant()];
+                var layer = Layer(lines[i].ToLowerInvariant());
                 for (var row = 0; row < Height; row++)
                 {
                     var text = lines[i + 1 + row].Trim();
@@ -78,6 +77,9 @@ namespace Example
 
         public static byte Parse(char c) => c == '.' ? (byte)0 : char.IsDigit(c) ? (byte)(c - '0') : (byte)(c - 'a' + 10);
         public static char Format(int value) => value == 0 ? '.' : value < 10 ? (char)('0' + value) : (char)('a' + value - 10);
+
+        /// <summary>A block of the file by name (the layers above, or any other block a game adds).</summary>
+        public byte[] Layer(string name) => _layers.TryGetValue(name, out var layer) ? layer : _layers[name] = new byte[Width * Height];
 
         private int Index(int2 point) => math.clamp(point.y, 0, Height - 1) * Width + math.clamp(point.x, 0, Width - 1);
         private byte Get(string layer, int index) => _layers[layer][index];

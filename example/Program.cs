@@ -14,46 +14,53 @@ namespace Example
     /// package's classes, drives their frames as Unity would and prints what they computed.
     /// Run: dotnet run --project example -- example/maps/square.txt
     /// </summary>
-    public static class Program
+    public static partial class Program
     {
-        private const int ChunkSize = 8;
+        private const int ChunkSize = 6;
         private const float FrameTime = 1f / 60f;
 
         public static int Main(string[] args)
         {
-            var provider = new MapProvider(args.Length > 0 ? args[0] : "example/maps/square.txt");
+            var provider = new MapProvider(System.IO.File.ReadAllLines(args.Length > 0 ? args[0] : "example/maps/square.txt"));
             Console.WriteLine($"Map: {provider.Type} {provider.Width}x{provider.Height}, chunks of {ChunkSize}");
 
             var settings = CreateSettings(provider.Type);
             CartographyConstants.quality = CartographyQuality.High;
             var camera = CreateMainCamera(provider);
             var converter = new CartographyConverter(provider.Type, provider, ChunkSize);
+            SetupTileBrushes(provider, settings);
+            SetupEffectBrushes(provider, settings);
             var renderer = new CartographyRenderer(settings, provider, converter, converter);
 
             // Load: every chunk is rebuilt before the first picture.
             renderer.Update();
             RunUntil(renderer, renderer.ForceUpdate);
-            Console.WriteLine("== Chunks after loading");
-            PrintDrawn(converter);
+            Console.WriteLine("== Chunk meshes after loading");
+            PrintDrawn();
+            RunFrames(renderer, 0.5f);
             Console.WriteLine("== Statistics");
             Console.WriteLine(renderer.Statistics.ToString());
             Console.WriteLine($"theme 0: {renderer.Statistics.GetThemePercent(0):0.00}");
             Console.WriteLine("== Minimap");
             PrintMinimap(renderer.GenerateMinimap());
+            PrintTileBrushes(renderer, converter);
+            PrintEffectBrushes(renderer, converter);
+            RunGrid(provider, settings, converter, camera);
+            RunScene(provider, renderer, converter);
 
             // The game raises one tile and asks for its chunk first.
             var point = new int2(1, 1);
             provider.SetElevation(point, (byte)(provider.GetElevation(point) + 2));
             renderer.Update(point);
             RunUntil(renderer, done => renderer.ForceUpdate(point, 1, done));
-            Console.WriteLine($"== After raising tile {point} to elevation {provider.GetElevation(point)}");
-            PrintDrawn(converter, point);
+            Console.WriteLine($"== Meshes rebuilt after raising tile {point} to elevation {provider.GetElevation(point)}");
+            PrintDrawn();
 
             // The player picks low quality.
             CartographyConstants.quality = CartographyQuality.Low;
             RunUntil(renderer, renderer.ForceUpdate);
-            Console.WriteLine("== Chunks at quality Low");
-            PrintDrawn(converter);
+            Console.WriteLine("== Chunk meshes at quality Low");
+            PrintDrawn();
 
             renderer.Dispose();
             converter.Dispose();
@@ -62,8 +69,16 @@ namespace Example
             return 0;
         }
 
+        // What each part of the package adds to the run (each in its own file).
+        static partial void SetupTileBrushes(MapProvider provider, CartographySettings settings);
+        static partial void PrintTileBrushes(CartographyRenderer renderer, ICartographyConverter converter);
+        static partial void SetupEffectBrushes(MapProvider provider, CartographySettings settings);
+        static partial void PrintEffectBrushes(CartographyRenderer renderer, ICartographyConverter converter);
+        static partial void RunGrid(MapProvider provider, CartographySettings settings, ICartographyConverter converter, Camera camera);
+        static partial void RunScene(MapProvider provider, CartographyRenderer renderer, ICartographyConverter converter);
+
         /// <summary>Frames as Unity runs them: time advances, the renderer draws, until the callback has fired.</summary>
-        private static void RunUntil(CartographyRenderer renderer, Action<Action> start)
+        internal static void RunUntil(CartographyRenderer renderer, Action<Action> start)
         {
             var done = false;
             start(() => done = true);
@@ -80,6 +95,16 @@ namespace Example
                 }
             }
             throw new TimeoutException("the renderer did not finish updating");
+        }
+
+        /// <summary>Frames for the given time, as a running game has them.</summary>
+        internal static void RunFrames(CartographyRenderer renderer, float seconds)
+        {
+            for (var time = 0f; time < seconds; time += FrameTime)
+            {
+                StandInHost.Step(FrameTime);
+                renderer.Render();
+            }
         }
 
         private static CartographySettings CreateSettings(TranslatorType type)
@@ -130,15 +155,13 @@ namespace Example
             return camera;
         }
 
-        /// <summary>What the last frame drew, per chunk (found from each mesh's bounds).</summary>
-        private static void PrintDrawn(ICartographyConverter converter, int2? onlyAround = null)
+        private static readonly System.Collections.Generic.HashSet<Mesh> Printed = new();
+
+        /// <summary>What the last frame drew (each mesh is named after its chunk); only the meshes built since the last print.</summary>
+        internal static void PrintDrawn()
         {
-            var drawn = Graphics.DrawnMeshes
-                .Select(d => (d, chunk: converter.WorldToPoint(d.mesh.bounds.center) / ChunkSize))
-                .Where(x => onlyAround == null || math.all(x.chunk == onlyAround.Value / ChunkSize))
-                .OrderBy(x => x.chunk.x).ThenBy(x => x.chunk.y);
-            foreach (var (d, chunk) in drawn)
-                Console.WriteLine($"chunk {chunk.x},{chunk.y}: mesh '{d.mesh.name}' vertices {d.mesh.vertexCount} triangles {d.mesh.triangles.Length / 3} material '{d.material?.name}' layer {d.layer}");
+            foreach (var d in Graphics.DrawnMeshes.Where(d => Printed.Add(d.mesh)).OrderBy(d => d.mesh.name))
+                Console.WriteLine($"mesh '{d.mesh.name}' vertices {d.mesh.vertexCount} triangles {d.mesh.triangles.Length / 3} material '{d.material?.name}' layer {d.layer}");
         }
 
         private static void PrintMinimap(Texture2D minimap)
