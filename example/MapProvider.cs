@@ -134,7 +134,7 @@ namespace Example
         public TextureSet GetTextureSet(byte theme, byte type, byte road)
         {
             var slot = GetTerrainTextureIndex(theme, type);
-            return new TextureSet(slot, slot + 1, slot + 2, slot + 3, slot + 3);
+            return new TextureSet(slot, slot + 2, slot + 1, slot + 3, slot + 3);
         }
 
         // Minimap

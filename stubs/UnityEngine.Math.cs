@@ -122,14 +122,14 @@ namespace UnityEngine
             get
             {
                 Vector3 r = this * Vector3.right, u = this * Vector3.up, f = this * Vector3.forward; // matrix columns
-                float ex = MathF.Asin(Math.Clamp(-f.y, -1f, 1f)), ey, ez;
+                float ex = MathF.Atan2(-f.y, MathF.Sqrt(f.x * f.x + f.z * f.z)), ey, ez;
                 if (MathF.Abs(f.y) < 0.9999f) { ey = MathF.Atan2(f.x, f.z); ez = MathF.Atan2(r.y, u.y); }
                 else { ey = MathF.Atan2(-r.z, r.x); ez = 0f; }
                 return new Vector3(Deg(ex), Deg(ey), Deg(ez));
             }
             set => this = Euler(value);
         }
-        private static float Deg(float rad) { float d = rad * Mathf.Rad2Deg % 360f; return d < 0f ? d + 360f : d; }
+        private static float Deg(float rad) { float d = rad * Mathf.Rad2Deg % 360f; return d < 0f ? d + 360f : d + 0f; }
 
         public static Quaternion Inverse(Quaternion q) { float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w; return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
 

@@ -99,7 +99,7 @@ namespace Fennelia.Cartography.Effects
             cameraData.requiresColorTexture = false;
 
             // Placeholder 16x16 texture so SetRenderTextureSize has a width to compare against; it
-            // is replaced on the first size change.
+            // is not the camera's target, so the first SetQuality replaces it.
             _renderTexture = new RenderTexture(16, 16, 0)
             {
                 filterMode = _settings.FilterMode,
@@ -157,7 +157,7 @@ namespace Fennelia.Cartography.Effects
         void SetRenderTextureSize(int size)
         {
             // Same size means nothing to rebuild; this also skips restoring the culling mask.
-            if (_renderTexture.width == size)
+            if (_renderTexture.width == size && _camera.targetTexture == _renderTexture)
                 return;
 
             // Restores the culling mask that TurnOff may have cleared.

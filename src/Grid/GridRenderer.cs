@@ -67,6 +67,8 @@ namespace Fennelia.Cartography.Grid
 		{
 			// Meshes are cleared once per chunk here, because each updater only appends its own
 			// meshes for its blend layer.
+			foreach (MeshContainer mesh in chunk.Meshes)
+				mesh.Dispose();
 			chunk.Meshes.Clear();	
 			_normalUpdater.Draw(chunk);
 			_decalUpdater.Draw(chunk);
@@ -135,7 +137,7 @@ namespace Fennelia.Cartography.Grid
 					int2      localPos  = new int2(x, y);
 					int2      globalPos = chunk.LocalToGlobal(localPos);
 					GridEntry entry     = _provider.GetGrid(globalPos);
-					if (entry.point.Blend != _blend)
+					if (entry.point.Blend != _blend || entry.point.Type == GridType.None)
 						continue;
 				
 					// A cell with no material falls back to the first material of this blend; that
@@ -145,6 +147,8 @@ namespace Fennelia.Cartography.Grid
 				
 				foreach (KeyValuePair<Material, NativeList<GridPoint>> item in _materialGrid)
 				{
+					if (item.Value.Length == 0)
+						continue;
 					// The single native mesh is reused for every material, so it is cleared before
 					// each job and copied out with ToMesh before the next one.
 					_nativeMesh.Clear();

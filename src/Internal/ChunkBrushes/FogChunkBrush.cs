@@ -74,21 +74,15 @@ namespace Fennelia.Cartography.Internal.ChunkBrushes
             for (int y = 0; y < chunk.Size.y; y++)
             {
                 bool startNewMesh = false;
-                int previousElevation = 0;
+                float previousElevation = 0;
                 int lastWrites = 0;
 
                 for (int x = 0; x < chunk.Size.x; x++)
                 {
                     var worldPoint = chunk.Point + new int2(x, y);
 
-                    if (_useNoise)
-                    {
-                        var noisePoint = _noiseGenerator.Sample(new Vector2(worldPoint.x, worldPoint.y));
-                        if (noisePoint.x < _noiseThreshold) continue;
-                    }
-
                     var tile = map.GetTile(worldPoint);
-                    if (method(tile))
+                    if (method(tile) && (!_useNoise || _noiseGenerator.Sample(new Vector2(worldPoint.x, worldPoint.y)).x >= _noiseThreshold))
                     {
                         if (startNewMesh)
                         {
@@ -99,7 +93,7 @@ namespace Fennelia.Cartography.Internal.ChunkBrushes
                             // or when the segment already spans three tiles; lastWrites reaches 4
                             // on the fourth tile. Example: seven flat matching tiles at x 0..6
                             // become segments 0..2, 3..5 and 6.
-                            if (x <= 0 || previousElevation == tile.Elevation && lastWrites < 4)
+                            if (x <= 0 || previousElevation == tile.position.y && lastWrites < 4)
                             {
                                 continue;
                             }
@@ -109,7 +103,7 @@ namespace Fennelia.Cartography.Internal.ChunkBrushes
                         // world point. End points use direction 1, which puts them half a width
                         // toward +x.
                         CompleteMesh(chunk.Point, x, y, -1, ref state);
-                        previousElevation = tile.Elevation;
+                        previousElevation = tile.position.y;
                         startNewMesh = true;
                         lastWrites = 1;
                         continue;
@@ -185,10 +179,10 @@ namespace Fennelia.Cartography.Internal.ChunkBrushes
         /// </summary>
         private float3 GetTileSize(ICartographyConverter converter)
         {
-            var topLeft = converter.PointToWorld(new int2(0, 0), -1);
-            var topRight = converter.PointToWorld(new int2(1, 0), -1);
-            var bottomLeft = converter.PointToWorld(new int2(0, 1), -1);
-            var bottomRight = converter.PointToWorld(new int2(0, 0), -1);
+            var topLeft = converter.Translator.PointToWorld(new int2(0, 0), 0);
+            var topRight = converter.Translator.PointToWorld(new int2(1, 0), 0);
+            var bottomLeft = converter.Translator.PointToWorld(new int2(0, 1), 0);
+            var bottomRight = converter.Translator.PointToWorld(new int2(0, 0), 0);
 
             return new float3(topRight.x - topLeft.x, 0, bottomLeft.z - bottomRight.z);
         }

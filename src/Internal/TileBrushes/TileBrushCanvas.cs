@@ -7,7 +7,7 @@ using UnityEngine;
 namespace Fennelia.Cartography.Internal.TileBrushes {
     /// <summary>
     /// Rasterises the roads of one chunk into a bitmap at 16 pixels per tile. Values are looked up
-    /// by world tile coordinates.
+    /// by world x and z without lean.
     /// </summary>
     public class TileBrushCanvas : IDisposable {
         private const int PIXELS_PER_TILE = 16;
@@ -16,6 +16,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes {
         private CartographyRenderer _renderer;
         private BitmapCanvas _canvas;
         private TileChunk _chunk;
+        private float3 _origin;
         private int2 _chunkSize;
 
         public TileBrushCanvas(CartographyRenderer renderer, int2 chunkSize) {
@@ -27,6 +28,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes {
 
         public void Update(TileChunk chunk) {
             _chunk = chunk;
+            _origin = _renderer.GetTile(chunk.Point).worldPositionWithoutLean;
             _canvas.Clear();
 
             // The inclusive bounds walk one tile past the chunk, so roads that cross into the next
@@ -50,7 +52,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes {
 
             foreach (var neighbour in neighbours) {
                 if (neighbour.Road > 0) {
-                    _canvas.DrawLine(TileToCanvas(tile.Point), TileToCanvas(neighbour.Point), ROAD_THICKNESS);
+                    _canvas.DrawLine(TileToCanvas(tile.worldPositionWithoutLean), TileToCanvas(neighbour.worldPositionWithoutLean), ROAD_THICKNESS);
                 }
             }
         }
@@ -59,12 +61,12 @@ namespace Fennelia.Cartography.Internal.TileBrushes {
         /// Example: a chunk at (32,0) of size 16 maps tile (40,0) to (128,0). The divide and
         /// multiply reduce to (tile - origin) * 16.
         /// </summary>
-        private int2 TileToCanvas(int2 tile) {
-            var x = (float)tile.x;
-            var y = (float)tile.y;
+        private int2 TileToCanvas(float3 tile) {
+            var x = tile.x;
+            var y = tile.z;
 
-            x -= _chunk.Point.x;
-            y -= _chunk.Point.y;
+            x -= _origin.x;
+            y -= _origin.z;
             x /= _chunkSize.x;
             y /= _chunkSize.y;
             x *= _chunkSize.x * PIXELS_PER_TILE;
@@ -74,8 +76,8 @@ namespace Fennelia.Cartography.Internal.TileBrushes {
         }
 
         public float GetValue(float x, float y) {
-            x -= _chunk.Point.x;
-            y -= _chunk.Point.y;
+            x -= _origin.x;
+            y -= _origin.z;
             x /= _chunkSize.x;
             y /= _chunkSize.y;
             // Clamping makes lookups outside the chunk read its border pixels.

@@ -36,11 +36,11 @@ namespace Fennelia.Cartography.Internal.TileBrushes
             bool isNextToEdge, CartographyRenderer map)
         {
             var points = converter.AllNeighbouringPoints(tile.Point);
-            // Assumes AllNeighbouringPoints returns one point per corner, where neighbour i shares
-            // the side from corner i to corner i+1.
+            // The side from corner i to corner i+1 faces every (points / corners)-th neighbour:
+            // square N, E, S, W of its eight, hexagonal each of its six.
             for (var index = 0; index < converter.Translator.cornerCount; index++)
             {
-                TryDrawNeighboringEdge(tile, converter.Translator, map, modifier, index, points[index]);
+                TryDrawNeighboringEdge(tile, converter.Translator, map, modifier, index, points[index * points.Length / converter.Translator.cornerCount]);
             }
         }
 

@@ -115,6 +115,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
         private float _weightPercent;
         private float _maximumWeight = -1;
         private TileBrushCanvas _canvas;
+        private ICartographyConverter _converter;
         /// <summary>
         /// Holds one flag per neighbour from the last tile; the square-grid check reads slots 0 to
         /// 7 in order round the tile.
@@ -167,6 +168,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
 
             TryCalculateMaxWeight(converter);
             _canvas = canvas;
+            _converter = converter;
 
             NativeSlice<int2> neighbouringPoints = converter.AllNeighbouringPoints(tile.Point);
             float weightPercent = 0;
@@ -320,6 +322,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
 
         private bool IsPositionFree(Vector3 position)
         {
+            position = _converter.RemoveLean(position);
             float x = position.x;
             float z = position.z;
             // A position counts as taken once the canvas value there reaches 0.1.

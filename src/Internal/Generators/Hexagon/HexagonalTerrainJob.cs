@@ -259,13 +259,13 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             float offset1 = GetOffset(neighbour1.distanceFromAreaOfInterest, neighbour1.elevation);
             float offset2 = GetOffset(neighbour2.distanceFromAreaOfInterest, neighbour2.elevation);
             
-            // Subtracting a float from a float3 lowers x, y and z by the same amount.
-            v0.position -= offset;
-            v1.position -= offset;
-            v2.position -= offset;
-            v3.position -= offset1;
-            v4.position -= offset1;
-            v5.position -= offset2;
+            // Only the height sinks, so the plain stays under the tiles' hexagons.
+            v0.position.y -= offset;
+            v1.position.y -= offset;
+            v2.position.y -= offset;
+            v3.position.y -= offset1;
+            v4.position.y -= offset1;
+            v5.position.y -= offset2;
 
             // Texturing
             byte t1 = c.isWithinMap ? c.baseTopTexture : c.topTexture;

@@ -222,27 +222,25 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             
             AddTriangle(v1, v2, v3);
             
-            // Edge strips for NE, E and SE are always emitted. For the other three directions a
-            // strip is emitted only when that neighbour is dry.
-            if (direction <= HexDirection.SE || neighbour.water == 0)
+            // Each strip and corner is drawn once, by the highest ranked of the cells sharing it
+            // (see Rank); among equals the owner draws it as on land (strips NE, E and SE, corners
+            // NE and E), and of two equals at a corner the one that has the other as its neighbour in this direction.
+            int rank = Rank(center), rank1 = Rank(neighbour), rank2 = Rank(neighbourNext);
+            if (rank > rank1 || (rank == rank1 && direction <= HexDirection.SE))
             {
                 AddQuad(v2, v4, v5, v3);
             }
-
-            // For NE and E the corner triangle is drawn if this neighbour is wet or the next one
-            // is dry. For later directions it is drawn only when the next neighbour is dry.
-            if (direction <= HexDirection.E)
-            {
-                if (neighbour.water > 0 || neighbourNext.water == 0)
-                {
-                    AddTriangle(v3, v5, v6);
-                }
-            }
-            else if (neighbourNext.water == 0)
+            if (rank >= rank1 && (rank > rank2 || (rank == rank2 && rank == rank1 && direction <= HexDirection.E)))
             {
                 AddTriangle(v3, v5, v6);
             }
         }
+
+        /// <summary>
+        /// Wet cells inside the map rank first, then wet cells outside it, then dry cells outside
+        /// it (meshed when they touch water); dry cells inside the map are never meshed.
+        /// </summary>
+        private static int Rank(TerrainPoint point) => point.water > 0 ? (point.isWithinMap ? 3 : 2) : (point.isWithinMap ? 0 : 1);
 
         private void AddTriangle(SplatVertice v0, SplatVertice v1, SplatVertice v2)
         {

@@ -54,11 +54,10 @@ namespace Packages.Cartography.Fog
                     // layer index, so a given tile gets the same colours and UV cells on every
                     // rebuild.
                     int hash = cash((int)math.round(p1.x), (int)math.round(p1.y)) + j;
-                    // The hash can be negative, and then the colour lerp factor is below 0.
-                    Color planeColor = Color.Lerp(color1, color2, (hash % 64f) / 64f);
+                    Color planeColor = Color.Lerp(color1, color2, (hash & 63) / 64f);
                     // Layers rise by instanceDensity each, starting at groundOffset; hash % 4
                     // picks one of four atlas quarters.
-                    AddPlane(p1, p2, p4, p3, groundOffset + (instanceDensity * j), hash % 4, planeColor);
+                    AddPlane(p1, p2, p4, p3, groundOffset + (instanceDensity * j), hash & 3, planeColor);
                 }
             }
         }

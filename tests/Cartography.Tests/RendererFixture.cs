@@ -1,0 +1,98 @@
+using System;
+using Example;
+using Fennelia.Cartography;
+using Fennelia.Cartography.Rendering;
+using Fennelia.Grid;
+using Unity.Mathematics;
+using UnityEngine;
+
+namespace Cartography.Tests
+{
+    /// <summary>
+    /// What the tests share to run the renderer as the example does: settings with placeholder materials,
+    /// a camera tagged MainCamera over the map, and frames driven as Unity would.
+    /// </summary>
+    internal static class RendererFixture
+    {
+        public const int ChunkSize = 6;
+        public const float FrameTime = 1f / 60f;
+
+        /// <summary>Settings as example/Program.cs makes them: every generator on, one placeholder material per quality level.</summary>
+        public static CartographySettings CreateSettings(TranslatorType type = TranslatorType.Square)
+        {
+            var settings = new CartographySettings
+            {
+                Type = type,
+                ChunkHeight = 16,
+                MaxElevation = 8,
+                Minimap = new MinimapSettings { MapSize = 64, TextureSize = 64 },
+                Terrain = new TerrainGeneratorSettings { Enabled = true, SmoothnessAngle = 40, UvScale = 1, Noise = new NoiseSettings(), Quality = CreateQuality("Terrain", 8) },
+                Water = new WaterGeneratorSettings { Enabled = true, SmoothnessAngle = 60, UvScale = 1, Noise = new NoiseSettings(), Quality = CreateQuality("Water", 4) },
+                Roads = new RoadGeneratorSettings { Enabled = true, SmoothnessAngle = 60, UvScale = 1, Noise = new NoiseSettings(), Quality = CreateQuality("Roads", 9) },
+                TileBrush = new TileBrushSettings(),
+                ChunkBrush = new ChunkBrushSettings(),
+                WorldBrush = new WorldBrushSettings { Enabled = false },
+                Grid = new GridSettings(),
+                Lightmap = new Fennelia.Cartography.Effects.ShaderPropertyEffectCamera.Settings(),
+                Decals = new Fennelia.Cartography.Effects.ShaderPropertyEffectCamera.Settings(),
+            };
+            settings.Terrain.TextureArray = new Texture2DArray(4, 4, 64, TextureFormat.RGBA32, false);
+            settings.Water.TextureArray = settings.Terrain.TextureArray;
+            settings.Roads.TextureArray = settings.Terrain.TextureArray;
+            return settings;
+        }
+
+        /// <summary>Blank materials named "{name} {level}" (e.g. "Terrain Low"), all drawn on the given layer.</summary>
+        public static QualitySettings CreateQuality(string name, int layer)
+        {
+            QualitySettingsEntry Entry(string level) => new QualitySettingsEntry
+            {
+                Material = new Material(Shader.Find("Placeholder")) { name = $"{name} {level}" },
+                Layer = layer,
+            };
+            return new QualitySettings
+            {
+                HighQuality = Entry("High"), MediumQuality = Entry("Medium"), LowQuality = Entry("Low"), LowestQuality = Entry("Lowest"),
+            };
+        }
+
+        /// <summary>A camera tagged MainCamera, high above the map's centre and looking down at all of it.</summary>
+        public static Camera CreateMainCamera(MapProvider provider)
+        {
+            var gameObject = new GameObject("Main Camera") { tag = "MainCamera" };
+            var camera = gameObject.AddComponent<Camera>();
+            camera.transform.position = new Vector3(provider.Width / 2f, math.max(provider.Width, provider.Height) * 1.5f, provider.Height / 2f);
+            camera.transform.rotation = Quaternion.Euler(90, 0, 0);
+            return camera;
+        }
+
+        /// <summary>Frames (Step, then Render) until the callback handed to start has fired, plus one frame for the finished picture.</summary>
+        public static void RunUntil(ICartographyRenderer renderer, Action<Action> start)
+        {
+            var done = false;
+            start(() => done = true);
+            for (var frame = 0; frame < 600; frame++)
+            {
+                StandInHost.Step(FrameTime);
+                renderer.Render();
+                if (done)
+                {
+                    StandInHost.Step(FrameTime);
+                    renderer.Render();
+                    return;
+                }
+            }
+            throw new TimeoutException("the renderer did not finish updating");
+        }
+
+        /// <summary>Frames for the given time, as a running game has them.</summary>
+        public static void RunFrames(ICartographyRenderer renderer, float seconds)
+        {
+            for (var time = 0f; time < seconds; time += FrameTime)
+            {
+                StandInHost.Step(FrameTime);
+                renderer.Render();
+            }
+        }
+    }
+}

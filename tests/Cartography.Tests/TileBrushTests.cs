@@ -1,0 +1,409 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Example;
+using Fennelia.Cartography;
+using Fennelia.Cartography.Converter;
+using Fennelia.Cartography.Internal;
+using Fennelia.Cartography.Internal.TileBrushes;
+using Fennelia.Cartography.Internal.Utilities;
+using Fennelia.Cartography.Rendering;
+using Fennelia.Grid;
+using Unity.Mathematics;
+using UnityEngine;
+using Xunit;
+
+namespace Cartography.Tests
+{
+    public class TileBrushTests
+    {
+        /// <summary>A renderer with tile brushes on over a map, loaded as the example loads it; Dispose leaves no state behind.</summary>
+        private sealed class Scene : IDisposable
+        {
+            public readonly MapProvider Provider;
+            public readonly CartographyConverter Converter;
+            public readonly CartographyRenderer Renderer;
+            private readonly Camera _camera;
+
+            public Scene(string[] map, params (string key, TileBrush brush)[] brushes)
+            {
+                CartographyConstants.quality = CartographyQuality.High;
+                Provider = new MapProvider(map);
+                foreach (var group in brushes.GroupBy(b => b.key))
+                    Provider.TileBrushes[group.Key] = group.Select(b => b.brush).ToArray();
+                var settings = RendererFixture.CreateSettings(Provider.Type);
+                settings.TileBrush.Enabled = true;
+                _camera = RendererFixture.CreateMainCamera(Provider);
+                Converter = new CartographyConverter(Provider.Type, Provider, RendererFixture.ChunkSize);
+                Renderer = new CartographyRenderer(settings, Provider, Converter, Converter);
+                Rebuild();
+            }
+
+            public void Rebuild()
+            {
+                Renderer.Update();
+                RendererFixture.RunUntil(Renderer, Renderer.ForceUpdate);
+            }
+
+            /// <summary>Vertices of the brush's meshes drawn in the last frame, all chunks.</summary>
+            public static int Vertices(string brush) => Graphics.DrawnMeshes.Where(d => d.mesh.name == $"Tiled Brush ({brush})").Sum(d => d.mesh.vertexCount);
+
+            /// <summary>World positions of the brush's mesh pieces (the placeholder pieces are centred on their pivot).</summary>
+            public static Vector3[] Pieces(string brush) => Graphics.DrawnMeshes.Where(d => d.mesh.name == $"Tiled Brush ({brush})")
+                .SelectMany(d => d.mesh.vertices.Select((v, i) => (v, i)).GroupBy(p => p.i / 4).Select(g => g.Aggregate(Vector3.zero, (s, p) => s + p.v) / 4)).ToArray();
+
+            public static GameObject[] Instances(string name) => StandInHost.GameObjects.Where(g => g.name == name + "(Clone)").ToArray();
+
+            public void Dispose()
+            {
+                Renderer.Dispose();
+                Converter.Dispose();
+                StandInHost.Reset();
+                CartographyConstants.quality = CartographyQuality.High;
+            }
+        }
+
+        private static string[] Square(int width, int height, params string[] blocks)
+        {
+            var lines = new List<string> { $"square {width} {height}" };
+            foreach (var block in blocks)
+            {
+                var parts = block.Split(' ');
+                lines.Add(parts[0]);
+                lines.AddRange(parts.Skip(1));
+            }
+            return lines.ToArray();
+        }
+
+        // ---- Assets as Unity loads them
+
+        private static readonly Material Brush = new Material(Shader.Find("Placeholder")) { name = "Brush" };
+
+        private static T Asset<T>(string name, params object[] fields) where T : TileBrush
+        {
+            var brush = Loaded(ScriptableObject.CreateInstance<T>());
+            brush.name = name;
+            if (Field(typeof(T), "_materials") != null)
+                Set(brush, "_materials", new[] { Brush });
+            Set(brush, fields);
+            return brush;
+        }
+
+        /// <summary>A flat quad of 4 vertices around its pivot, white vertex colours.</summary>
+        private static Mesh Quad(string name = "Quad") => new Mesh
+        {
+            name = name, vertices = new[] { new Vector3(-0.05f, 0, -0.05f), new Vector3(-0.05f, 0, 0.05f), new Vector3(0.05f, 0, 0.05f), new Vector3(0.05f, 0, -0.05f) },
+            triangles = new[] { 0, 1, 2, 0, 2, 3 }, colors = Enumerable.Repeat(Color.white, 4).ToArray(),
+        };
+
+        private static MeshWeights Weights(float size = 0, int count = 1) =>
+            new MeshWeights(Enumerable.Range(0, count).Select(i => new MeshWeights.MeshEntry { mesh = Quad($"Quad {i}"), meshSize = size, weight = 1 }).ToArray());
+
+        private static GameObject Prefab(string name)
+        {
+            var prefab = StandInHost.CreatePrefab(name);
+            new GameObject("Model").transform.SetParent(prefab.transform);
+            return prefab;
+        }
+
+        private static object Set(object target, params object[] namesAndValues)
+        {
+            for (var i = 0; i < namesAndValues.Length; i += 2)
+                Field(target.GetType(), (string)namesAndValues[i]).SetValue(target, namesAndValues[i + 1]);
+            return target;
+        }
+
+        private static FieldInfo Field(Type type, string name)
+        {
+            for (; type != null; type = type.BaseType)
+                if (type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) is { } field)
+                    return field;
+            return null;
+        }
+
+        /// <summary>Unity's loading leaves no serialized string, array, curve, gradient or [Serializable] class null.</summary>
+        private static T Loaded<T>(T target)
+        {
+            for (var type = target.GetType(); type != null && type != typeof(ScriptableObject); type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var t = field.FieldType;
+                    if (field.IsNotSerialized || (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null) || field.GetValue(target) != null || typeof(UnityEngine.Object).IsAssignableFrom(t))
+                        continue;
+                    if (t.IsArray)
+                        field.SetValue(target, Array.CreateInstance(t.GetElementType(), 0));
+                    else if (t == typeof(AnimationCurve) || t == typeof(Gradient))
+                        field.SetValue(target, t == typeof(Gradient) ? new Gradient() : new AnimationCurve());
+                    else if (t == typeof(string))
+                        field.SetValue(target, "");
+                    else if (t.IsClass && t.IsSerializable)
+                        field.SetValue(target, Loaded(t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null
+                            ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t)));
+                }
+            return target;
+        }
+
+        /// <summary>One brush of each kind, made as a game makes it.</summary>
+        private static TileBrush Make(string kind)
+        {
+            var modifier = new TileBrush.Modifier { scale = 1, amount = 1 };
+            Mesh[] Quads(int count) => Enumerable.Range(0, count).Select(i => Quad($"Quad {i}")).ToArray();
+            switch (kind)
+            {
+                case "LineSize":
+                    return Asset<LineSizeTileBrush>(kind, "_sizes", new[] { 1, 2, 3 }.Select(size => new LineSizeTileBrush.SizeMesh { Size = size, Meshes = Quads(1) }).ToArray());
+                case "RandomMeshType":
+                    return Asset<RandomMeshTypeBrush>(kind, "_arid", Weights(), "_water", Weights(), "_dry", Weights(), "_temperate", Weights(), "_wet", Weights());
+                case "RandomMesh":
+                    return Asset<RandomMeshBrush>(kind, "_count", new int2(2, 4), "_meshes", Weights(), "_randomness", new TileRandomness { randomness = 0.9f });
+                case "StrictRandom":
+                    return Asset<StrictRandomMeshBrush>(kind, "_meshes", Quads(3), "_randomness", 0.5f);
+                case "Walls":
+                    var variant = Activator.CreateInstance(typeof(WallsMeshBrush).GetNestedType("Variant", BindingFlags.NonPublic));
+                    var pair = Set(Activator.CreateInstance(typeof(WallsMeshBrush).GetNestedType("VariantPair", BindingFlags.NonPublic)), "model", Quad(), "decals", Quad());
+                    foreach (var part in new[] { "towerFront", "towerBack", "north", "south", "west", "east" })
+                        Set(variant, part, pair);
+                    var variants = Array.CreateInstance(variant.GetType(), 1);
+                    variants.SetValue(variant, 0);
+                    return Asset<WallsMeshBrush>(kind, "_variants", variants, "_towerPrefabs", new[] { Prefab("Tower") });
+                case "Tree":
+                    return Asset<TreeTileBrush>(kind, "_settings", Loaded(new TreeTileBrushSettings { sameTypeMultiplier = 1, small = 3, medium = 1, spread = 0.1f, randomness = AnimationCurve.Linear(0, 0.5f, 1, 0.5f) }),
+                        "_small", Weights(0.1f), "_medium", Weights(0.3f), "_large", Weights(0.5f), "_huge", Weights(0.7f));
+                case "Blocker":
+                    return Asset<BlockerTileBrush>(kind, "_settings", Loaded(new BlockerTileBrushSettings { sameTypeMultiplier = 0.5f, medium = 2, spread = 0.1f }),
+                        "_small", Weights(0.1f), "_medium", Weights(0.3f), "_large", Weights(0.5f), "_huge", Weights(0.7f));
+                case "TileEdge":
+                    var edge = ScriptableObject.CreateInstance<TileEdgeBrushSettingsObject>();
+                    edge.settings = Loaded(new TileEdgeBrushSettings { edgeFillChange = 1, edgeMod = 1 });
+                    return Asset<TileEdgeBrush>(kind, "_externalSettings", edge, "_meshes", Weights());
+                case "WeightedDistribution":
+                    return Asset<WeightedDistributionTileBrush>(kind, "_weights", Weights(), "_settings", Loaded(new WeightedDistributionTileBrushSettings
+                    {
+                        sameTypeMultiplier = 1, positionRandomness = AnimationCurve.Linear(0, 1, 1, 1), spreadX = AnimationCurve.Linear(0, 0.1f, 1, 0.1f), spreadY = AnimationCurve.Linear(0, 0.1f, 1, 0.1f),
+                    }));
+                case "Waterfall":
+                    object Side() => Set(Activator.CreateInstance(typeof(WaterfallTileBrush).GetNestedType("Settings", BindingFlags.NonPublic)), "prefabs", new[] { Prefab("Waterfall") });
+                    return Asset<WaterfallTileBrush>(kind, "_north", Side(), "_east", Side(), "_west", Side(), "_south", Side());
+                case "Wang":
+                    return Asset<WangBrush>(kind, "_containers", Enumerable.Range(1, 15).Select(code => new WangBrush.PrefabContainer { prefabs = new[] { Prefab($"Wang {code}") } }).ToArray());
+                case "Prefab":
+                    return Asset<PrefabTileBrush>(kind, "_prefabs", new[] { Prefab("Banner") }, "_count", new int2(1, 3), "_positionRandomness", new TileRandomness { randomness = 0.9f });
+                case "Lid":
+                    return Asset<LidTileBrush>(kind, "_material", Brush, "_shortMeshes", Quads(1), "_tallMeshes", Quads(1));
+                default:
+                    var lod = Set(new LodSettings(), "_modifier", modifier, "_brushes", new[] { Make("StrictRandom") });
+                    return Asset<PlayableAreaLodBrush>(kind, "_inside", lod, "_near", lod, "_far", lod, "_distance", 2f);
+            }
+        }
+
+        /// <summary>Where the brush put meshes and prefab instances, without lean.</summary>
+        private static Vector3[] Output(Scene scene, string kind) => Scene.Pieces(kind == "Lod" ? "StrictRandom" : kind)
+            .Concat(StandInHost.GameObjects.Where(g => g.transform.parent != null && g.transform.parent.name.StartsWith("TileBrush Chunk") || g.transform.parent?.name == "Container")
+                .Select(g => g.transform.position))
+            .Select(p => (Vector3)scene.Converter.RemoveLean(p)).ToArray();
+
+        // Two raised tiles (5, 2) and (6, 2) across the chunk border carry the value; the brush must draw on them only.
+        [Theory]
+        [InlineData("LineSize", "decoration"), InlineData("RandomMeshType", "type"), InlineData("RandomMesh", "water"), InlineData("StrictRandom", "standalonedecoration")]
+        [InlineData("Walls", "decoration"), InlineData("Tree", "decoration"), InlineData("Blocker", "standalonedecoration"), InlineData("TileEdge", "standalonedecoration")]
+        [InlineData("WeightedDistribution", "customtype"), InlineData("Waterfall", "standalonedecoration"), InlineData("Wang", "bridge"), InlineData("Prefab", "effect")]
+        [InlineData("Lid", "customtype"), InlineData("Lod", "standalonedecoration")]
+        public void EachBrushKindDrawsOnTheTilesThatAskForIt(string kind, string layer)
+        {
+            // Only the waterfalls need the tiles raised (edge pieces toward lower tiles keep the raised tile's lean).
+            var row = kind == "Waterfall" ? "........ ........ ........ .....22. ........ ........" : "........ ........ ........ ........ ........ ........";
+            var value = layer == "type" ? "11111111 11111111 11111111 11111221 11111111 11111111" : "........ ........ ........ .....11. ........ ........";
+            // The edge brush skips the side toward water (east of (6, 2)).
+            var water = kind == "TileEdge" ? "........ ........ ........ .......1 ........ ........" : "........ ........ ........ ........ ........ ........";
+            using var scene = new Scene(Square(8, 6, "elevation " + row, "water " + water, "type 11111111 11111111 11111111 11111111 11111111 11111111", $"{layer} {value}"),
+                ($"{layer}:{(layer == "type" ? 2 : 1)}", Make(kind)));
+            var output = Output(scene, kind);
+            Assert.NotEmpty(output);
+            Assert.All(output, p => Assert.True(math.abs(p.z - 2) <= 0.8f && p.x >= 4.2f && p.x <= 6.8f && (kind != "TileEdge" || p.x < 6.4f || p.z < 1.6f), $"{kind} drew at {p}"));
+            if (kind == "Wang")
+                Assert.Equal(new[] { "Wang 2(Clone)", "Wang 8(Clone)" }, StandInHost.GameObjects.Where(g => g.name.StartsWith("Wang") && g.name.EndsWith("(Clone)")).Select(g => g.name).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void GeneratorDrawsTheListsInOrderSeedsEachDrawAndReplacesItsObjects()
+        {
+            Probe.Log.Clear();
+            var keys = new[] { "effect:1", "bridge:1", "water:1", "standalonedecoration:1", "customtype:1", "type:1", "decoration:1" };
+            using var scene = new Scene(Square(3, 1, "type 111", "effect 1..", "bridge 1..", "water 1..", "decoration 111", "standalonedecoration .1.", "customtype ..1"),
+                keys.Select(k => (k, (TileBrush)Asset<Probe>(k))).Append(("type:1", Asset<Probe>("type:1 second"))).ToArray());
+            var first = Probe.Log.ToList();
+            Assert.Equal(new[] { "effect:1", "bridge:1", "water:1", "type:1", "type:1 second", "decoration:1", "standalonedecoration:1", "customtype:1", "decoration:1" },
+                first.Select(l => l.Split(" at ")[0]));
+            // Each draw is seeded from its tile and its place in the list: repeatable, and different for two brushes on a tile.
+            Assert.NotEqual(first[3].Split(" random ")[1], first[4].Split(" random ")[1]);
+            var objects = StandInHost.GameObjects.Count;
+            Probe.Log.Clear();
+            scene.Rebuild();
+            Assert.Equal(first, Probe.Log);
+            Assert.Equal(objects, StandInHost.GameObjects.Count);
+            Assert.All(scene.Provider.TileBrushes.Values.SelectMany(b => b), b => Assert.Equal(1, ((Probe)b).Initialized));
+            scene.Renderer.ReinitializeBrushes();
+            scene.Rebuild();
+            Assert.All(scene.Provider.TileBrushes.Values.SelectMany(b => b), b => Assert.Equal(2, ((Probe)b).Initialized));
+            scene.Renderer.Dispose();
+            Assert.DoesNotContain(StandInHost.GameObjects, g => g.name.StartsWith("TileBrush"));
+        }
+
+        private class Probe : TileBrush, IPrefabTileBrush
+        {
+            public static readonly List<string> Log = new List<string>();
+            public int Initialized;
+            public override void Initialize() => Initialized++;
+            public void Draw(Tile tile, ICartographyConverter converter, CartographyRenderer map, Transform parent, Modifier modifier)
+            {
+                Log.Add($"{name} at {tile.Point} random {UnityEngine.Random.value}");
+                new GameObject("Probe").transform.SetParent(parent);
+            }
+        }
+
+        private class WeightProbe : AbstractWeightedTileBrush
+        {
+            public WeightedTileBrushSettings Settings;
+            public (float weight, bool passage, bool edge) Last;
+            protected override AbstractMeshTileBrushSettings _internalMeshSettings => Settings;
+            protected override WeightedTileBrushSettings _internalWeightSettings => Settings;
+            protected override void DrawWeight(Tile tile, ICartographyConverter converter, float weight, Modifier modifier, CartographyQuality quality, bool containsDiagonalPassage, bool isNextToEdge) =>
+                Last = (weight, containsDiagonalPassage, isNextToEdge);
+        }
+
+        // The centre of a 3x3 map; each neighbour counts by its angle (north 2, sideways 1, south 0, of 8 in all).
+        [Theory]
+        [InlineData("121 111 111", "... ... ...", "... ... ...", 0.25f, false, false)]
+        [InlineData("111 111 111", "... ... ...", "... ... ...", 0, false, false)]
+        [InlineData("111 111 111", "... .4. ...", "... ... ...", 1, false, true)]
+        [InlineData("111 111 111", "... ... ...", "..1 ... ...", 0, true, false)]
+        [InlineData("111 111 111", "... ... ...", ".11 ... ...", 0, false, false)]
+        public void NeighbourWeights(string type, string elevation, string decoration, float weight, bool passage, bool edge)
+        {
+            var probe = Asset<WeightProbe>("Probe");
+            probe.Settings = Loaded(new WeightedTileBrushSettings
+            {
+                differentTypeMultiplier = 1, elevationBelowMultiplier = 1,
+                decorations = new[] { new WeightedTileBrushSettings.WeightEntry { Indexes = new byte[] { 1 } } },
+            });
+            using var scene = new Scene(Square(3, 3, "type " + type, "elevation " + elevation, "decoration " + decoration, "standalonedecoration ... .1. ..."), ("standalonedecoration:1", probe));
+            Assert.Equal((weight, passage, edge), (probe.Last.weight, probe.Last.passage, probe.Last.edge));
+        }
+
+        // A forest over a raised road: no tree within the road's width, trees beside it.
+        [Fact]
+        public void RoadCellsAreKeptClear()
+        {
+            using var scene = new Scene(Square(6, 5, "elevation 444444 444444 444444 444444 444444", "road ...... ...... 111111 ...... ......", "decoration 111111 111111 111111 111111 111111"),
+                ("decoration:1", Make("WeightedDistribution")));
+            var pieces = Scene.Pieces("WeightedDistribution").Select(p => (Vector3)scene.Converter.RemoveLean(p)).ToArray();
+            Assert.Contains(pieces, p => math.abs(p.z - 2) < 0.6f);
+            Assert.DoesNotContain(pieces, p => math.abs(p.z - 2) < 0.24f);
+        }
+
+        [Fact]
+        public void LodSetIsChosenByDistanceFromTheAreaOfInterest()
+        {
+            var lod = (PlayableAreaLodBrush)Make("Lod");
+            LodSettings Set(string name) => (LodSettings)TileBrushTests.Set(new LodSettings(), "_brushes", new TileBrush[] { Make("StrictRandom") }, "_modifier", new TileBrush.Modifier { amount = name.Length });
+            TileBrushTests.Set(lod, "_inside", Set("i"), "_near", Set("ne"), "_far", Set("far"), "_distance", 2.5f);
+            using var scene = new Scene(Square(12, 12, "type " + string.Join(" ", Enumerable.Repeat("111111111111", 12))));
+            scene.Converter.SetAreaOfInterest(new RectInt(2, 2, 4, 4));
+            float Pick(int x, int y) => lod.GetBrush(scene.Renderer.GetTile(new int2(x, y)), scene.Converter).modifier.amount;
+            Assert.Equal(new float[] { 1, 2, 2, 2, 3 }, new[] { Pick(3, 3), Pick(11, 0), Pick(3, 6), Pick(3, 7), Pick(3, 8) });
+        }
+
+        [Fact]
+        public void WeightedDrawsDoNotRepeatUntilThePoolIsEmpty()
+        {
+            var meshes = Weights(0, 3);
+            var first = meshes.GetRandom(3).Select(w => w.value).ToList();
+            Assert.Equal(3, first.Distinct().Count());
+            Assert.Equal(6, meshes.GetRandom(6).Select(w => w.value).GroupBy(m => m).Count(g => g.Count() == 2) * 2);
+            var floats = new FloatWeights(new[] { new FloatWeights.FloatEntry { value = 1, weight = 1 }, new FloatWeights.FloatEntry { value = 2, weight = 1 } });
+            Assert.Equal(new float[] { 1, 2 }, floats.GetRandom(2).Select(w => w.value).OrderBy(v => v));
+            Assert.Contains(floats.GetRandom().value, new float[] { 1, 2 });
+        }
+
+        [Fact]
+        public void SeedsAreRepeatablePerTileAlsoWhenNegative()
+        {
+            var values = new[] { 10, 20, 30 };
+            values.GetRandom(out var a, -1);
+            values.GetRandom(out var b, -1);
+            values.GetRandom(out var c, int.MinValue);
+            Assert.Equal((a, b, c), (values[0], a, values[2])); // 2^32 - 1 and 2^31 taken unsigned, mod 3
+            Tile.GenerateRandomSeed(-3, 5, 2, out var seed, out var withVariation);
+            Tile.GenerateRandomSeed(-3, 5, 2, out var again, out _);
+            Assert.Equal((seed, seed + 2), (again, withVariation));
+            // Whole brushes: the same meshes at the same places on every rebuild.
+            using var scene = new Scene(Square(8, 6, "standalonedecoration 1111.... 11111111 ........ 1....... ........ .......1"), ("standalonedecoration:1", Make("RandomMesh")));
+            var before = Scene.Pieces("RandomMesh");
+            scene.Rebuild();
+            Assert.Equal(before, Scene.Pieces("RandomMesh"));
+        }
+
+        [Theory]
+        [InlineData(0, 1, 0), InlineData(1, 1, 8), InlineData(2, 0, 8)]
+        public void RandomMeshSpreadModes(int mode, int onTile, int neighbours)
+        {
+            var brush = Make("RandomMesh");
+            Set(brush, "_mode", (RandomMeshBrush.SpreadMode)mode, "_count", new int2(1, 2), "_randomness", new TileRandomness());
+            using var scene = new Scene(Square(5, 5, "standalonedecoration ..... ..... ..1.. ..... ....."), ("standalonedecoration:1", brush));
+            var pieces = Scene.Pieces("RandomMesh");
+            Assert.Equal(onTile, pieces.Count(p => p.x == 2 && p.z == 2));
+            Assert.Equal(neighbours, pieces.Count(p => math.abs(p.x - 2) <= 1 && math.abs(p.z - 2) <= 1 && !(p.x == 2 && p.z == 2)));
+        }
+
+        [Fact]
+        public void CurvedWorldTranslatorStaysOnlyWhileTheCurveIsOn()
+        {
+            try
+            {
+                foreach (var on in new[] { true, false })
+                {
+                    CurvedWorld.Update(new CurvedWorld.Settings { enable = on, start = 0, stop = 2, curve = 4 });
+                    using var scene = new Scene(Square(3, 3, "effect ... .1. ..."), ("effect:1", Make("Prefab")));
+                    var banner = Scene.Instances("Banner")[0];
+                    Assert.Equal(on, math.abs(banner.transform.position.y - scene.Converter.PointToWorld(new int2(1, 1)).y) > 0.01f);
+                    RendererFixture.RunFrames(scene.Renderer, 2);
+                    Assert.Equal(on, banner.GetComponent<CurvedWorldTranslatorBehavior>() != null);
+                }
+            }
+            finally
+            {
+                CurvedWorld.Update(new CurvedWorld.Settings { stop = 1 });
+            }
+        }
+
+        [Fact]
+        public void MeshCombinerPlacesScalesAndColoursEachMesh()
+        {
+            var combiner = new MeshCombiner(2);
+            combiner.Add(Quad(), new Vector3(1, 0, 0), Quaternion.identity, Vector3.one);
+            combiner.Add(Quad(), new Vector3(0, 0, 3), Quaternion.identity, new Vector3(-1, 1, 1), new Color(1, 0, 0, 0.5f));
+            var mesh = combiner.Combine();
+            Assert.Equal(8, mesh.vertexCount);
+            Assert.Equal(new Vector3(0.9f, 0, -0.1f), mesh.vertices[0]);
+            Assert.Equal(new Vector3(0.1f, 0, 2.9f), mesh.vertices[4]);
+            Assert.Equal(new Vector2(0.1f, 0), mesh.uv2[4]);
+            Assert.Equal((Color.white, new Color(1, 0, 0, 1)), (mesh.colors[0], mesh.colors[4]));
+            Assert.Equal(0, combiner.Combine().vertexCount);
+        }
+
+        [Fact]
+        public void BitmapCanvasDrawsLinesCirclesAndTexture()
+        {
+            var canvas = new BitmapCanvas(20, 10);
+            canvas.DrawLine(new int2(0, 0), new int2(9, 3), 0);
+            canvas.DrawCircle(new int2(15, 5), 2);
+            Assert.Equal(new float[] { 1, 1, 1, 0, 1, 1, 1, 0, 1 }, new[] { canvas.GetValue(0, 0), canvas.GetValue(9, 3), canvas.GetValue(5, 2), canvas.GetValue(5, 5),
+                canvas.GetValue(15, 7), canvas.GetValue(13, 5), canvas.GetValue(15, 5), canvas.GetValue(17, 7), canvas.GetValue(0, 10) });
+            var texture = canvas.ToTexture2D();
+            Assert.Equal((20, 10, 1f, 0f), (texture.width, texture.height, texture.GetPixel(15, 5).a, texture.GetPixel(5, 5).a));
+            canvas.Clear();
+            Assert.Equal(0, canvas.GetValue(15, 5));
+        }
+    }
+}
