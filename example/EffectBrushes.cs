@@ -101,8 +101,10 @@ namespace Example
         {
             // World brushes are drawn on Update from the statistics of the chunks' last build: the
             // game updates once more after loading so that they see the loaded map.
+            // The rebuilt chunks are the same as the loaded ones: they count as printed.
             renderer.Update();
             RunUntil(renderer, renderer.ForceUpdate);
+            Printed.UnionWith(Graphics.DrawnMeshes.Select(d => d.mesh));
 
             // Fog: the lowest layer of each quad (two layers per segment) read back as the tiles it spans.
             Console.WriteLine("== Fog meshes per chunk (segments: tiles of a row at one elevation)");

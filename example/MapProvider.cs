@@ -127,7 +127,8 @@ namespace Example
         public bool GetAllowBrushes(int index) => true;
         public int2 GetSeedOffset() => int2.zero;
 
-        // Texture array: four slices per theme/type slot (terrain, cliff, road, water), then the custom types.
+        // Texture array: four slices per theme/type slot (ground, lower ground, cliff, lower cliff), then the
+        // custom types; roads and water reuse the lower slices.
         public int TypesPerThemeCount => TypesPerTheme;
         public int GetTerrainTextureIndex(byte theme, byte type) => (theme * TypesPerTheme + type) * 4;
         public int GetTerrainCustomTextureIndex(byte customType) => customType - 1;

@@ -39,7 +39,9 @@ namespace Example
             PrintDrawn();
             RunFrames(renderer, 0.5f);
             Console.WriteLine("== Statistics");
-            Console.WriteLine(renderer.Statistics.ToString());
+            // The whole report, less its empty rows.
+            foreach (var line in renderer.Statistics.ToString().Split('\n').Where(l => !l.Contains("(Value: 0.00 %)")))
+                Console.WriteLine(line);
             Console.WriteLine($"theme 0: {renderer.Statistics.GetThemePercent(0):0.00}");
             Console.WriteLine("== Minimap");
             PrintMinimap(renderer.GenerateMinimap());

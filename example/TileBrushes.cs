@@ -45,12 +45,11 @@ namespace Example
                 standaloneDecorations = new[] { new WeightedTileBrushSettings.WeightEntry { Indexes = new byte[] { 2 }, Same = 1 } },
             })), ("_small", Weights("Pebble", 0.1f)), ("_medium", Weights("Stone", 0.3f)), ("_large", Weights("Rock", 0.5f)), ("_huge", Weights("Boulder", 0.7f))) };
             b["standalonedecoration:3"] = new TileBrush[] { Strict("Ruins") };
-            b["standalonedecoration:4"] = new TileBrush[] { Brush<WeightedDistributionTileBrush>("Flowers", ("_settings", Loaded(new WeightedDistributionTileBrushSettings
+            b["standalonedecoration:4"] = new TileBrush[] { Brush<WeightedDistributionTileBrush>("Flowers", ("_weights", Weights("Flower", 0)), ("_settings", Loaded(new WeightedDistributionTileBrushSettings
             {
                 sameTypeMultiplier = 1, spreadX = AnimationCurve.Linear(0, 0.15f, 1, 0.15f), spreadY = AnimationCurve.Linear(0, 0.15f, 1, 0.15f),
                 positionRandomness = AnimationCurve.Linear(0, 0.9f, 1, 0.9f),
-            })),
-                ("_weights", Weights("Flower", 0))) };
+            }))) };
             var edgeSettings = ScriptableObject.CreateInstance<TileEdgeBrushSettingsObject>();
             edgeSettings.settings = Loaded(new TileEdgeBrushSettings { edgeResolution = 2, edgeMod = 1, edgeFillChange = 1 });
             b["standalonedecoration:5"] = new TileBrush[] { Brush<TileEdgeBrush>("Edges", ("_externalSettings", edgeSettings), ("_meshes", Weights("Edge stone", 0))) };
@@ -73,7 +72,7 @@ namespace Example
                 Console.WriteLine($"{container.name}:");
                 foreach (var child in Children(container.transform))
                     foreach (var instance in child.name == "Container" ? Children(child) : new[] { child })
-                        Console.WriteLine($"  '{instance.name}' at {Format(instance.position)}{(instance.GetComponent<CurvedWorldTranslatorBehavior>() ? " (curved world)" : "")}");
+                        Console.WriteLine($"  '{instance.name}' at {Format(instance.position)}{(instance.GetComponent<CurvedWorldTranslatorBehavior>() ? " with its curved-world translator" : "")}");
             }
 
             // The playable-area LOD brush: inside, near and far sets once the area of interest is the south-west.
@@ -92,7 +91,7 @@ namespace Example
             Console.SetOut(output);
         }
 
-        /// <summary>The brush meshes drawn in the last frame, by chunk (the chunk's meshes are drawn together, named after it).</summary>
+        /// <summary>The tile brush meshes drawn in the last frame, by chunk (the chunk's meshes are drawn together, named after it).</summary>
         private static void PrintBrushMeshes(Func<string, bool> filter)
         {
             var chunk = "";
@@ -101,7 +100,7 @@ namespace Example
                 var name = drawn.mesh.name;
                 if (name.Contains("(int2("))
                     chunk = name.Substring(name.IndexOf("(int2(") + 1).TrimEnd(')') + ")";
-                else if (name.StartsWith("Tiled Brush") && filter(name))
+                else if (BrushNames.Any(brush => name == $"Tiled Brush ({brush})") && filter(name))
                     Console.WriteLine($"chunk {chunk}: mesh '{name}' vertices {drawn.mesh.vertexCount}");
             }
         }
@@ -110,6 +109,7 @@ namespace Example
 
         private static string Format(Vector3 v) => $"({v.x:0.00}, {v.y:0.00}, {v.z:0.00})";
 
+        private static readonly System.Collections.Generic.HashSet<string> BrushNames = new();
         private static readonly Material BrushMaterial = new Material(Shader.Find("Placeholder")) { name = "Brush" };
 
         /// <summary>A brush asset as loaded: serialized fields Unity fills, the inspector's values set.</summary>
@@ -117,6 +117,7 @@ namespace Example
         {
             var brush = Loaded(ScriptableObject.CreateInstance<T>());
             brush.name = name;
+            BrushNames.Add(name);
             if (Field(typeof(T), "_materials") != null)
                 Set(brush, "_materials", new[] { BrushMaterial });
             foreach (var (field, value) in fields)

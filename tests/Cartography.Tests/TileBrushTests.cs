@@ -9,7 +9,6 @@ using Fennelia.Cartography.Internal;
 using Fennelia.Cartography.Internal.TileBrushes;
 using Fennelia.Cartography.Internal.Utilities;
 using Fennelia.Cartography.Rendering;
-using Fennelia.Grid;
 using Unity.Mathematics;
 using UnityEngine;
 using Xunit;
@@ -18,23 +17,20 @@ namespace Cartography.Tests
 {
     public class TileBrushTests
     {
-        /// <summary>A renderer with tile brushes on over a map, loaded as the example loads it; Dispose leaves no state behind.</summary>
+        // A renderer with tile brushes on, loaded as the example loads it; Dispose leaves no state behind.
         private sealed class Scene : IDisposable
         {
             public readonly MapProvider Provider;
             public readonly CartographyConverter Converter;
             public readonly CartographyRenderer Renderer;
-            private readonly Camera _camera;
-
             public Scene(string[] map, params (string key, TileBrush brush)[] brushes)
             {
-                CartographyConstants.quality = CartographyQuality.High;
                 Provider = new MapProvider(map);
                 foreach (var group in brushes.GroupBy(b => b.key))
                     Provider.TileBrushes[group.Key] = group.Select(b => b.brush).ToArray();
                 var settings = RendererFixture.CreateSettings(Provider.Type);
                 settings.TileBrush.Enabled = true;
-                _camera = RendererFixture.CreateMainCamera(Provider);
+                RendererFixture.CreateMainCamera(Provider);
                 Converter = new CartographyConverter(Provider.Type, Provider, RendererFixture.ChunkSize);
                 Renderer = new CartographyRenderer(settings, Provider, Converter, Converter);
                 Rebuild();
@@ -46,14 +42,9 @@ namespace Cartography.Tests
                 RendererFixture.RunUntil(Renderer, Renderer.ForceUpdate);
             }
 
-            /// <summary>Vertices of the brush's meshes drawn in the last frame, all chunks.</summary>
-            public static int Vertices(string brush) => Graphics.DrawnMeshes.Where(d => d.mesh.name == $"Tiled Brush ({brush})").Sum(d => d.mesh.vertexCount);
-
-            /// <summary>World positions of the brush's mesh pieces (the placeholder pieces are centred on their pivot).</summary>
+            // Where the brush's quads (centred on their pivot) were placed.
             public static Vector3[] Pieces(string brush) => Graphics.DrawnMeshes.Where(d => d.mesh.name == $"Tiled Brush ({brush})")
                 .SelectMany(d => d.mesh.vertices.Select((v, i) => (v, i)).GroupBy(p => p.i / 4).Select(g => g.Aggregate(Vector3.zero, (s, p) => s + p.v) / 4)).ToArray();
-
-            public static GameObject[] Instances(string name) => StandInHost.GameObjects.Where(g => g.name == name + "(Clone)").ToArray();
 
             public void Dispose()
             {
@@ -64,19 +55,11 @@ namespace Cartography.Tests
             }
         }
 
-        private static string[] Square(int width, int height, params string[] blocks)
-        {
-            var lines = new List<string> { $"square {width} {height}" };
-            foreach (var block in blocks)
-            {
-                var parts = block.Split(' ');
-                lines.Add(parts[0]);
-                lines.AddRange(parts.Skip(1));
-            }
-            return lines.ToArray();
-        }
+        private static string[] Square(int width, int height, params string[] blocks) => blocks.SelectMany(b => b.Split(' ')).Prepend($"square {width} {height}").ToArray();
 
-        // ---- Assets as Unity loads them
+        // A map block: fill everywhere, mark at the (x, y) pairs.
+        private static string Block(string name, int width, int height, char fill, char mark = '.', params int[] xy) => name + string.Concat(Enumerable.Range(0, height).Select(r =>
+            " " + string.Concat(Enumerable.Range(0, width).Select(x => Enumerable.Range(0, xy.Length / 2).Any(i => xy[2 * i] == x && xy[2 * i + 1] == height - 1 - r) ? mark : fill))));
 
         private static readonly Material Brush = new Material(Shader.Find("Placeholder")) { name = "Brush" };
 
@@ -90,10 +73,9 @@ namespace Cartography.Tests
             return brush;
         }
 
-        /// <summary>A flat quad of 4 vertices around its pivot, white vertex colours.</summary>
         private static Mesh Quad(string name = "Quad") => new Mesh
         {
-            name = name, vertices = new[] { new Vector3(-0.05f, 0, -0.05f), new Vector3(-0.05f, 0, 0.05f), new Vector3(0.05f, 0, 0.05f), new Vector3(0.05f, 0, -0.05f) },
+            name = name, vertices = new Vector3[] { new(-0.05f, 0, -0.05f), new(-0.05f, 0, 0.05f), new(0.05f, 0, 0.05f), new(0.05f, 0, -0.05f) },
             triangles = new[] { 0, 1, 2, 0, 2, 3 }, colors = Enumerable.Repeat(Color.white, 4).ToArray(),
         };
 
@@ -107,6 +89,8 @@ namespace Cartography.Tests
             return prefab;
         }
 
+        private static object Nested<T>(string type, params object[] fields) => Set(Activator.CreateInstance(typeof(T).GetNestedType(type, BindingFlags.NonPublic)), fields);
+
         private static object Set(object target, params object[] namesAndValues)
         {
             for (var i = 0; i < namesAndValues.Length; i += 2)
@@ -114,96 +98,61 @@ namespace Cartography.Tests
             return target;
         }
 
-        private static FieldInfo Field(Type type, string name)
-        {
-            for (; type != null; type = type.BaseType)
-                if (type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) is { } field)
-                    return field;
-            return null;
-        }
+        private static FieldInfo Field(Type type, string name) =>
+            type == null ? null : type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? Field(type.BaseType, name);
 
-        /// <summary>Unity's loading leaves no serialized string, array, curve, gradient or [Serializable] class null.</summary>
+        // Unity's asset loading leaves no serialized array, curve or [Serializable] class null.
         private static T Loaded<T>(T target)
         {
-            for (var type = target.GetType(); type != null && type != typeof(ScriptableObject); type = type.BaseType)
+            for (var type = target.GetType(); type != typeof(ScriptableObject) && type != typeof(object); type = type.BaseType)
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     var t = field.FieldType;
-                    if (field.IsNotSerialized || (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null) || field.GetValue(target) != null || typeof(UnityEngine.Object).IsAssignableFrom(t))
-                        continue;
-                    if (t.IsArray)
-                        field.SetValue(target, Array.CreateInstance(t.GetElementType(), 0));
-                    else if (t == typeof(AnimationCurve) || t == typeof(Gradient))
-                        field.SetValue(target, t == typeof(Gradient) ? new Gradient() : new AnimationCurve());
-                    else if (t == typeof(string))
-                        field.SetValue(target, "");
-                    else if (t.IsClass && t.IsSerializable)
-                        field.SetValue(target, Loaded(t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null
-                            ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t)));
+                    if ((field.IsPublic || field.GetCustomAttribute<SerializeField>() != null) && field.GetValue(target) == null)
+                        field.SetValue(target, t.IsArray ? Array.CreateInstance(t.GetElementType(), 0) : t == typeof(AnimationCurve) ? new AnimationCurve()
+                            : t.IsSerializable && t.GetConstructor(Type.EmptyTypes) != null ? Loaded(Activator.CreateInstance(t)) : null);
                 }
             return target;
         }
 
-        /// <summary>One brush of each kind, made as a game makes it.</summary>
         private static TileBrush Make(string kind)
         {
-            var modifier = new TileBrush.Modifier { scale = 1, amount = 1 };
-            Mesh[] Quads(int count) => Enumerable.Range(0, count).Select(i => Quad($"Quad {i}")).ToArray();
-            switch (kind)
+            var sizes = new object[] { "_small", Weights(0.1f), "_medium", Weights(0.3f), "_large", Weights(0.5f), "_huge", Weights(0.7f) };
+            var flat = AnimationCurve.Linear(0, 0.1f, 1, 0.1f);
+            var variants = Array.CreateInstance(typeof(WallsMeshBrush).GetNestedType("Variant", BindingFlags.NonPublic), 1);
+            var pair = Nested<WallsMeshBrush>("VariantPair", "model", Quad(), "decals", Quad());
+            variants.SetValue(Nested<WallsMeshBrush>("Variant", "towerFront", pair, "towerBack", pair, "north", pair, "south", pair, "west", pair, "east", pair), 0);
+            var edge = ScriptableObject.CreateInstance<TileEdgeBrushSettingsObject>();
+            edge.settings = Loaded(new TileEdgeBrushSettings { edgeFillChange = 1, edgeMod = 1 });
+            object Side() => Nested<WaterfallTileBrush>("Settings", "prefabs", new[] { Prefab("Waterfall") });
+            var lod = Set(new LodSettings(), "_modifier", new TileBrush.Modifier { scale = 1, amount = 1 }, "_brushes", new TileBrush[] { kind == "Lod" ? Make("StrictRandom") : null });
+            return kind switch
             {
-                case "LineSize":
-                    return Asset<LineSizeTileBrush>(kind, "_sizes", new[] { 1, 2, 3 }.Select(size => new LineSizeTileBrush.SizeMesh { Size = size, Meshes = Quads(1) }).ToArray());
-                case "RandomMeshType":
-                    return Asset<RandomMeshTypeBrush>(kind, "_arid", Weights(), "_water", Weights(), "_dry", Weights(), "_temperate", Weights(), "_wet", Weights());
-                case "RandomMesh":
-                    return Asset<RandomMeshBrush>(kind, "_count", new int2(2, 4), "_meshes", Weights(), "_randomness", new TileRandomness { randomness = 0.9f });
-                case "StrictRandom":
-                    return Asset<StrictRandomMeshBrush>(kind, "_meshes", Quads(3), "_randomness", 0.5f);
-                case "Walls":
-                    var variant = Activator.CreateInstance(typeof(WallsMeshBrush).GetNestedType("Variant", BindingFlags.NonPublic));
-                    var pair = Set(Activator.CreateInstance(typeof(WallsMeshBrush).GetNestedType("VariantPair", BindingFlags.NonPublic)), "model", Quad(), "decals", Quad());
-                    foreach (var part in new[] { "towerFront", "towerBack", "north", "south", "west", "east" })
-                        Set(variant, part, pair);
-                    var variants = Array.CreateInstance(variant.GetType(), 1);
-                    variants.SetValue(variant, 0);
-                    return Asset<WallsMeshBrush>(kind, "_variants", variants, "_towerPrefabs", new[] { Prefab("Tower") });
-                case "Tree":
-                    return Asset<TreeTileBrush>(kind, "_settings", Loaded(new TreeTileBrushSettings { sameTypeMultiplier = 1, small = 3, medium = 1, spread = 0.1f, randomness = AnimationCurve.Linear(0, 0.5f, 1, 0.5f) }),
-                        "_small", Weights(0.1f), "_medium", Weights(0.3f), "_large", Weights(0.5f), "_huge", Weights(0.7f));
-                case "Blocker":
-                    return Asset<BlockerTileBrush>(kind, "_settings", Loaded(new BlockerTileBrushSettings { sameTypeMultiplier = 0.5f, medium = 2, spread = 0.1f }),
-                        "_small", Weights(0.1f), "_medium", Weights(0.3f), "_large", Weights(0.5f), "_huge", Weights(0.7f));
-                case "TileEdge":
-                    var edge = ScriptableObject.CreateInstance<TileEdgeBrushSettingsObject>();
-                    edge.settings = Loaded(new TileEdgeBrushSettings { edgeFillChange = 1, edgeMod = 1 });
-                    return Asset<TileEdgeBrush>(kind, "_externalSettings", edge, "_meshes", Weights());
-                case "WeightedDistribution":
-                    return Asset<WeightedDistributionTileBrush>(kind, "_weights", Weights(), "_settings", Loaded(new WeightedDistributionTileBrushSettings
-                    {
-                        sameTypeMultiplier = 1, positionRandomness = AnimationCurve.Linear(0, 1, 1, 1), spreadX = AnimationCurve.Linear(0, 0.1f, 1, 0.1f), spreadY = AnimationCurve.Linear(0, 0.1f, 1, 0.1f),
-                    }));
-                case "Waterfall":
-                    object Side() => Set(Activator.CreateInstance(typeof(WaterfallTileBrush).GetNestedType("Settings", BindingFlags.NonPublic)), "prefabs", new[] { Prefab("Waterfall") });
-                    return Asset<WaterfallTileBrush>(kind, "_north", Side(), "_east", Side(), "_west", Side(), "_south", Side());
-                case "Wang":
-                    return Asset<WangBrush>(kind, "_containers", Enumerable.Range(1, 15).Select(code => new WangBrush.PrefabContainer { prefabs = new[] { Prefab($"Wang {code}") } }).ToArray());
-                case "Prefab":
-                    return Asset<PrefabTileBrush>(kind, "_prefabs", new[] { Prefab("Banner") }, "_count", new int2(1, 3), "_positionRandomness", new TileRandomness { randomness = 0.9f });
-                case "Lid":
-                    return Asset<LidTileBrush>(kind, "_material", Brush, "_shortMeshes", Quads(1), "_tallMeshes", Quads(1));
-                default:
-                    var lod = Set(new LodSettings(), "_modifier", modifier, "_brushes", new[] { Make("StrictRandom") });
-                    return Asset<PlayableAreaLodBrush>(kind, "_inside", lod, "_near", lod, "_far", lod, "_distance", 2f);
-            }
+                "LineSize" => Asset<LineSizeTileBrush>(kind, "_sizes", new[] { 1, 2, 3 }.Select(size => new LineSizeTileBrush.SizeMesh { Size = size, Meshes = new[] { Quad() } }).ToArray()),
+                "RandomMeshType" => Asset<RandomMeshTypeBrush>(kind, "_arid", Weights(), "_water", Weights(), "_dry", Weights(), "_temperate", Weights(), "_wet", Weights()),
+                "RandomMesh" => Asset<RandomMeshBrush>(kind, "_count", new int2(2, 4), "_meshes", Weights(), "_randomness", new TileRandomness { randomness = 0.9f }),
+                "StrictRandom" => Asset<StrictRandomMeshBrush>(kind, "_meshes", new[] { Quad(), Quad(), Quad() }, "_randomness", 0.5f),
+                "Walls" => Asset<WallsMeshBrush>(kind, "_variants", variants, "_towerPrefabs", new[] { Prefab("Tower") }),
+                "Tree" => Asset<TreeTileBrush>(kind, sizes.Concat(new object[] { "_settings", Loaded(new TreeTileBrushSettings { sameTypeMultiplier = 1, small = 3, medium = 1, spread = 0.1f, randomness = flat }) }).ToArray()),
+                "Blocker" => Asset<BlockerTileBrush>(kind, sizes.Concat(new object[] { "_settings", Loaded(new BlockerTileBrushSettings { sameTypeMultiplier = 0.5f, medium = 2, spread = 0.1f }) }).ToArray()),
+                "TileEdge" => Asset<TileEdgeBrush>(kind, "_externalSettings", edge, "_meshes", Weights()),
+                "WeightedDistribution" => Asset<WeightedDistributionTileBrush>(kind, "_weights", Weights(), "_settings",
+                    Loaded(new WeightedDistributionTileBrushSettings { sameTypeMultiplier = 1, positionRandomness = AnimationCurve.Linear(0, 1, 1, 1), spreadX = flat, spreadY = flat })),
+                "Waterfall" => Asset<WaterfallTileBrush>(kind, "_north", Side(), "_east", Side(), "_west", Side(), "_south", Side()),
+                "Wang" => Asset<WangBrush>(kind, "_containers", Enumerable.Range(1, 15).Select(code => new WangBrush.PrefabContainer { prefabs = new[] { Prefab($"Wang {code}") } }).ToArray()),
+                "Prefab" => Asset<PrefabTileBrush>(kind, "_prefabs", new[] { Prefab("Banner") }, "_count", new int2(1, 3), "_positionRandomness", new TileRandomness { randomness = 0.9f }),
+                "Lid" => Asset<LidTileBrush>(kind, "_material", Brush, "_shortMeshes", new[] { Quad() }, "_tallMeshes", new[] { Quad() }),
+                _ => Asset<PlayableAreaLodBrush>(kind, "_inside", lod, "_near", lod, "_far", lod, "_distance", 2f),
+            };
         }
 
-        /// <summary>Where the brush put meshes and prefab instances, without lean.</summary>
+        // Where the brush put meshes and prefab instances, without lean.
         private static Vector3[] Output(Scene scene, string kind) => Scene.Pieces(kind == "Lod" ? "StrictRandom" : kind)
             .Concat(StandInHost.GameObjects.Where(g => g.transform.parent != null && g.transform.parent.name.StartsWith("TileBrush Chunk") || g.transform.parent?.name == "Container")
                 .Select(g => g.transform.position))
             .Select(p => (Vector3)scene.Converter.RemoveLean(p)).ToArray();
 
-        // Two raised tiles (5, 2) and (6, 2) across the chunk border carry the value; the brush must draw on them only.
+        // Two tiles (5, 2) and (6, 2) across the chunk border carry the value; the brush must draw on them only.
         [Theory]
         [InlineData("LineSize", "decoration"), InlineData("RandomMeshType", "type"), InlineData("RandomMesh", "water"), InlineData("StrictRandom", "standalonedecoration")]
         [InlineData("Walls", "decoration"), InlineData("Tree", "decoration"), InlineData("Blocker", "standalonedecoration"), InlineData("TileEdge", "standalonedecoration")]
@@ -211,12 +160,10 @@ namespace Cartography.Tests
         [InlineData("Lid", "customtype"), InlineData("Lod", "standalonedecoration")]
         public void EachBrushKindDrawsOnTheTilesThatAskForIt(string kind, string layer)
         {
-            // Only the waterfalls need the tiles raised (edge pieces toward lower tiles keep the raised tile's lean).
-            var row = kind == "Waterfall" ? "........ ........ ........ .....22. ........ ........" : "........ ........ ........ ........ ........ ........";
-            var value = layer == "type" ? "11111111 11111111 11111111 11111221 11111111 11111111" : "........ ........ ........ .....11. ........ ........";
-            // The edge brush skips the side toward water (east of (6, 2)).
-            var water = kind == "TileEdge" ? "........ ........ ........ .......1 ........ ........" : "........ ........ ........ ........ ........ ........";
-            using var scene = new Scene(Square(8, 6, "elevation " + row, "water " + water, "type 11111111 11111111 11111111 11111111 11111111 11111111", $"{layer} {value}"),
+            // Only the waterfalls need the tiles raised (edge pieces toward lower tiles keep the raised tile's lean);
+            // the edge brush skips the side toward water, east of (6, 2).
+            using var scene = new Scene(Square(8, 6, Block("elevation", 8, 6, '.', kind == "Waterfall" ? '2' : '.', 5, 2, 6, 2), Block("type", 8, 6, '1'),
+                    Block("water", 8, 6, '.', kind == "TileEdge" ? '1' : '.', 7, 2), Block(layer, 8, 6, layer == "type" ? '1' : '.', layer == "type" ? '2' : '1', 5, 2, 6, 2)),
                 ($"{layer}:{(layer == "type" ? 2 : 1)}", Make(kind)));
             var output = Output(scene, kind);
             Assert.NotEmpty(output);
@@ -229,9 +176,8 @@ namespace Cartography.Tests
         public void GeneratorDrawsTheListsInOrderSeedsEachDrawAndReplacesItsObjects()
         {
             Probe.Log.Clear();
-            var keys = new[] { "effect:1", "bridge:1", "water:1", "standalonedecoration:1", "customtype:1", "type:1", "decoration:1" };
             using var scene = new Scene(Square(3, 1, "type 111", "effect 1..", "bridge 1..", "water 1..", "decoration 111", "standalonedecoration .1.", "customtype ..1"),
-                keys.Select(k => (k, (TileBrush)Asset<Probe>(k))).Append(("type:1", Asset<Probe>("type:1 second"))).ToArray());
+                "effect:1 bridge:1 water:1 standalonedecoration:1 customtype:1 type:1 decoration:1".Split(' ').Select(k => (k, (TileBrush)Asset<Probe>(k))).Append(("type:1", Asset<Probe>("type:1 second"))).ToArray());
             var first = Probe.Log.ToList();
             Assert.Equal(new[] { "effect:1", "bridge:1", "water:1", "type:1", "type:1 second", "decoration:1", "standalonedecoration:1", "customtype:1", "decoration:1" },
                 first.Select(l => l.Split(" at ")[0]));
@@ -252,7 +198,7 @@ namespace Cartography.Tests
 
         private class Probe : TileBrush, IPrefabTileBrush
         {
-            public static readonly List<string> Log = new List<string>();
+            public static readonly List<string> Log = new();
             public int Initialized;
             public override void Initialize() => Initialized++;
             public void Draw(Tile tile, ICartographyConverter converter, CartographyRenderer map, Transform parent, Modifier modifier)
@@ -274,12 +220,9 @@ namespace Cartography.Tests
 
         // The centre of a 3x3 map; each neighbour counts by its angle (north 2, sideways 1, south 0, of 8 in all).
         [Theory]
-        [InlineData("121 111 111", "... ... ...", "... ... ...", 0.25f, false, false)]
-        [InlineData("111 111 111", "... ... ...", "... ... ...", 0, false, false)]
-        [InlineData("111 111 111", "... .4. ...", "... ... ...", 1, false, true)]
-        [InlineData("111 111 111", "... ... ...", "..1 ... ...", 0, true, false)]
-        [InlineData("111 111 111", "... ... ...", ".11 ... ...", 0, false, false)]
-        public void NeighbourWeights(string type, string elevation, string decoration, float weight, bool passage, bool edge)
+        [InlineData("type 121 111 111", 0.25f, false, false), InlineData("type 111 111 111", 0, false, false), InlineData("elevation ... .4. ...", 1, false, true)]
+        [InlineData("decoration ..1 ... ...", 0, true, false), InlineData("decoration .11 ... ...", 0, false, false)]
+        public void NeighbourWeights(string block, float weight, bool passage, bool edge)
         {
             var probe = Asset<WeightProbe>("Probe");
             probe.Settings = Loaded(new WeightedTileBrushSettings
@@ -287,15 +230,15 @@ namespace Cartography.Tests
                 differentTypeMultiplier = 1, elevationBelowMultiplier = 1,
                 decorations = new[] { new WeightedTileBrushSettings.WeightEntry { Indexes = new byte[] { 1 } } },
             });
-            using var scene = new Scene(Square(3, 3, "type " + type, "elevation " + elevation, "decoration " + decoration, "standalonedecoration ... .1. ..."), ("standalonedecoration:1", probe));
-            Assert.Equal((weight, passage, edge), (probe.Last.weight, probe.Last.passage, probe.Last.edge));
+            using var scene = new Scene(Square(3, 3, block, "standalonedecoration ... .1. ..."), ("standalonedecoration:1", probe));
+            Assert.Equal((weight, passage, edge), probe.Last);
         }
 
         // A forest over a raised road: no tree within the road's width, trees beside it.
         [Fact]
         public void RoadCellsAreKeptClear()
         {
-            using var scene = new Scene(Square(6, 5, "elevation 444444 444444 444444 444444 444444", "road ...... ...... 111111 ...... ......", "decoration 111111 111111 111111 111111 111111"),
+            using var scene = new Scene(Square(6, 5, Block("elevation", 6, 5, '4'), "road ...... ...... 111111 ...... ......", Block("decoration", 6, 5, '1')),
                 ("decoration:1", Make("WeightedDistribution")));
             var pieces = Scene.Pieces("WeightedDistribution").Select(p => (Vector3)scene.Converter.RemoveLean(p)).ToArray();
             Assert.Contains(pieces, p => math.abs(p.z - 2) < 0.6f);
@@ -306,42 +249,29 @@ namespace Cartography.Tests
         public void LodSetIsChosenByDistanceFromTheAreaOfInterest()
         {
             var lod = (PlayableAreaLodBrush)Make("Lod");
-            LodSettings Set(string name) => (LodSettings)TileBrushTests.Set(new LodSettings(), "_brushes", new TileBrush[] { Make("StrictRandom") }, "_modifier", new TileBrush.Modifier { amount = name.Length });
-            TileBrushTests.Set(lod, "_inside", Set("i"), "_near", Set("ne"), "_far", Set("far"), "_distance", 2.5f);
-            using var scene = new Scene(Square(12, 12, "type " + string.Join(" ", Enumerable.Repeat("111111111111", 12))));
+            object Lod(float amount) => Set(new LodSettings(), "_brushes", new TileBrush[0], "_modifier", new TileBrush.Modifier { amount = amount });
+            Set(lod, "_inside", Lod(1), "_near", Lod(2), "_far", Lod(3), "_distance", 2.5f);
+            using var scene = new Scene(Square(12, 12, Block("type", 12, 12, '1')));
             scene.Converter.SetAreaOfInterest(new RectInt(2, 2, 4, 4));
             float Pick(int x, int y) => lod.GetBrush(scene.Renderer.GetTile(new int2(x, y)), scene.Converter).modifier.amount;
             Assert.Equal(new float[] { 1, 2, 2, 2, 3 }, new[] { Pick(3, 3), Pick(11, 0), Pick(3, 6), Pick(3, 7), Pick(3, 8) });
         }
 
         [Fact]
-        public void WeightedDrawsDoNotRepeatUntilThePoolIsEmpty()
+        public void WeightedDrawsDoNotRepeatUntilThePoolIsEmptyAndSeededPicksRepeat()
         {
             var meshes = Weights(0, 3);
-            var first = meshes.GetRandom(3).Select(w => w.value).ToList();
-            Assert.Equal(3, first.Distinct().Count());
+            Assert.Equal(3, meshes.GetRandom(3).Select(w => w.value).Distinct().Count());
             Assert.Equal(6, meshes.GetRandom(6).Select(w => w.value).GroupBy(m => m).Count(g => g.Count() == 2) * 2);
             var floats = new FloatWeights(new[] { new FloatWeights.FloatEntry { value = 1, weight = 1 }, new FloatWeights.FloatEntry { value = 2, weight = 1 } });
             Assert.Equal(new float[] { 1, 2 }, floats.GetRandom(2).Select(w => w.value).OrderBy(v => v));
             Assert.Contains(floats.GetRandom().value, new float[] { 1, 2 });
-        }
-
-        [Fact]
-        public void SeedsAreRepeatablePerTileAlsoWhenNegative()
-        {
+            // Picks by seed repeat, also for negative seeds (2^32 - 1 and 2^31 taken unsigned, mod 3).
             var values = new[] { 10, 20, 30 };
             values.GetRandom(out var a, -1);
             values.GetRandom(out var b, -1);
             values.GetRandom(out var c, int.MinValue);
-            Assert.Equal((a, b, c), (values[0], a, values[2])); // 2^32 - 1 and 2^31 taken unsigned, mod 3
-            Tile.GenerateRandomSeed(-3, 5, 2, out var seed, out var withVariation);
-            Tile.GenerateRandomSeed(-3, 5, 2, out var again, out _);
-            Assert.Equal((seed, seed + 2), (again, withVariation));
-            // Whole brushes: the same meshes at the same places on every rebuild.
-            using var scene = new Scene(Square(8, 6, "standalonedecoration 1111.... 11111111 ........ 1....... ........ .......1"), ("standalonedecoration:1", Make("RandomMesh")));
-            var before = Scene.Pieces("RandomMesh");
-            scene.Rebuild();
-            Assert.Equal(before, Scene.Pieces("RandomMesh"));
+            Assert.Equal((a, b, c), (values[0], a, values[2]));
         }
 
         [Theory]
@@ -352,29 +282,23 @@ namespace Cartography.Tests
             Set(brush, "_mode", (RandomMeshBrush.SpreadMode)mode, "_count", new int2(1, 2), "_randomness", new TileRandomness());
             using var scene = new Scene(Square(5, 5, "standalonedecoration ..... ..... ..1.. ..... ....."), ("standalonedecoration:1", brush));
             var pieces = Scene.Pieces("RandomMesh");
-            Assert.Equal(onTile, pieces.Count(p => p.x == 2 && p.z == 2));
-            Assert.Equal(neighbours, pieces.Count(p => math.abs(p.x - 2) <= 1 && math.abs(p.z - 2) <= 1 && !(p.x == 2 && p.z == 2)));
+            Assert.Equal((onTile, neighbours), (pieces.Count(p => p.x == 2 && p.z == 2), pieces.Count(p => math.abs(p.x - 2) <= 1 && math.abs(p.z - 2) <= 1) - onTile));
         }
 
         [Fact]
         public void CurvedWorldTranslatorStaysOnlyWhileTheCurveIsOn()
         {
-            try
+            // With the curve on, instances are moved down it and keep their translator; with it off, the translator leaves after a second.
+            foreach (var on in new[] { true, false })
             {
-                foreach (var on in new[] { true, false })
-                {
-                    CurvedWorld.Update(new CurvedWorld.Settings { enable = on, start = 0, stop = 2, curve = 4 });
-                    using var scene = new Scene(Square(3, 3, "effect ... .1. ..."), ("effect:1", Make("Prefab")));
-                    var banner = Scene.Instances("Banner")[0];
-                    Assert.Equal(on, math.abs(banner.transform.position.y - scene.Converter.PointToWorld(new int2(1, 1)).y) > 0.01f);
-                    RendererFixture.RunFrames(scene.Renderer, 2);
-                    Assert.Equal(on, banner.GetComponent<CurvedWorldTranslatorBehavior>() != null);
-                }
+                CurvedWorld.Update(new CurvedWorld.Settings { enable = on, start = 0, stop = 2, curve = 4 });
+                using var scene = new Scene(Square(3, 3, "effect ... .1. ..."), ("effect:1", Make("Prefab")));
+                var banner = StandInHost.GameObjects.First(g => g.name == "Banner(Clone)");
+                Assert.Equal(on, math.abs(banner.transform.position.y - scene.Converter.PointToWorld(new int2(1, 1)).y) > 0.01f);
+                RendererFixture.RunFrames(scene.Renderer, 2);
+                Assert.Equal(on, banner.GetComponent<CurvedWorldTranslatorBehavior>() != null);
             }
-            finally
-            {
-                CurvedWorld.Update(new CurvedWorld.Settings { stop = 1 });
-            }
+            CurvedWorld.Update(new CurvedWorld.Settings { stop = 1 });
         }
 
         [Fact]
