@@ -9,6 +9,7 @@ using Packages.Cartography.Fog;
 using Packages.Cartography.Utilities;
 using Unity.Mathematics;
 using UnityEngine;
+using static Example.Game;
 
 namespace Example
 {

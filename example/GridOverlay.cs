@@ -6,6 +6,7 @@ using Fennelia.Cartography.Effects;
 using Fennelia.Cartography.Grid;
 using Unity.Mathematics;
 using UnityEngine;
+using static Example.Game;
 
 namespace Example
 {

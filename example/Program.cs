@@ -6,6 +6,7 @@ using Fennelia.Cartography.Rendering;
 using Fennelia.Grid;
 using Unity.Mathematics;
 using UnityEngine;
+using static Example.Game;
 
 namespace Example
 {
@@ -16,9 +17,6 @@ namespace Example
     /// </summary>
     public static partial class Program
     {
-        private const int ChunkSize = 6;
-        private const float FrameTime = 1f / 60f;
-
         public static int Main(string[] args)
         {
             var provider = new MapProvider(System.IO.File.ReadAllLines(args.Length > 0 ? args[0] : "example/maps/square.txt"));
@@ -78,84 +76,6 @@ namespace Example
         static partial void PrintEffectBrushes(CartographyRenderer renderer, ICartographyConverter converter);
         static partial void RunGrid(MapProvider provider, CartographySettings settings, ICartographyConverter converter, Camera camera);
         static partial void RunScene(MapProvider provider, CartographyRenderer renderer, ICartographyConverter converter);
-
-        /// <summary>Frames as Unity runs them: time advances, the renderer draws, until the callback has fired.</summary>
-        internal static void RunUntil(CartographyRenderer renderer, Action<Action> start)
-        {
-            var done = false;
-            start(() => done = true);
-            for (var frame = 0; frame < 600; frame++)
-            {
-                StandInHost.Step(FrameTime);
-                renderer.Render();
-                if (done)
-                {
-                    // One more frame, so that what is drawn is the finished picture.
-                    StandInHost.Step(FrameTime);
-                    renderer.Render();
-                    return;
-                }
-            }
-            throw new TimeoutException("the renderer did not finish updating");
-        }
-
-        /// <summary>Frames for the given time, as a running game has them.</summary>
-        internal static void RunFrames(CartographyRenderer renderer, float seconds)
-        {
-            for (var time = 0f; time < seconds; time += FrameTime)
-            {
-                StandInHost.Step(FrameTime);
-                renderer.Render();
-            }
-        }
-
-        private static CartographySettings CreateSettings(TranslatorType type)
-        {
-            var settings = new CartographySettings
-            {
-                Type = type,
-                ChunkHeight = 16,
-                MaxElevation = 8,
-                Minimap = new MinimapSettings { MapSize = 64, TextureSize = 64 },
-                Terrain = new TerrainGeneratorSettings { Enabled = true, SmoothnessAngle = 40, UvScale = 1, Noise = new NoiseSettings(), Quality = CreateQuality("Terrain", 8) },
-                Water = new WaterGeneratorSettings { Enabled = true, SmoothnessAngle = 60, UvScale = 1, Noise = new NoiseSettings(), Quality = CreateQuality("Water", 4) },
-                Roads = new RoadGeneratorSettings { Enabled = true, SmoothnessAngle = 60, UvScale = 1, Noise = new NoiseSettings(), Quality = CreateQuality("Roads", 9) },
-                TileBrush = new TileBrushSettings(),
-                ChunkBrush = new ChunkBrushSettings(),
-                WorldBrush = new WorldBrushSettings { Enabled = false },
-                Grid = new GridSettings(),
-                Lightmap = new Fennelia.Cartography.Effects.ShaderPropertyEffectCamera.Settings(),
-                Decals = new Fennelia.Cartography.Effects.ShaderPropertyEffectCamera.Settings(),
-            };
-            settings.Terrain.TextureArray = new Texture2DArray(4, 4, 64, TextureFormat.RGBA32, false);
-            settings.Water.TextureArray = settings.Terrain.TextureArray;
-            settings.Roads.TextureArray = settings.Terrain.TextureArray;
-            return settings;
-        }
-
-        /// <summary>Blank placeholder materials, one per quality level, and the layer each draws on.</summary>
-        private static QualitySettings CreateQuality(string name, int layer)
-        {
-            QualitySettingsEntry Entry(string level) => new QualitySettingsEntry
-            {
-                Material = new Material(Shader.Find("Placeholder")) { name = $"{name} {level}" },
-                Layer = layer,
-            };
-            return new QualitySettings
-            {
-                HighQuality = Entry("High"), MediumQuality = Entry("Medium"), LowQuality = Entry("Low"), LowestQuality = Entry("Lowest"),
-            };
-        }
-
-        /// <summary>A camera tagged MainCamera, high above the map's centre and looking down at all of it.</summary>
-        private static Camera CreateMainCamera(MapProvider provider)
-        {
-            var gameObject = new GameObject("Main Camera") { tag = "MainCamera" };
-            var camera = gameObject.AddComponent<Camera>();
-            camera.transform.position = new Vector3(provider.Width / 2f, math.max(provider.Width, provider.Height) * 1.5f, provider.Height / 2f);
-            camera.transform.rotation = Quaternion.Euler(90, 0, 0);
-            return camera;
-        }
 
         private static readonly System.Collections.Generic.HashSet<Mesh> Printed = new();
 

@@ -8,6 +8,7 @@ using Fennelia.Cartography.Sky;
 using Packages.Cartography.Fog;
 using Unity.Mathematics;
 using UnityEngine;
+using static Example.Game;
 
 namespace Example
 {

@@ -7,6 +7,7 @@ using Fennelia.Cartography.Internal.Utilities;
 using Fennelia.Cartography.Rendering;
 using Unity.Mathematics;
 using UnityEngine;
+using static Example.Game;
 
 namespace Example
 {

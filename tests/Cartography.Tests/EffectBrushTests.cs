@@ -38,16 +38,16 @@ namespace Cartography.Tests
                 CartographyConstants.quality = CartographyQuality.High;
                 var provider = new MapProvider(map);
                 brushes(provider);
-                var settings = RendererFixture.CreateSettings();
+                var settings = Game.CreateSettings();
                 settings.ChunkBrush.Enabled = true;
                 settings.WorldBrush.Enabled = worldBrushes;
-                RendererFixture.CreateMainCamera(provider);
-                Converter = new CartographyConverter(provider.Type, provider, RendererFixture.ChunkSize);
+                Game.CreateMainCamera(provider);
+                Converter = new CartographyConverter(provider.Type, provider, Game.ChunkSize);
                 Renderer = new CartographyRenderer(settings, provider, Converter, Converter);
                 if (load) Load();
             }
 
-            public void Load() { Renderer.Update(); RendererFixture.RunUntil(Renderer, Renderer.ForceUpdate); }
+            public void Load() { Renderer.Update(); Game.RunUntil(Renderer, Renderer.ForceUpdate); }
             public void Close() { Renderer.Dispose(); _closed = true; }
 
             public void Dispose()
@@ -260,7 +260,7 @@ namespace Cartography.Tests
                 p.ChunkBrushes["effect:3"] = new ChunkBrush[] { fireflies };
                 p.ChunkBrushes["theme:0"] = new ChunkBrush[] { haze };
             });
-            RendererFixture.RunFrames(world.Renderer, 1f);
+            Game.RunFrames(world.Renderer, 1f);
 
             foreach (var (chunk, isHaze, tiles) in new[]
             {
@@ -313,7 +313,7 @@ namespace Cartography.Tests
             // The first Update comes before any chunk is built: empty statistics draw only the permanent brush.
             world.Renderer.Update();
             Assert.Single(Clones("WorldBrush"));
-            RendererFixture.RunUntil(world.Renderer, world.Renderer.ForceUpdate);
+            Game.RunUntil(world.Renderer, world.Renderer.ForceUpdate);
             world.Renderer.Update();
             world.Renderer.Update();
 
@@ -339,11 +339,11 @@ namespace Cartography.Tests
 
             // Start has run: systems stopped and cleared, the cap scaled (10 per tile, 2 tiles, times 0.5).
             Assert.Equal((false, false, 0, 10), (clone.isPlaying, child.isPlaying, clone.particleCount, clone.main.maxParticles));
-            RendererFixture.RunFrames(world.Renderer, 0.2f);
+            Game.RunFrames(world.Renderer, 0.2f);
             Assert.Equal((true, true, clone.randomSeed), (clone.isPlaying, child.isPlaying, child.randomSeed));
             Assert.NotEqual(unchecked((uint)CartographyRenderer.GetRandomSeed(0, 0)), clone.randomSeed);
 
-            var positions = Enumerable.Range(0, 60).Select(_ => { RendererFixture.RunFrames(world.Renderer, 1f / 60f); return clone.shape.position; }).ToList();
+            var positions = Enumerable.Range(0, 60).Select(_ => { Game.RunFrames(world.Renderer, 1f / 60f); return clone.shape.position; }).ToList();
             Assert.InRange(positions.Distinct().Count(), 6, 11);
             Assert.All(positions, p => Assert.True(Math.Abs(p.x) <= 0.5f && p.y >= 1f && p.y <= 1.2f && Math.Abs(p.z) <= 0.5f));
             Assert.True(clone.particleCount > 0);

@@ -44,14 +44,14 @@ namespace Cartography.Tests
             public Run(string[] map, RectInt? areaOfInterest = null, string world = null)
             {
                 Provider = new MapProvider(map);
-                _camera = RendererFixture.CreateMainCamera(Provider);
-                Converter = new CartographyConverter(Provider.Type, Provider, RendererFixture.ChunkSize);
+                _camera = Game.CreateMainCamera(Provider);
+                Converter = new CartographyConverter(Provider.Type, Provider, Game.ChunkSize);
                 if (areaOfInterest.HasValue)
                     Converter.SetAreaOfInterest(areaOfInterest.Value);
-                _world = world == null ? Converter : new CartographyConverter(Provider.Type, new MapProvider(world), RendererFixture.ChunkSize);
-                Renderer = new CartographyRenderer(RendererFixture.CreateSettings(TranslatorType.Hexagonal), Provider, Converter, _world);
+                _world = world == null ? Converter : new CartographyConverter(Provider.Type, new MapProvider(world), Game.ChunkSize);
+                Renderer = new CartographyRenderer(Game.CreateSettings(TranslatorType.Hexagonal), Provider, Converter, _world);
                 Renderer.Update();
-                RendererFixture.RunUntil(Renderer, Renderer.ForceUpdate);
+                Game.RunUntil(Renderer, Renderer.ForceUpdate);
             }
 
             public Mesh[] Drawn(string generator) => Graphics.DrawnMeshes.Select(d => d.mesh)
@@ -190,7 +190,7 @@ namespace Cartography.Tests
             {
                 run.Provider.SetElevation(point, elevation);
                 run.Renderer.Update(point);
-                RendererFixture.RunUntil(run.Renderer, done => run.Renderer.ForceUpdate(point, 1, done));
+                Game.RunUntil(run.Renderer, done => run.Renderer.ForceUpdate(point, 1, done));
                 var mesh = run.Drawn("HexagonalTerrainGenerator").Single();
                 // Flat top (90) becomes walls (270); the wall count does not depend on the height.
                 Assert.Equal(flat + Tall - Flat, mesh.triangles.Length / 3);
@@ -202,7 +202,7 @@ namespace Cartography.Tests
         public void StatisticsMinimapAndQualityWorkOnHexagonalMaps()
         {
             using var run = new Run(Map);
-            RendererFixture.RunFrames(run.Renderer, 0.6f);
+            Game.RunFrames(run.Renderer, 0.6f);
             Assert.Equal(32, run.Renderer.Statistics.Count);
             Assert.Equal(1f, run.Renderer.Statistics.GetThemePercent(0), 3);
             var minimap = run.Renderer.GenerateMinimap();
@@ -211,7 +211,7 @@ namespace Cartography.Tests
 
             var high = run.Triangles("HexagonalTerrainGenerator");
             CartographyConstants.quality = CartographyQuality.Low;
-            RendererFixture.RunUntil(run.Renderer, run.Renderer.ForceUpdate);
+            Game.RunUntil(run.Renderer, run.Renderer.ForceUpdate);
             var low = Graphics.DrawnMeshes.Where(d => d.mesh.name.StartsWith("Hexagonal")).ToArray();
             Assert.Equal(4, low.Length);
             Assert.All(low, d => Assert.EndsWith(" Low", d.material.name));
@@ -222,7 +222,7 @@ namespace Cartography.Tests
         public void SimpleTileMeshIsAFanOfCornerCountTriangles()
         {
             var provider = new MapProvider("hexagonal 3 3");
-            using var converter = new CartographyConverter(provider.Type, provider, RendererFixture.ChunkSize);
+            using var converter = new CartographyConverter(provider.Type, provider, Game.ChunkSize);
             using var generator = new SimpleTileMeshGenerator(converter);
             generator.Add(new int2(0, 0));
             generator.Add(new int2(1, 1));

@@ -32,7 +32,7 @@ namespace Cartography.Tests
         private sealed class Scene : IDisposable
         {
             public readonly MapProvider Provider;
-            public readonly CartographySettings Settings = RendererFixture.CreateSettings();
+            public readonly CartographySettings Settings = Game.CreateSettings();
             public readonly Camera Camera;
             public readonly CartographyConverter Converter;
             public readonly CartographyRenderer Renderer;
@@ -43,11 +43,11 @@ namespace Cartography.Tests
                 CartographyConstants.quality = CartographyQuality.High;
                 Provider = new MapProvider(map);
                 setup?.Invoke(Settings);
-                Camera = RendererFixture.CreateMainCamera(Provider);
-                Converter = new CartographyConverter(Provider.Type, Provider, RendererFixture.ChunkSize);
+                Camera = Game.CreateMainCamera(Provider);
+                Converter = new CartographyConverter(Provider.Type, Provider, Game.ChunkSize);
                 Renderer = new CartographyRenderer(Settings, Provider, Converter, Converter, debug);
                 Renderer.Update();
-                RendererFixture.RunUntil(Renderer, Renderer.ForceUpdate);
+                Game.RunUntil(Renderer, Renderer.ForceUpdate);
             }
 
             public static Graphics.DrawnMesh Drawn(string kind, int chunkX) =>
@@ -100,14 +100,14 @@ namespace Cartography.Tests
 
                 Assert.Equal(6, Graphics.DrawnMeshes.Count);
                 scene.Camera.transform.rotation = Quaternion.Euler(-90, 0, 0); // looking at the sky
-                RendererFixture.RunFrames(scene.Renderer, 0.1f);
+                Game.RunFrames(scene.Renderer, 0.1f);
                 Assert.Empty(Graphics.DrawnMeshes);
                 scene.Camera.transform.rotation = Quaternion.Euler(90, 0, 0);
                 scene.Renderer.DisableRendering();
-                RendererFixture.RunFrames(scene.Renderer, 0.1f);
+                Game.RunFrames(scene.Renderer, 0.1f);
                 Assert.Empty(Graphics.DrawnMeshes);
                 scene.Renderer.EnableRendering();
-                RendererFixture.RunFrames(scene.Renderer, 0.1f);
+                Game.RunFrames(scene.Renderer, 0.1f);
                 Assert.Equal(6, Graphics.DrawnMeshes.Count);
             }
         }
@@ -127,12 +127,12 @@ namespace Cartography.Tests
 
             scene.Provider.SetElevation(new int2(1, 1), 2);
             renderer.Update(new int2(1, 1));
-            RendererFixture.RunUntil(renderer, done => renderer.ForceUpdate(new int2(1, 1), 0, () => { calls[0]++; done(); }));
+            Game.RunUntil(renderer, done => renderer.ForceUpdate(new int2(1, 1), 0, () => { calls[0]++; done(); }));
             Assert.Equal(new[] { false, true, true }, Kept(loaded));
             Assert.Equal(864 + 16 * 8 * 6, Scene.Vertices("Terrain", 0)); // the raised tile's 16 quads are cut 3x3
             loaded = Terrains();
             renderer.Update(new[] { new int2(7, 1), new int2(13, 1) });
-            RendererFixture.RunUntil(renderer, done => renderer.ForceUpdateBetween(new int2(7, 1), new int2(13, 1), 0, () => { calls[1]++; done(); }));
+            Game.RunUntil(renderer, done => renderer.ForceUpdateBetween(new int2(7, 1), new int2(13, 1), 0, () => { calls[1]++; done(); }));
             Assert.Equal(new[] { true, false, false }, Kept(loaded));
 
             // Two queued rebuilds finish in the same frame (without drawing, the frame's budget is 200 ms).
@@ -140,12 +140,12 @@ namespace Cartography.Tests
             renderer.Update();
             renderer.ForceUpdate(new int2(1, 1), 0, () => calls[2]++);
             renderer.ForceUpdate(new int2(13, 1), 0, () => calls[3]++);
-            StandInHost.Step(RendererFixture.FrameTime);
+            StandInHost.Step(Game.FrameTime);
             renderer.Render();
             Assert.Equal((1, 1), (calls[2], calls[3]));
             renderer.EnableRendering();
-            RendererFixture.RunUntil(renderer, done => renderer.ForceUpdate(() => { calls[4]++; done(); }));
-            RendererFixture.RunFrames(renderer, 0.2f);
+            Game.RunUntil(renderer, done => renderer.ForceUpdate(() => { calls[4]++; done(); }));
+            Game.RunFrames(renderer, 0.2f);
             Assert.Equal(new[] { 1, 1, 1, 1, 1 }, calls);
 
             // Texture arrays go to the current materials again; new generators build the same meshes.
@@ -156,7 +156,7 @@ namespace Cartography.Tests
             loaded = Terrains();
             renderer.ReloadGenerators();
             renderer.Update();
-            RendererFixture.RunUntil(renderer, renderer.ForceUpdate);
+            Game.RunUntil(renderer, renderer.ForceUpdate);
             Assert.Equal(new[] { false, false, false }, Kept(loaded));
             Assert.Equal(loaded.Select(m => m.vertexCount), Terrains().Select(m => m.vertexCount));
 
@@ -186,7 +186,7 @@ namespace Cartography.Tests
 
             // A culled map drops out of the totals, and every percentage of empty statistics is 0.
             scene.Camera.transform.rotation = Quaternion.Euler(-90, 0, 0);
-            RendererFixture.RunFrames(scene.Renderer, 0.6f);
+            Game.RunFrames(scene.Renderer, 0.6f);
             s = scene.Renderer.Statistics;
             Assert.Equal(0, s.Count);
             Assert.All(new[] { s.GetThemePercent(1), s.GetTypePercent(0, 7), s.GetDecorationPercent(1, 1), s.GetEffectPercent(3), s.GetStandaloneDecorationPercent(4), s.GetCustomTypePercent(1) },
@@ -219,7 +219,7 @@ namespace Cartography.Tests
             foreach (var (quality, divisions) in new[] { (CartographyQuality.High, 3), (CartographyQuality.Medium, 2), (CartographyQuality.Low, 1) })
             {
                 CartographyConstants.quality = quality;
-                RendererFixture.RunUntil(scene.Renderer, scene.Renderer.ForceUpdate);
+                Game.RunUntil(scene.Renderer, scene.Renderer.ForceUpdate);
                 var (terrain, water) = (Scene.Drawn("Terrain", 0), Scene.Drawn("Water", 0));
                 Assert.Equal((6 * (116 + 28 * divisions * divisions), 16 * divisions * divisions * 6), (terrain.mesh.vertexCount, water.mesh.vertexCount));
                 Assert.Equal(($"Terrain {quality}", quality == CartographyQuality.Low ? 12 : 8, $"Water {quality}"), (terrain.material.name, terrain.layer, water.material.name));

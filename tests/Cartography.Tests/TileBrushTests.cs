@@ -28,10 +28,10 @@ namespace Cartography.Tests
                 Provider = new MapProvider(map);
                 foreach (var group in brushes.GroupBy(b => b.key))
                     Provider.TileBrushes[group.Key] = group.Select(b => b.brush).ToArray();
-                var settings = RendererFixture.CreateSettings(Provider.Type);
+                var settings = Game.CreateSettings(Provider.Type);
                 settings.TileBrush.Enabled = true;
-                RendererFixture.CreateMainCamera(Provider);
-                Converter = new CartographyConverter(Provider.Type, Provider, RendererFixture.ChunkSize);
+                Game.CreateMainCamera(Provider);
+                Converter = new CartographyConverter(Provider.Type, Provider, Game.ChunkSize);
                 Renderer = new CartographyRenderer(settings, Provider, Converter, Converter);
                 Rebuild();
             }
@@ -39,7 +39,7 @@ namespace Cartography.Tests
             public void Rebuild()
             {
                 Renderer.Update();
-                RendererFixture.RunUntil(Renderer, Renderer.ForceUpdate);
+                Game.RunUntil(Renderer, Renderer.ForceUpdate);
             }
 
             // Where the brush's quads (centred on their pivot) were placed.
@@ -295,7 +295,7 @@ namespace Cartography.Tests
                 using var scene = new Scene(Square(3, 3, "effect ... .1. ..."), ("effect:1", Make("Prefab")));
                 var banner = StandInHost.GameObjects.First(g => g.name == "Banner(Clone)");
                 Assert.Equal(on, math.abs(banner.transform.position.y - scene.Converter.PointToWorld(new int2(1, 1)).y) > 0.01f);
-                RendererFixture.RunFrames(scene.Renderer, 2);
+                Game.RunFrames(scene.Renderer, 2);
                 Assert.Equal(on, banner.GetComponent<CurvedWorldTranslatorBehavior>() != null);
             }
             CurvedWorld.Update(new CurvedWorld.Settings { stop = 1 });

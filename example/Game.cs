@@ -1,23 +1,51 @@
 using System;
-using Example;
 using Fennelia.Cartography;
-using Fennelia.Cartography.Rendering;
 using Fennelia.Grid;
 using Unity.Mathematics;
 using UnityEngine;
 
-namespace Cartography.Tests
+namespace Example
 {
     /// <summary>
-    /// What the tests share to run the renderer as the example does: settings with placeholder materials,
-    /// a camera tagged MainCamera over the map, and frames driven as Unity would.
+    /// The game's set-up and the host's frames, shared by the example and the tests: settings with
+    /// placeholder materials, a camera tagged MainCamera over the map, and frames driven as Unity would.
     /// </summary>
-    internal static class RendererFixture
+    public static class Game
     {
         public const int ChunkSize = 6;
         public const float FrameTime = 1f / 60f;
 
-        /// <summary>Settings as example/Program.cs makes them: every generator on, one placeholder material per quality level.</summary>
+        /// <summary>Frames as Unity runs them: time advances, the renderer draws, until the callback has fired.</summary>
+        public static void RunUntil(ICartographyRenderer renderer, Action<Action> start)
+        {
+            var done = false;
+            start(() => done = true);
+            for (var frame = 0; frame < 600; frame++)
+            {
+                StandInHost.Step(FrameTime);
+                renderer.Render();
+                if (done)
+                {
+                    // One more frame, so that what is drawn is the finished picture.
+                    StandInHost.Step(FrameTime);
+                    renderer.Render();
+                    return;
+                }
+            }
+            throw new TimeoutException("the renderer did not finish updating");
+        }
+
+        /// <summary>Frames for the given time, as a running game has them.</summary>
+        public static void RunFrames(ICartographyRenderer renderer, float seconds)
+        {
+            for (var time = 0f; time < seconds; time += FrameTime)
+            {
+                StandInHost.Step(FrameTime);
+                renderer.Render();
+            }
+        }
+
+        /// <summary>Settings as a game's asset holds them: every generator on, placeholder materials per quality level.</summary>
         public static CartographySettings CreateSettings(TranslatorType type = TranslatorType.Square)
         {
             var settings = new CartographySettings
@@ -42,7 +70,7 @@ namespace Cartography.Tests
             return settings;
         }
 
-        /// <summary>Blank materials named "{name} {level}" (e.g. "Terrain Low"), all drawn on the given layer.</summary>
+        /// <summary>Blank placeholder materials, one per quality level, and the layer each draws on.</summary>
         public static QualitySettings CreateQuality(string name, int layer)
         {
             QualitySettingsEntry Entry(string level) => new QualitySettingsEntry
@@ -64,35 +92,6 @@ namespace Cartography.Tests
             camera.transform.position = new Vector3(provider.Width / 2f, math.max(provider.Width, provider.Height) * 1.5f, provider.Height / 2f);
             camera.transform.rotation = Quaternion.Euler(90, 0, 0);
             return camera;
-        }
-
-        /// <summary>Frames (Step, then Render) until the callback handed to start has fired, plus one frame for the finished picture.</summary>
-        public static void RunUntil(ICartographyRenderer renderer, Action<Action> start)
-        {
-            var done = false;
-            start(() => done = true);
-            for (var frame = 0; frame < 600; frame++)
-            {
-                StandInHost.Step(FrameTime);
-                renderer.Render();
-                if (done)
-                {
-                    StandInHost.Step(FrameTime);
-                    renderer.Render();
-                    return;
-                }
-            }
-            throw new TimeoutException("the renderer did not finish updating");
-        }
-
-        /// <summary>Frames for the given time, as a running game has them.</summary>
-        public static void RunFrames(ICartographyRenderer renderer, float seconds)
-        {
-            for (var time = 0f; time < seconds; time += FrameTime)
-            {
-                StandInHost.Step(FrameTime);
-                renderer.Render();
-            }
         }
     }
 }
