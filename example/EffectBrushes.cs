@@ -60,21 +60,8 @@ namespace Example
             var asset = ScriptableObject.CreateInstance<T>();
             asset.name = name;
             foreach (var (field, value) in fields)
-                SetField(asset, field, value);
+                Set(asset, field, value);
             return asset;
-        }
-
-        private static void SetField(object target, string name, object value)
-        {
-            for (var type = target.GetType(); type != null; type = type.BaseType)
-            {
-                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (field == null)
-                    continue;
-                field.SetValue(target, value);
-                return;
-            }
-            throw new MissingFieldException(target.GetType().Name, name);
         }
 
         /// <summary>A placeholder prefab: a particle system with a child system, carrying the two components.</summary>
@@ -93,8 +80,8 @@ namespace Example
             var childMain = child.main;
             childMain.maxParticles = maxPerTile;
             prefab.AddComponent<ParticleRandomSeedSync>();
-            SetField(prefab.AddComponent<ParticlePositionRandomizer>(), "_randomness", new Vector3(0.2f, 0.1f, 0.2f));
-            SetField(prefab.GetComponent<ParticlePositionRandomizer>(), "_maxParticleModifier", 0.5f);
+            Set(prefab.AddComponent<ParticlePositionRandomizer>(), "_randomness", new Vector3(0.2f, 0.1f, 0.2f));
+            Set(prefab.GetComponent<ParticlePositionRandomizer>(), "_maxParticleModifier", 0.5f);
             return system;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Fennelia.Cartography;
 using Fennelia.Grid;
 using Unity.Mathematics;
@@ -92,6 +93,47 @@ namespace Example
             camera.transform.position = new Vector3(provider.Width / 2f, math.max(provider.Width, provider.Height) * 1.5f, provider.Height / 2f);
             camera.transform.rotation = Quaternion.Euler(90, 0, 0);
             return camera;
+        }
+
+        /// <summary>Sets fields by name (private ones of base classes too), as deserialization does; returns the (boxed) target.</summary>
+        public static object Set(object target, params object[] namesAndValues)
+        {
+            for (var i = 0; i < namesAndValues.Length; i += 2)
+                Field(target.GetType(), (string)namesAndValues[i]).SetValue(target, namesAndValues[i + 1]);
+            return target;
+        }
+
+        public static FieldInfo Field(Type type, string name)
+        {
+            for (; type != null; type = type.BaseType)
+                if (type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) is { } field)
+                    return field;
+            return null;
+        }
+
+        /// <summary>
+        /// What Unity's asset loading leaves in serialized fields it has no value for: never null for strings,
+        /// arrays, curves, gradients and [Serializable] classes (asset references stay null).
+        /// </summary>
+        public static T Loaded<T>(T target)
+        {
+            for (var type = target.GetType(); type != null && type != typeof(ScriptableObject); type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var t = field.FieldType;
+                    if (field.IsDefined(typeof(NonSerializedAttribute)) || (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null) || field.GetValue(target) != null || typeof(UnityEngine.Object).IsAssignableFrom(t))
+                        continue;
+                    if (t == typeof(string))
+                        field.SetValue(target, "");
+                    else if (t.IsArray)
+                        field.SetValue(target, System.Array.CreateInstance(t.GetElementType(), 0));
+                    else if (t == typeof(AnimationCurve) || t == typeof(Gradient))
+                        field.SetValue(target, t == typeof(Gradient) ? new Gradient() : new AnimationCurve());
+                    else if (t.IsClass && t.IsDefined(typeof(SerializableAttribute)))
+                        field.SetValue(target, Loaded(t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null
+                            ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t)));
+                }
+            return target;
         }
     }
 }

@@ -161,46 +161,5 @@ namespace Example
             array.SetValue(item, 0);
             return array;
         }
-
-        /// <summary>Sets fields by name (private ones of base classes too), as deserialization does; returns the (boxed) target.</summary>
-        private static object Set(object target, params object[] namesAndValues)
-        {
-            for (var i = 0; i < namesAndValues.Length; i += 2)
-                Field(target.GetType(), (string)namesAndValues[i]).SetValue(target, namesAndValues[i + 1]);
-            return target;
-        }
-
-        private static FieldInfo Field(Type type, string name)
-        {
-            for (; type != null; type = type.BaseType)
-                if (type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) is { } field)
-                    return field;
-            return null;
-        }
-
-        /// <summary>
-        /// What Unity's asset loading leaves in serialized fields it has no value for: never null for strings,
-        /// arrays, curves, gradients and [Serializable] classes (asset references stay null).
-        /// </summary>
-        private static T Loaded<T>(T target)
-        {
-            for (var type = target.GetType(); type != null && type != typeof(ScriptableObject); type = type.BaseType)
-                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    var t = field.FieldType;
-                    if (field.IsNotSerialized || (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null) || field.GetValue(target) != null || typeof(UnityEngine.Object).IsAssignableFrom(t))
-                        continue;
-                    if (t == typeof(string))
-                        field.SetValue(target, "");
-                    else if (t.IsArray)
-                        field.SetValue(target, System.Array.CreateInstance(t.GetElementType(), 0));
-                    else if (t == typeof(AnimationCurve) || t == typeof(Gradient))
-                        field.SetValue(target, t == typeof(Gradient) ? new Gradient() : new AnimationCurve());
-                    else if (t.IsClass && t.IsSerializable)
-                        field.SetValue(target, Loaded(t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null
-                            ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t)));
-                }
-            return target;
-        }
     }
 }

@@ -15,6 +15,7 @@ using Packages.Cartography.Utilities;
 using Unity.Mathematics;
 using UnityEngine;
 using Xunit;
+using static Example.Game;
 
 namespace Cartography.Tests
 {
@@ -81,9 +82,6 @@ namespace Cartography.Tests
             foreach (var (field, value) in fields) Set(asset, field, value);
             return asset;
         }
-
-        private static void Set(object target, string name, object value) =>
-            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
 
         /// <summary>A prefab system (10 particles, 2 a second per tile), optionally with a child and the two components.</summary>
         private static ParticleSystem Prefab(bool components = false)

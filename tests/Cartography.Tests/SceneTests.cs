@@ -10,14 +10,12 @@ using Packages.Cartography.Runtime.Common.Internal;
 using Unity.Mathematics;
 using UnityEngine;
 using Xunit;
+using static Example.Game;
 
 namespace Cartography.Tests
 {
     public class SceneTests
     {
-        private static void Set(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
-
         private static CurvedWorld.Settings Curve(bool on, float curve, float stop = 10) => new() { enable = on, stop = stop, curve = curve };
 
         private static void Step(float seconds)

@@ -12,6 +12,7 @@ using Fennelia.Cartography.Rendering;
 using Unity.Mathematics;
 using UnityEngine;
 using Xunit;
+using static Example.Game;
 
 namespace Cartography.Tests
 {
@@ -90,30 +91,6 @@ namespace Cartography.Tests
         }
 
         private static object Nested<T>(string type, params object[] fields) => Set(Activator.CreateInstance(typeof(T).GetNestedType(type, BindingFlags.NonPublic)), fields);
-
-        private static object Set(object target, params object[] namesAndValues)
-        {
-            for (var i = 0; i < namesAndValues.Length; i += 2)
-                Field(target.GetType(), (string)namesAndValues[i]).SetValue(target, namesAndValues[i + 1]);
-            return target;
-        }
-
-        private static FieldInfo Field(Type type, string name) =>
-            type == null ? null : type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? Field(type.BaseType, name);
-
-        // Unity's asset loading leaves no serialized array, curve or [Serializable] class null.
-        private static T Loaded<T>(T target)
-        {
-            for (var type = target.GetType(); type != typeof(ScriptableObject) && type != typeof(object); type = type.BaseType)
-                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    var t = field.FieldType;
-                    if ((field.IsPublic || field.GetCustomAttribute<SerializeField>() != null) && field.GetValue(target) == null)
-                        field.SetValue(target, t.IsArray ? Array.CreateInstance(t.GetElementType(), 0) : t == typeof(AnimationCurve) ? new AnimationCurve()
-                            : t.IsSerializable && t.GetConstructor(Type.EmptyTypes) != null ? Loaded(Activator.CreateInstance(t)) : null);
-                }
-            return target;
-        }
 
         private static TileBrush Make(string kind)
         {
