@@ -4,7 +4,6 @@ using System.Linq;
 using Fennelia.Cartography.Converter.Jobs;
 using Fennelia.Cartography.Internal;
 using Fennelia.Grid;
-using Fennelia.Utilities;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;

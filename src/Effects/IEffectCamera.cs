@@ -1,4 +1,3 @@
-using Fennelia.Utilities;
 using UnityEngine;
 
 namespace Fennelia.Cartography.Effects

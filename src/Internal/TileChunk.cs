@@ -1,6 +1,5 @@
 using System;
 using Fennelia.Cartography.Common;
-using Fennelia.Grid;
 using UnityEngine;
 
 namespace Fennelia.Cartography.Internal

@@ -10,7 +10,6 @@ using Fennelia.Cartography.Internal.TileBrushes;
 using Fennelia.Cartography.Internal.Utilities;
 using Fennelia.Cartography.Internal.WorldBrushes;
 using Fennelia.Grid;
-using Fennelia.Utilities;
 using Unity.Mathematics;
 using UnityEngine;
 

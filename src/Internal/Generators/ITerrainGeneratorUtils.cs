@@ -1,4 +1,3 @@
-using Fennelia.Utilities;
 using Unity.Mathematics;
 using UnityEngine;
 

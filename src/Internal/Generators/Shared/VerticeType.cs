@@ -1,4 +1,3 @@
-using Fennelia.Grid;
 using Unity.Mathematics;
 using UnityEngine;
 

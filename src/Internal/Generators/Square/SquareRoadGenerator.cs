@@ -1,6 +1,5 @@
 using System;
 using Fennelia.Cartography.Common;
-using Fennelia.Grid;
 using Fennelia.Cartography.Rendering;
 using Unity.Burst;
 using Unity.Collections;
