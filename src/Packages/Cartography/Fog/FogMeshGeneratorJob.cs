@@ -55,7 +55,7 @@ namespace Packages.Cartography.Fog
                     // rebuild.
                     int hash = cash((int)math.round(p1.x), (int)math.round(p1.y)) + j;
                     Color planeColor = Color.Lerp(color1, color2, (hash & 63) / 64f);
-                    // Layers rise by instanceDensity each, starting at groundOffset; hash % 4
+                    // Layers rise by instanceDensity each, starting at groundOffset; hash & 3
                     // picks one of four atlas quarters.
                     AddPlane(p1, p2, p4, p3, groundOffset + (instanceDensity * j), hash & 3, planeColor);
                 }
