@@ -1,7 +1,7 @@
 namespace Fennelia.Grid
 {
     /// <summary>
-    /// Grid layout of a map. SQUARE and Pointy are older names of the same two layouts.
+    /// Grid layout of a map. SQUARE and Pointy are the names some callers use for the same two layouts.
     /// </summary>
     public enum TranslatorType
     {
