@@ -14,18 +14,6 @@ namespace Unity.Mathematics
         public bool2(bool x, bool y) { this.x = x; this.y = y; }
     }
 
-    public struct bool3
-    {
-        public bool x, y, z;
-        public bool3(bool x, bool y, bool z) { this.x = x; this.y = y; this.z = z; }
-    }
-
-    public struct bool4
-    {
-        public bool x, y, z, w;
-        public bool4(bool x, bool y, bool z, bool w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    }
-
     public struct float2 : IEquatable<float2>
     {
         public float x, y;
@@ -40,17 +28,9 @@ namespace Unity.Mathematics
         public static float2 operator +(float2 a, float2 b) => new float2(a.x + b.x, a.y + b.y);
         public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
         public static float2 operator *(float2 a, float2 b) => new float2(a.x * b.x, a.y * b.y);
-        public static float2 operator /(float2 a, float2 b) => new float2(a.x / b.x, a.y / b.y);
-        public static float2 operator -(float2 a) => new float2(-a.x, -a.y);
-        public static bool2 operator ==(float2 a, float2 b) => new bool2(a.x == b.x, a.y == b.y);
-        public static bool2 operator !=(float2 a, float2 b) => new bool2(a.x != b.x, a.y != b.y);
-        public static bool2 operator <(float2 a, float2 b) => new bool2(a.x < b.x, a.y < b.y);
-        public static bool2 operator >(float2 a, float2 b) => new bool2(a.x > b.x, a.y > b.y);
-        public static bool2 operator <=(float2 a, float2 b) => new bool2(a.x <= b.x, a.y <= b.y);
-        public static bool2 operator >=(float2 a, float2 b) => new bool2(a.x >= b.x, a.y >= b.y);
         public bool Equals(float2 o) => x.Equals(o.x) && y.Equals(o.y);
         public override bool Equals(object o) => o is float2 v && Equals(v);
-        public override int GetHashCode() => HashCode.Combine(x, y);
+        public override int GetHashCode() => unchecked(x.GetHashCode() * 73856093 ^ y.GetHashCode() * 19349663);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "float2({0}f, {1}f)", x, y);
     }
 
@@ -59,7 +39,6 @@ namespace Unity.Mathematics
         public float x, y, z;
         public static readonly float3 zero;
         public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public float3(float2 xy, float z) { x = xy.x; y = xy.y; this.z = z; }
         public float3(float v) { x = y = z = v; }
         public float4 xyzz => new float4(x, y, z, z);
         public static implicit operator float3(float v) => new float3(v);
@@ -70,36 +49,25 @@ namespace Unity.Mathematics
         public static float3 operator *(float3 a, float3 b) => new float3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float3 operator /(float3 a, float3 b) => new float3(a.x / b.x, a.y / b.y, a.z / b.z);
         public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
-        public static bool3 operator ==(float3 a, float3 b) => new bool3(a.x == b.x, a.y == b.y, a.z == b.z);
-        public static bool3 operator !=(float3 a, float3 b) => new bool3(a.x != b.x, a.y != b.y, a.z != b.z);
-        public static bool3 operator <(float3 a, float3 b) => new bool3(a.x < b.x, a.y < b.y, a.z < b.z);
-        public static bool3 operator >(float3 a, float3 b) => new bool3(a.x > b.x, a.y > b.y, a.z > b.z);
         public bool Equals(float3 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z);
         public override bool Equals(object o) => o is float3 v && Equals(v);
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
+        public override int GetHashCode() => unchecked(x.GetHashCode() * 73856093 ^ y.GetHashCode() * 19349663 ^ z.GetHashCode() * 83492791);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "float3({0}f, {1}f, {2}f)", x, y, z);
     }
 
     public struct float4 : IEquatable<float4>
     {
         public float x, y, z, w;
-        public static readonly float4 zero;
         public float4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public float4(float3 xyz, float w) { x = xyz.x; y = xyz.y; z = xyz.z; this.w = w; }
         public float4(float v) { x = y = z = w = v; }
         public static implicit operator float4(float v) => new float4(v);
         public static implicit operator float4(Vector4 v) => new float4(v.x, v.y, v.z, v.w);
         public static implicit operator Vector4(float4 v) => new Vector4(v.x, v.y, v.z, v.w);
-        public static float4 operator +(float4 a, float4 b) => new float4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-        public static float4 operator -(float4 a, float4 b) => new float4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
         public static float4 operator *(float4 a, float4 b) => new float4(a.x * b.x, a.y * b.y, a.z * b.z, a.w * b.w);
-        public static float4 operator /(float4 a, float4 b) => new float4(a.x / b.x, a.y / b.y, a.z / b.z, a.w / b.w);
-        public static float4 operator -(float4 a) => new float4(-a.x, -a.y, -a.z, -a.w);
-        public static bool4 operator ==(float4 a, float4 b) => new bool4(a.x == b.x, a.y == b.y, a.z == b.z, a.w == b.w);
-        public static bool4 operator !=(float4 a, float4 b) => new bool4(a.x != b.x, a.y != b.y, a.z != b.z, a.w != b.w);
         public bool Equals(float4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
         public override bool Equals(object o) => o is float4 v && Equals(v);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
+        public override int GetHashCode() => unchecked(x.GetHashCode() * 73856093 ^ y.GetHashCode() * 19349663 ^ z.GetHashCode() * 83492791 ^ w.GetHashCode() * 50331653);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "float4({0}f, {1}f, {2}f, {3}f)", x, y, z, w);
     }
 
@@ -113,14 +81,8 @@ namespace Unity.Mathematics
         public static explicit operator int2(float2 v) => new int2((int)v.x, (int)v.y);
         public static int2 operator +(int2 a, int2 b) => new int2(a.x + b.x, a.y + b.y);
         public static int2 operator -(int2 a, int2 b) => new int2(a.x - b.x, a.y - b.y);
-        public static int2 operator *(int2 a, int2 b) => new int2(a.x * b.x, a.y * b.y);
-        public static int2 operator /(int2 a, int2 b) => new int2(a.x / b.x, a.y / b.y);
-        public static int2 operator %(int2 a, int2 b) => new int2(a.x % b.x, a.y % b.y);
-        public static int2 operator -(int2 a) => new int2(-a.x, -a.y);
         public static bool2 operator ==(int2 a, int2 b) => new bool2(a.x == b.x, a.y == b.y);
         public static bool2 operator !=(int2 a, int2 b) => new bool2(a.x != b.x, a.y != b.y);
-        public static bool2 operator <(int2 a, int2 b) => new bool2(a.x < b.x, a.y < b.y);
-        public static bool2 operator >(int2 a, int2 b) => new bool2(a.x > b.x, a.y > b.y);
         public static bool2 operator <=(int2 a, int2 b) => new bool2(a.x <= b.x, a.y <= b.y);
         public static bool2 operator >=(int2 a, int2 b) => new bool2(a.x >= b.x, a.y >= b.y);
         public bool Equals(int2 o) => x == o.x && y == o.y;
@@ -135,7 +97,7 @@ namespace Unity.Mathematics
         public int4(int x, int y, int z, int w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public bool Equals(int4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
         public override bool Equals(object o) => o is int4 v && Equals(v);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
+        public override int GetHashCode() => unchecked(x * 73856093 ^ y * 19349663 ^ z * 83492791 ^ w * 50331653);
         public override string ToString() => $"int4({x}, {y}, {z}, {w})";
     }
 
@@ -143,9 +105,7 @@ namespace Unity.Mathematics
     {
         public const float PI = 3.14159265358979323846f;
         public static bool all(bool2 v) => v.x && v.y;
-        public static bool all(bool3 v) => v.x && v.y && v.z;
         public static bool any(bool2 v) => v.x || v.y;
-        public static bool any(bool3 v) => v.x || v.y || v.z;
         public static float abs(float x) => Math.Abs(x);
         public static int abs(int x) => Math.Abs(x);
         public static float min(float x, float y) => float.IsNaN(y) || x < y ? x : y;
@@ -157,7 +117,6 @@ namespace Unity.Mathematics
         public static float lerp(float a, float b, float t) => a + t * (b - a);
         public static float2 lerp(float2 a, float2 b, float t) => a + t * (b - a);
         public static float3 lerp(float3 a, float3 b, float t) => a + t * (b - a);
-        public static float4 lerp(float4 a, float4 b, float t) => a + t * (b - a);
         public static float floor(float x) => MathF.Floor(x);
         public static float ceil(float x) => MathF.Ceiling(x);
         public static float round(float x) => MathF.Round(x);
@@ -175,7 +134,6 @@ namespace Unity.Mathematics
         public static float length(float3 v) => sqrt(dot(v, v));
         public static float distance(float2 a, float2 b) => length(b - a);
         public static float distance(float3 a, float3 b) => length(b - a);
-        public static float2 normalize(float2 v) => v * (1f / sqrt(dot(v, v)));
         public static float3 normalize(float3 v) => v * (1f / sqrt(dot(v, v)));
         public static float4 normalize(float4 v) => v * (1f / sqrt(dot(v, v)));
     }
@@ -222,9 +180,8 @@ namespace Unity.Mathematics
     public struct Random
     {
         public uint state;
-        public Random(uint seed) { state = 0; InitState(seed); }
         // A zero seed would stick xorshift at zero; it is mapped to a fixed non-zero state.
-        public void InitState(uint seed = 0x6E624EB7u) { state = seed == 0 ? 0x6E624EB7u : seed; NextState(); }
+        public Random(uint seed) { state = seed == 0 ? 0x6E624EB7u : seed; NextState(); }
         private uint NextState()
         {
             uint t = state;
