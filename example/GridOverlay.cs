@@ -109,7 +109,8 @@ namespace Example
             PrintEffectCameras("== Effect cameras at start", lightmap, decals);
 
             // The player selects a unit: a path of filled cells, a battle cell, and one enemy cell cleared.
-            var changed = new[] { new int2(2, 3), new int2(3, 3), new int2(4, 3), new int2(1, 2), new int2(1, 1) };
+            // The cells wrap around a map too small to hold them, so that each lies inside it.
+            var changed = new[] { new int2(2, 3), new int2(3, 3), new int2(4, 3), new int2(1, 2), new int2(1, 1) }.Select(p => new int2(p.x % provider.Width, p.y % provider.Height)).ToArray();
             gridProvider.Set(changed[0], '3');
             gridProvider.Set(changed[1], '3');
             gridProvider.Set(changed[2], '5');

@@ -83,7 +83,8 @@ namespace Example
 
         private int Index(int2 point) => math.clamp(point.y, 0, Height - 1) * Width + math.clamp(point.x, 0, Width - 1);
         private byte Get(string layer, int index) => _layers[layer][index];
-        private void Set(string layer, int2 point, byte value) => _layers[layer][Index(point)] = value;
+        // Reads beyond the edges give the edge tile (the package reads there); writes there are ignored.
+        private void Set(string layer, int2 point, byte value) { if (point.x >= 0 && point.y >= 0 && point.x < Width && point.y < Height) _layers[layer][Index(point)] = value; }
 
         public byte GetElevation(int2 point) => Get("elevation", Index(point));
         public byte GetElevation(int index) => Get("elevation", index);

@@ -109,7 +109,7 @@ namespace Example
             var road = provider.Layer("road");
             var changed = Enumerable.Range(0, road.Length).Where(i => road[i] != before[i]).Select(i => $"({i % provider.Width}, {i / provider.Width}) {before[i]}->{road[i]}");
             Console.WriteLine($"road tiles changed: {string.Join(", ", changed)}");
-            renderer.Update(points);
+            renderer.Update(points.Where(converter.IsWithinMap).ToArray());
             RunUntil(renderer, done => renderer.ForceUpdate(done));
             var grown = Graphics.DrawnMeshes.Where(d => drawnBefore.TryGetValue(d.mesh.name, out var n) && n != d.mesh.vertexCount)
                 .Select(d => $"'{d.mesh.name}' {drawnBefore[d.mesh.name]}->{d.mesh.vertexCount}").DefaultIfEmpty("none").ToArray();
