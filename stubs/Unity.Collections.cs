@@ -108,8 +108,6 @@ namespace Unity.Collections
         public NativeArray<T> AsArray() => new NativeArray<T>(store);
         public void Dispose() { if (store != null) store.items = null; }
 
-        public static implicit operator NativeArray<T>(NativeList<T> list) => list.AsArray();
-
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < Length; i++) yield return store.Live[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

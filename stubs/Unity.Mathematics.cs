@@ -1,10 +1,10 @@
 // Stands in for Unity's assembly Unity.Mathematics, because Unity can't be had here.
 // Only the members the package calls; the behaviour is computed as the real one computes it.
 using System;
-using System.Globalization;
 using UnityEngine;
 
 #pragma warning disable CS8981 // lower-case type names, as in the real assembly
+#pragma warning disable CS0660 // int2 has == and != but no Equals(object), which nothing calls
 
 namespace Unity.Mathematics
 {
@@ -14,7 +14,7 @@ namespace Unity.Mathematics
         public bool2(bool x, bool y) { this.x = x; this.y = y; }
     }
 
-    public struct float2 : IEquatable<float2>
+    public struct float2
     {
         public float x, y;
         public static readonly float2 zero;
@@ -24,14 +24,9 @@ namespace Unity.Mathematics
         public static implicit operator float2(float v) => new float2(v);
         public static implicit operator float2(int2 v) => new float2(v.x, v.y);
         public static implicit operator float2(Vector2 v) => new float2(v.x, v.y);
-        public static implicit operator Vector2(float2 v) => new Vector2(v.x, v.y);
         public static float2 operator +(float2 a, float2 b) => new float2(a.x + b.x, a.y + b.y);
         public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
         public static float2 operator *(float2 a, float2 b) => new float2(a.x * b.x, a.y * b.y);
-        public bool Equals(float2 o) => x.Equals(o.x) && y.Equals(o.y);
-        public override bool Equals(object o) => o is float2 v && Equals(v);
-        public override int GetHashCode() => unchecked(x.GetHashCode() * 73856093 ^ y.GetHashCode() * 19349663);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "float2({0}f, {1}f)", x, y);
     }
 
     public struct float3 : IEquatable<float3>
@@ -50,9 +45,7 @@ namespace Unity.Mathematics
         public static float3 operator /(float3 a, float3 b) => new float3(a.x / b.x, a.y / b.y, a.z / b.z);
         public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
         public bool Equals(float3 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z);
-        public override bool Equals(object o) => o is float3 v && Equals(v);
         public override int GetHashCode() => unchecked(x.GetHashCode() * 73856093 ^ y.GetHashCode() * 19349663 ^ z.GetHashCode() * 83492791);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "float3({0}f, {1}f, {2}f)", x, y, z);
     }
 
     public struct float4 : IEquatable<float4>
@@ -62,13 +55,8 @@ namespace Unity.Mathematics
         public float4(float3 xyz, float w) { x = xyz.x; y = xyz.y; z = xyz.z; this.w = w; }
         public float4(float v) { x = y = z = w = v; }
         public static implicit operator float4(float v) => new float4(v);
-        public static implicit operator float4(Vector4 v) => new float4(v.x, v.y, v.z, v.w);
-        public static implicit operator Vector4(float4 v) => new Vector4(v.x, v.y, v.z, v.w);
         public static float4 operator *(float4 a, float4 b) => new float4(a.x * b.x, a.y * b.y, a.z * b.z, a.w * b.w);
         public bool Equals(float4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
-        public override bool Equals(object o) => o is float4 v && Equals(v);
-        public override int GetHashCode() => unchecked(x.GetHashCode() * 73856093 ^ y.GetHashCode() * 19349663 ^ z.GetHashCode() * 83492791 ^ w.GetHashCode() * 50331653);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "float4({0}f, {1}f, {2}f, {3}f)", x, y, z, w);
     }
 
     public struct int2 : IEquatable<int2>
@@ -86,19 +74,14 @@ namespace Unity.Mathematics
         public static bool2 operator <=(int2 a, int2 b) => new bool2(a.x <= b.x, a.y <= b.y);
         public static bool2 operator >=(int2 a, int2 b) => new bool2(a.x >= b.x, a.y >= b.y);
         public bool Equals(int2 o) => x == o.x && y == o.y;
-        public override bool Equals(object o) => o is int2 v && Equals(v);
         public override int GetHashCode() => unchecked(x * 73856093 ^ y * 19349663);
         public override string ToString() => $"int2({x}, {y})";
     }
 
-    public struct int4 : IEquatable<int4>
+    public struct int4
     {
         public int x, y, z, w;
         public int4(int x, int y, int z, int w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public bool Equals(int4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
-        public override bool Equals(object o) => o is int4 v && Equals(v);
-        public override int GetHashCode() => unchecked(x * 73856093 ^ y * 19349663 ^ z * 83492791 ^ w * 50331653);
-        public override string ToString() => $"int4({x}, {y}, {z}, {w})";
     }
 
     public static class math

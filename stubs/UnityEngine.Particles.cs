@@ -9,7 +9,7 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6 }
     public enum ParticleSystemMeshShapeType { Vertex = 0, Edge = 1, Triangle = 2 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
 
     public sealed class ParticleSystem : Component
     {
@@ -27,15 +27,10 @@ namespace UnityEngine
         {
             public ParticleSystemCurveMode mode;
             public float constantMin, constantMax, curveMultiplier;
-            public AnimationCurve curveMin, curveMax;
+            public AnimationCurve curveMax;
 
             public MinMaxCurve(float constant) : this() { constantMax = constant; }
-            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-
-            public float constant { get => constantMax; set => constantMax = value; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
 
             public float Evaluate(float time, float lerpFactor = 0f)
             {
@@ -43,9 +38,6 @@ namespace UnityEngine
                 {
                     case ParticleSystemCurveMode.TwoConstants: return constantMin + (constantMax - constantMin) * lerpFactor;
                     case ParticleSystemCurveMode.Curve: return (curveMax?.Evaluate(time) ?? 0f) * curveMultiplier;
-                    case ParticleSystemCurveMode.TwoCurves:
-                        float a = curveMin?.Evaluate(time) ?? 0f, b = curveMax?.Evaluate(time) ?? 0f;
-                        return (a + (b - a) * lerpFactor) * curveMultiplier;
                     default: return constantMax;
                 }
             }
@@ -67,22 +59,16 @@ namespace UnityEngine
         {
             private readonly ParticleSystem s;
             internal MainModule(ParticleSystem system) { s = system; }
-            public float duration { get => s.m_Duration; set => s.m_Duration = Math.Max(0.05f, value); }
-            public bool loop { get => s.m_Loop; set => s.m_Loop = value; }
-            public bool playOnAwake { get => s.m_PlayOnAwake; set => s.m_PlayOnAwake = value; }
             public int maxParticles { get => s.m_MaxParticles; set => s.m_MaxParticles = Math.Max(0, value); }
-            public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
-            public MinMaxCurve startSpeed { get => s.m_StartSpeed; set => s.m_StartSpeed = value; }
-            public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
-            public Color startColor { get => s.m_StartColor; set => s.m_StartColor = value; }
+            public MinMaxCurve startLifetime { set => s.m_StartLifetime = value; }
+            public MinMaxCurve startSpeed { set => s.m_StartSpeed = value; }
         }
 
         public struct EmissionModule
         {
             private readonly ParticleSystem s;
             internal EmissionModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.m_EmissionEnabled; set => s.m_EmissionEnabled = value; }
-            public MinMaxCurve rateOverTime { get => s.m_RateOverTime; set => s.m_RateOverTime = value; }
+            public MinMaxCurve rateOverTime { set => s.m_RateOverTime = value; }
             public float rateOverTimeMultiplier { get => s.m_RateOverTime.Multiplier; set => s.m_RateOverTime.Multiplier = value; }
         }
 
@@ -90,14 +76,11 @@ namespace UnityEngine
         {
             private readonly ParticleSystem s;
             internal ShapeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.m_ShapeEnabled; set => s.m_ShapeEnabled = value; }
             public ParticleSystemShapeType shapeType { get => s.m_ShapeType; set => s.m_ShapeType = value; }
-            public ParticleSystemMeshShapeType meshShapeType { get => s.m_MeshShapeType; set => s.m_MeshShapeType = value; }
+            public ParticleSystemMeshShapeType meshShapeType { set => s.m_MeshShapeType = value; }
             public Mesh mesh { get => s.m_ShapeMesh; set => s.m_ShapeMesh = value; }
-            public float radius { get => s.m_Radius; set => s.m_Radius = value; }
-            public float angle { get => s.m_Angle; set => s.m_Angle = value; }
             public Vector3 position { get => s.m_ShapePosition; set => s.m_ShapePosition = value; }
-            public Vector3 rotation { get => s.m_ShapeRotation; set => s.m_ShapeRotation = value; }
+            public Vector3 rotation { set => s.m_ShapeRotation = value; }
             public Vector3 scale { get => s.m_ShapeScale; set => s.m_ShapeScale = value; }
         }
 
@@ -116,7 +99,7 @@ namespace UnityEngine
 
         // State.
         private List<Particle> m_Particles = new List<Particle>();
-        private bool m_Playing, m_Paused, m_WasActive;
+        private bool m_Playing, m_WasActive;
         private float m_Time, m_EmitCarry;
         private uint m_Rng = 1;
         private Mesh m_CachedMesh;
@@ -129,11 +112,8 @@ namespace UnityEngine
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
         public bool isPlaying => m_Playing;
-        public bool isPaused => m_Paused;
-        public bool isStopped => !m_Playing && !m_Paused && m_Particles.Count == 0;
         public bool isEmitting => m_Playing && m_EmissionEnabled && (m_Loop || m_Time < m_Duration);
         public int particleCount => m_Particles.Count;
-        public float time => m_Time;
         public bool useAutoRandomSeed { get => m_UseAutoRandomSeed; set => m_UseAutoRandomSeed = value; }
 
         /// <summary>Can only be set while the system is stopped (an error is logged otherwise).</summary>
@@ -142,7 +122,7 @@ namespace UnityEngine
             get => m_RandomSeed;
             set
             {
-                if (m_Playing || m_Paused) { Debug.LogError("Setting the random seed while the system is playing is not supported. Stop the system first."); return; }
+                if (m_Playing) { Debug.LogError("Setting the random seed while the system is playing is not supported. Stop the system first."); return; }
                 m_RandomSeed = value;
             }
         }
@@ -150,7 +130,7 @@ namespace UnityEngine
         internal override void ResetClone()
         {
             m_Particles = new List<Particle>(m_Particles);
-            m_Playing = m_Paused = m_WasActive = false;
+            m_Playing = m_WasActive = false;
         }
 
         /// <summary>Plays on activation when playOnAwake; deactivation stops and clears.</summary>
@@ -167,32 +147,17 @@ namespace UnityEngine
         public void Play(bool withChildren = true) { foreach (var s in Targets(withChildren)) s.PlayOne(); }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { foreach (var s in Targets(withChildren)) s.StopOne(stopBehavior); }
         public void Clear(bool withChildren = true) { foreach (var s in Targets(withChildren)) s.m_Particles.Clear(); }
-        public void Pause(bool withChildren = true) { foreach (var s in Targets(withChildren)) if (s.m_Playing) { s.m_Playing = false; s.m_Paused = true; } }
-
-        /// <summary>Fast-forwards by t seconds (from the start when restart) and leaves the system paused.</summary>
-        public void Simulate(float t, bool withChildren = true, bool restart = true)
-        {
-            foreach (var s in Targets(withChildren))
-            {
-                if (restart) { s.m_Particles.Clear(); s.Restart(); }
-                s.m_Playing = true;
-                for (float left = t; left > 0f; left -= 0.02f) s.Advance(Math.Min(left, 0.02f));
-                s.m_Playing = false;
-                s.m_Paused = true;
-            }
-        }
 
         private void PlayOne()
         {
             if (m_Playing) return;
-            if (!m_Paused) Restart();
+            Restart();
             m_Playing = true;
-            m_Paused = false;
         }
 
         private void StopOne(ParticleSystemStopBehavior behavior)
         {
-            m_Playing = m_Paused = false;
+            m_Playing = false;
             if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) m_Particles.Clear();
         }
 
@@ -339,7 +304,7 @@ namespace UnityEngine
         /// <summary>One frame: particles age and move, dead ones go, and a playing system emits at its rate.</summary>
         internal void Advance(float dt)
         {
-            if (m_Paused || (!m_Playing && m_Particles.Count == 0)) return;
+            if (!m_Playing && m_Particles.Count == 0) return;
             for (int i = m_Particles.Count - 1; i >= 0; i--)
             {
                 var p = m_Particles[i];

@@ -1,24 +1,19 @@
-// Stands in for Unity's assemblies UnityEngine.CoreModule (UnityEngine.Rendering) and
-// Unity.RenderPipelines.Universal.Runtime (UnityEngine.Rendering.Universal), because Unity can't be had here.
-namespace UnityEngine.Rendering
-{
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-}
-
+// Stands in for Unity's assembly Unity.RenderPipelines.Universal.Runtime (UnityEngine.Rendering.Universal),
+// because Unity can't be had here.
 namespace UnityEngine.Rendering.Universal
 {
-    public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2, TemporalAntiAliasing = 3 }
-    public enum CameraRenderType { Base = 0, Overlay = 1 }
+    public enum AntialiasingMode { None = 0 }
+    public enum CameraRenderType { Base = 0 }
 
-    /// <summary>The pipeline's per-camera settings, kept as set.</summary>
+    /// <summary>The pipeline's per-camera settings; only renderShadows is kept (nothing reads the others).</summary>
     [RequireComponent(typeof(Camera))]
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
-        public bool renderPostProcessing { get; set; }
+        public bool renderPostProcessing { set { } }
         public bool renderShadows { get; set; } = true;
-        public AntialiasingMode antialiasing { get; set; } = AntialiasingMode.None;
-        public CameraRenderType renderType { get; set; } = CameraRenderType.Base;
-        public bool requiresDepthTexture { get; set; }
-        public bool requiresColorTexture { get; set; }
+        public AntialiasingMode antialiasing { set { } }
+        public CameraRenderType renderType { set { } }
+        public bool requiresDepthTexture { set { } }
+        public bool requiresColorTexture { set { } }
     }
 }

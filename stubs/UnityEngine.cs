@@ -9,10 +9,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public abstract class PropertyAttribute : Attribute
-    {
-        public int order { get; set; }
-    }
+    public abstract class PropertyAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -33,7 +30,6 @@ namespace UnityEngine
     public class SpaceAttribute : PropertyAttribute
     {
         public readonly float height;
-        public SpaceAttribute() : this(8f) { }
         public SpaceAttribute(float height) { this.height = height; }
     }
 
@@ -42,17 +38,14 @@ namespace UnityEngine
     {
         public string menuName { get; set; }
         public string fileName { get; set; }
-        public int order { get; set; }
     }
 
     /// <summary>AddComponent adds the named components first when the object lacks them.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]
@@ -61,11 +54,7 @@ namespace UnityEngine
     public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 
     [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
+    public enum HideFlags { HideInHierarchy = 1, NotEditable = 8, HideAndDontSave = 61 }
 
     /// <summary>
     /// Base of every engine object. A destroyed object compares equal to null and converts to false.
@@ -79,10 +68,8 @@ namespace UnityEngine
 
         public string name { get => GetName(); set => SetName(value); }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_InstanceID;
         internal virtual string GetName() => m_Name;
         internal virtual void SetName(string value) => m_Name = value ?? "";
-        public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
 
         internal static bool IsNull(Object o) => o is null || o.m_Destroyed;
         public static bool operator ==(Object x, Object y) => IsNull(x) ? IsNull(y) : !IsNull(y) && ReferenceEquals(x, y);
@@ -113,7 +100,6 @@ namespace UnityEngine
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Clone(original, parent, instantiateInWorldSpace, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, position, rotation);
@@ -183,17 +169,10 @@ namespace UnityEngine
             s_All.Add(this);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var type in components) AddComponent(type);
-        }
-
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string tag) => this.tag == tag;
-        public bool activeSelf => m_ActiveSelf;
 
         /// <summary>False for prefabs made with StandInHost.CreatePrefab and everything under them.</summary>
         public bool activeInHierarchy => m_ActiveSelf && !m_Destroyed && (transform.m_Parent is null ? !m_IsAsset : transform.m_Parent.gameObject.activeInHierarchy);
@@ -227,8 +206,7 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var t in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (t != null && !t.IsAbstract && GetComponent(t) == null) AddComponent(t);
+                if (r.m_Type0 != null && !r.m_Type0.IsAbstract && GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.m_GameObject = this;
             m_Components.Add(c);
@@ -251,12 +229,6 @@ namespace UnityEngine
             foreach (var c in m_Components)
                 if (!c.m_Destroyed && c is T t) list.Add(t);
             return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            var all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default;
         }
 
         /// <summary>This object's components and, depth first, its children's; inactive children only when asked.</summary>
@@ -317,15 +289,10 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject.transform;
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
         internal override string GetName() => m_GameObject?.name ?? base.GetName();
         internal override void SetName(string value) { if (m_GameObject is null) base.SetName(value); else m_GameObject.name = value; }
 
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
 
         /// <summary>Called whenever the object's activity or the component's enabled state may have changed.</summary>
@@ -390,7 +357,7 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-        public Transform parent { get => m_Parent; set => SetParent(value, true); }
+        public Transform parent => m_Parent;
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
 
@@ -421,10 +388,7 @@ namespace UnityEngine
         public Vector3 lossyScale => m_Parent is null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
-        public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
         public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 
@@ -473,8 +437,6 @@ namespace UnityEngine
                 SyncState();
             }
         }
-
-        public bool isActiveAndEnabled => m_Enabled && gameObject.activeInHierarchy;
     }
 
     public class YieldInstruction { }
@@ -585,17 +547,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.m_Done = true;
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in StandInHost.s_Coroutines)
-                if (ReferenceEquals(c.m_Routine, routine)) c.m_Done = true;
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var c in StandInHost.s_Coroutines)
@@ -605,8 +556,6 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) => StandInHost.s_Invokes.Add(new StandInHost.Invocation(this, methodName, Time.time + time, -1f));
         public void InvokeRepeating(string methodName, float time, float repeatRate) => StandInHost.s_Invokes.Add(new StandInHost.Invocation(this, methodName, Time.time + time, repeatRate));
         public void CancelInvoke() => StandInHost.s_Invokes.RemoveAll(i => ReferenceEquals(i.owner, this));
-        public void CancelInvoke(string methodName) => StandInHost.s_Invokes.RemoveAll(i => ReferenceEquals(i.owner, this) && i.method == methodName);
-        public bool IsInvoking(string methodName) => StandInHost.s_Invokes.Exists(i => ReferenceEquals(i.owner, this) && i.method == methodName);
     }
 
     public class ScriptableObject : Object
@@ -632,8 +581,8 @@ namespace UnityEngine
         internal static readonly List<Invocation> s_Invokes = new List<Invocation>();
         private static readonly Dictionary<(Type, string, Type), MethodInfo> s_Methods = new Dictionary<(Type, string, Type), MethodInfo>();
 
-        /// <summary>What Application.isPlaying answers (true unless the host plays the editor).</summary>
-        public static bool IsPlaying { get; set; } = true;
+        /// <summary>What Application.isPlaying answers.</summary>
+        public static bool IsPlaying { get; } = true;
 
         /// <summary>Every GameObject that has not been destroyed, scene objects and prefabs alike.</summary>
         public static IReadOnlyList<GameObject> GameObjects => GameObject.Compact();
@@ -814,18 +763,10 @@ namespace UnityEngine
 
         public static int GetInt(string key, int defaultValue = 0) => s_Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
         public static void SetInt(string key, int value) => s_Values[key] = value;
-        public static float GetFloat(string key, float defaultValue = 0f) => s_Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static void SetFloat(string key, float value) => s_Values[key] = value;
-        public static string GetString(string key, string defaultValue = "") => s_Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public static void SetString(string key, string value) => s_Values[key] = value;
-        public static bool HasKey(string key) => s_Values.ContainsKey(key);
-        public static void DeleteKey(string key) => s_Values.Remove(key);
-        public static void DeleteAll() => s_Values.Clear();
     }
 
     public static class RenderSettings
     {
-        public static bool fog { get; set; }
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
     }
 
@@ -835,14 +776,8 @@ namespace UnityEngine
             null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
             null, null, null, null, null, null, null, null };
 
-        private int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
         /// <summary>-1 for a name no layer has (StandInHost.SetLayerName names the user layers).</summary>
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
     }
 
     public struct Keyframe
@@ -862,15 +797,12 @@ namespace UnityEngine
 
         public Keyframe[] keys
         {
-            get => (Keyframe[])m_Keys.Clone();
             set
             {
                 m_Keys = (Keyframe[])(value ?? Array.Empty<Keyframe>()).Clone();
                 Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
             }
         }
-
-        public int length => m_Keys.Length;
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
@@ -916,22 +848,6 @@ namespace UnityEngine
     {
         private GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         private GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_ColorKeys.Clone(); set => m_ColorKeys = Sorted(value, k => k.time); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_AlphaKeys.Clone(); set => m_AlphaKeys = Sorted(value, k => k.time); }
-
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
-
-        private static T[] Sorted<T>(T[] keys, Func<T, float> time)
-        {
-            var copy = (T[])keys.Clone();
-            Array.Sort(copy, (a, b) => time(a).CompareTo(time(b)));
-            return copy;
-        }
 
         public Color Evaluate(float time)
         {
