@@ -18,6 +18,8 @@ namespace Fennelia.Grid
         private const float HEX_ROW = 0.8660254f;
         // Northward shift of a leaned position per unit of height.
         private const float LEAN = 0.5f;
+        private const float DEFAULT_ELEVATION_STEP = 0.5f;
+        private const uint DEFAULT_RANDOM_SEED = 0x6E624EB7u;
 
         public TranslatorType type;
         /// <summary>
@@ -25,15 +27,16 @@ namespace Fennelia.Grid
         /// </summary>
         public int2 size;
         public int2 offset;
-        public float elevationStep = 0.5f;
         public bool disableLean;
-        public Random random = new(0x6E624EB7u);
+        public Random random;
+        // Zero until set, so that new() { type, size } reads the default step.
+        private float _elevationStep;
 
-        /// <summary>
-        /// Runs the field initializers, so `new() { type, size }` gets a usable step and random
-        /// state; `default` does not.
-        /// </summary>
-        public Translator() { }
+        public float elevationStep
+        {
+            get => _elevationStep == 0 ? DEFAULT_ELEVATION_STEP : _elevationStep;
+            set => _elevationStep = value;
+        }
 
         public int cornerCount => type == TranslatorType.Square ? 4 : 6;
 
@@ -81,7 +84,10 @@ namespace Fennelia.Grid
         public float3 PointToRandomWorld(int2 point, float randomness, float distanceFromCenter, int elevation)
         {
             // Every corner triangle of a tile has the same area, so one of them and an even point
-            // in it give an even point on the tile.
+            // in it give an even point on the tile. new() { type, size } leaves the random state at
+            // zero, where xorshift stays.
+            if (random.state == 0)
+                random = new Random(DEFAULT_RANDOM_SEED);
             var corner = random.NextInt(0, cornerCount);
             var u = random.NextFloat();
             var v = random.NextFloat();

@@ -97,7 +97,9 @@ namespace Unity.Collections
         public int Length => store?.length ?? 0;
         public ref T this[int index] => ref store.At(index);
 
-        public void Add(in T value)
+        public void Add(T value) => Add(ref value);
+
+        public void Add(ref T value)
         {
             store.Reserve(store.length + 1);
             store.items[store.length++] = value;
@@ -112,5 +114,11 @@ namespace Unity.Collections
 
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < Length; i++) yield return store.Live[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public static class NativeListExtensions
+    {
+        // The package passes values by value, with ref and with in: at C# 9 no one overload takes all three.
+        public static void Add<T>(this NativeList<T> list, in T value) where T : struct => list.Add(value);
     }
 }
