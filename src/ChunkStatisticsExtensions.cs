@@ -22,7 +22,12 @@ namespace Fennelia.Cartography
         /// </summary>
         public static float GetThemePercent(this ChunkStatistics statistics, int theme)
         {
-            return statistics.Count == 0 ? 0 : (float) statistics.GetThemeCount(theme) / statistics.Count;
+            if (statistics.Count == 0)
+            {
+                return 0;
+            }
+            
+            return (float) statistics.GetThemeCount(theme) / statistics.Count;
         }
         
         /// <summary>
@@ -85,7 +90,12 @@ namespace Fennelia.Cartography
 
         public static float GetEffectPercent(this ChunkStatistics statistics, int effect)
         {
-            return statistics.Count == 0 ? 0 : (float) statistics.GetEffectCount(effect) / statistics.Count;
+            if (statistics.Count == 0)
+            {
+                return 0;
+            }
+            
+            return (float) statistics.GetEffectCount(effect) / statistics.Count;
         }
         
         public static int GetStandaloneDecorationCount(this ChunkStatistics statistics, int decoration)
@@ -100,7 +110,12 @@ namespace Fennelia.Cartography
 
         public static float GetStandaloneDecorationPercent(this ChunkStatistics statistics, int decoration)
         {
-            return statistics.Count == 0 ? 0 : (float) statistics.GetStandaloneDecorationCount(decoration) / statistics.Count;
+            if (statistics.Count == 0)
+            {
+                return 0;
+            }
+            
+            return (float) statistics.GetStandaloneDecorationCount(decoration) / statistics.Count;
         }
         
         public static int GetCustomTypeCount(this ChunkStatistics statistics, int customType)

@@ -156,7 +156,8 @@ namespace Fennelia.Cartography.Effects
         
         void SetRenderTextureSize(int size)
         {
-            // Same size means nothing to rebuild; this also skips restoring the culling mask.
+            // Same size on the camera's own target means nothing to rebuild; this also skips restoring
+            // the culling mask.
             if (_renderTexture.width == size && _camera.targetTexture == _renderTexture)
                 return;
 

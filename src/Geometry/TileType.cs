@@ -1,7 +1,7 @@
 namespace Fennelia.Cartography.Geometry
 {
     /// <summary>
-    /// Terrain type layer values. Type 0 holds water, so land types start at 1.
+    /// Terrain type layer values that RandomMeshTypeBrush picks its meshes by.
     /// </summary>
     public static class TileType
     {

@@ -1,4 +1,3 @@
-
 namespace Fennelia.Cartography.Rendering
 {
     public static class CartographyQualityExtensions

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Fennelia.Cartography.Common;
 using Fennelia.Cartography.Converter;
 using Fennelia.Cartography.Internal.Generators.Shared;
@@ -30,8 +29,6 @@ namespace Fennelia.Cartography.Internal.Generators
         private readonly CartographyRenderer _map;
         private NativeList<TerrainPointContainer> _points;
         private NativeMesh _nativeMesh;
-        // Each tile is read once per chunk, though up to seven containers hold it.
-        private readonly Dictionary<int2, TerrainPoint> _readPoints = new();
 
         protected AbstractChunkGenerator(CartographySettings cartographySettings, ICartographyConverter converter, CartographyRenderer map)
         {
@@ -53,7 +50,6 @@ namespace Fennelia.Cartography.Internal.Generators
         {
             // Cleared every call because the buffers persist between chunks.
             _points.Clear();
-            _readPoints.Clear();
             var translator = _converter.Translator;
             for (var lx = 0; lx < chunk.Size.x; lx++)
             {
@@ -81,18 +77,11 @@ namespace Fennelia.Cartography.Internal.Generators
             return mesh;
         }
 
-        private TerrainPoint GetTerrainPoint(int2 point)
-        {
-            if (!_readPoints.TryGetValue(point, out var terrainPoint))
-                _readPoints[point] = terrainPoint = ReadTerrainPoint(point);
-            return terrainPoint;
-        }
-
         /// <summary>
         /// Reads one tile like SquareTerrainGenerator does: points past the provider's edge are
         /// clamped to the nearest edge tile's data but keep their own position.
         /// </summary>
-        private TerrainPoint ReadTerrainPoint(int2 point)
+        private TerrainPoint GetTerrainPoint(int2 point)
         {
             var index = _map.PointToIndex(point);
             var theme = _map.GetTheme(index);

@@ -8,7 +8,6 @@ using UnityEngine;
 using Unity.Mathematics;
 using Random = UnityEngine.Random;
 
-
 namespace Fennelia.Cartography.Internal.TileBrushes
 {
     [CreateAssetMenu(menuName = "Fennelia/Cartography/Brushes/Tile/Random")]

@@ -58,8 +58,9 @@ namespace Fennelia.Cartography.Internal.TileBrushes {
         }
 
         /// <summary>
-        /// Example: a chunk at (32,0) of size 16 maps tile (40,0) to (128,0). The divide and
-        /// multiply reduce to (tile - origin) * 16.
+        /// Takes a world position without lean. Example: on a square map a chunk at (32,0) of size
+        /// 16 maps the tile at world x 40, z 0 to (128,0). The divide and multiply reduce to
+        /// (position - origin) * 16, the origin being the chunk's first tile.
         /// </summary>
         private int2 TileToCanvas(float3 tile) {
             var x = tile.x;

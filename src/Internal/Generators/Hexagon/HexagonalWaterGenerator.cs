@@ -224,8 +224,11 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             
             // Each strip and corner is drawn once, by the highest ranked of the cells sharing it
             // (see Rank); among equals the owner draws it as on land (strips NE, E and SE, corners
-            // NE and E), and of two equals at a corner the one that has the other as its neighbour in this direction.
-            int rank = Rank(center), rank1 = Rank(neighbour), rank2 = Rank(neighbourNext);
+            // NE and E), and of two equals at a corner the one that has the other as its
+            // neighbour in this direction.
+            int rank = Rank(center);
+            int rank1 = Rank(neighbour);
+            int rank2 = Rank(neighbourNext);
             if (rank > rank1 || (rank == rank1 && direction <= HexDirection.SE))
             {
                 AddQuad(v2, v4, v5, v3);

@@ -1,11 +1,14 @@
 using UnityEngine;
 
-/// <summary>
-/// A corner handed to TiledMeshGenerator: its position, texture index and occlusion alpha.
-/// </summary>
-public struct Vertice
+namespace Fennelia.Cartography.Internal.Generators.Square
 {
-    public Vector3 Position;
-    public int Texture;
-    public float Alpha;
+    /// <summary>
+    /// A corner handed to TiledMeshGenerator: its position, texture index and occlusion alpha.
+    /// </summary>
+    public struct Vertice
+    {
+        public Vector3 Position;
+        public int Texture;
+        public float Alpha;
+    }
 }
