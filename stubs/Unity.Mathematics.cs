@@ -1,7 +1,6 @@
 // Stands in for Unity's assembly Unity.Mathematics, because Unity can't be had here.
 // Only the members that the package, the example and the tests call. A working replacement: the same contracts
-// (ranges, continuity, determinism), not the same values; noise.snoise is a simplex noise of its own and
-// Random a 32-bit xorshift whose NextFloat keeps 24 bits.
+// (ranges, continuity, determinism), not the same values.
 using System;
 using UnityEngine;
 

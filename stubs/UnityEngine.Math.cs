@@ -1,6 +1,7 @@
 // Stands in for the value maths of Unity's assembly UnityEngine.CoreModule (vectors, rotations, matrices,
 // colours, rects, bounds, planes, rays, Mathf, Random), because Unity can't be had here.
-// Only the members the package calls; the behaviour is computed as the real one computes it.
+// Only the members that the package, the example and the tests call. A working replacement: the same contracts
+// (ranges, continuity, determinism), not always the same values.
 using System;
 using System.Globalization;
 
