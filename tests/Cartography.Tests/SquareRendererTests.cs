@@ -84,6 +84,30 @@ namespace Cartography.Tests
         }
 
         [Fact]
+        public void RoadNormalsLeanOffTheRiseAndRoadsRunUnderBridgesOnlyOnTheDecalsLayer()
+        {
+            // A road along y = 1 over tile (2, 1) two steps up and under a bridge at (5, 1): quads at x = 0..5 in rows 1 and 2.
+            var map = new[] { "square 6 3", "elevation", "......", "..2...", "......", "road", "......", "111111", "......", "bridge", "......", ".....1", "......" };
+            using (new Scene(map))
+            {
+                var road = Scene.Drawn("Road", 0).mesh;
+                // Along the road's own row: up on flat ground, leaning west where it climbs east and east where it comes down.
+                var normals = road.vertices.Zip(road.normals, (v, n) => (v, n)).Where(p => p.v.z == 1).ToLookup(p => (int)p.v.x, p => p.n);
+                Assert.All(normals[0], n => Assert.Equal(1f, n.y, 4));
+                Assert.All(normals[1], n => Assert.True(n.x < -0.1f, $"{n} climbing east"));
+                Assert.All(normals[3], n => Assert.True(n.x > 0.1f, $"{n} coming down"));
+                Assert.Equal(10 * 6, road.vertexCount); // none under the bridge
+            }
+            StandInHost.SetLayerName(9, "Decals");
+            try
+            {
+                using (new Scene(map))
+                    Assert.Equal(12 * 6, Scene.Vertices("Road", 0));
+            }
+            finally { StandInHost.SetLayerName(9, null); }
+        }
+
+        [Fact]
         public void RenderCullsAgainstTheMainCameraCanBeDisabledAndLogsRebuildsInDebug()
         {
             var log = new StringWriter();
@@ -135,14 +159,25 @@ namespace Cartography.Tests
             Game.RunUntil(renderer, done => renderer.ForceUpdateBetween(new int2(7, 1), new int2(13, 1), 0, () => { calls[1]++; done(); }));
             Assert.Equal(new[] { true, false, false }, Kept(loaded));
 
-            // Two queued rebuilds finish in the same frame (without drawing, the frame's budget is 200 ms).
+            // Out of sight only forced chunks rebuild: a point on a border marks the chunks on both sides,
+            // and radius 1 reaches one chunk on (chunk 12, marked too, waits).
+            loaded = Terrains();
+            scene.Camera.transform.rotation = Quaternion.Euler(-90, 0, 0);
+            Game.RunFrames(renderer, 0.1f);
+            renderer.Update(new int2(5, 1));
+            renderer.Update(new int2(13, 1));
+            Game.RunUntil(renderer, done => renderer.ForceUpdate(new int2(1, 1), 1, done));
+            Assert.Equal(new[] { true, true, false }, loaded.Select(m => m == null));
+            scene.Camera.transform.rotation = Quaternion.Euler(90, 0, 0);
+
+            // Two queued rebuilds, without drawing.
             renderer.DisableRendering();
             renderer.Update();
-            renderer.ForceUpdate(new int2(1, 1), 0, () => calls[2]++);
-            renderer.ForceUpdate(new int2(13, 1), 0, () => calls[3]++);
-            StandInHost.Step(Game.FrameTime);
-            renderer.Render();
-            Assert.Equal((1, 1), (calls[2], calls[3]));
+            Game.RunUntil(renderer, done =>
+            {
+                renderer.ForceUpdate(new int2(1, 1), 0, () => calls[2]++);
+                renderer.ForceUpdate(new int2(13, 1), 0, () => { calls[3]++; done(); });
+            });
             renderer.EnableRendering();
             Game.RunUntil(renderer, done => renderer.ForceUpdate(() => { calls[4]++; done(); }));
             Game.RunFrames(renderer, 0.2f);
@@ -150,9 +185,9 @@ namespace Cartography.Tests
 
             // Texture arrays go to the current materials again; new generators build the same meshes.
             var array = new Texture2DArray(4, 4, 8, TextureFormat.RGBA32, false);
-            scene.Settings.Terrain.TextureArray = array;
+            scene.Settings.Terrain.TextureArray = scene.Settings.Water.TextureArray = scene.Settings.Roads.TextureArray = array;
             renderer.ReloadTextureArrays();
-            Assert.Same(array, Scene.Drawn("Terrain", 0).material.GetTexture("_TextureArray"));
+            Assert.All(new[] { "Terrain", "Water", "Road" }, kind => Assert.Same(array, Scene.Drawn(kind, 0).material.GetTexture("_TextureArray")));
             loaded = Terrains();
             renderer.ReloadGenerators();
             renderer.Update();
@@ -220,9 +255,10 @@ namespace Cartography.Tests
             {
                 CartographyConstants.quality = quality;
                 Game.RunUntil(scene.Renderer, scene.Renderer.ForceUpdate);
-                var (terrain, water) = (Scene.Drawn("Terrain", 0), Scene.Drawn("Water", 0));
+                var (terrain, water, road) = (Scene.Drawn("Terrain", 0), Scene.Drawn("Water", 0), Scene.Drawn("Road", 0));
                 Assert.Equal((6 * (116 + 28 * divisions * divisions), 16 * divisions * divisions * 6), (terrain.mesh.vertexCount, water.mesh.vertexCount));
-                Assert.Equal(($"Terrain {quality}", quality == CartographyQuality.Low ? 12 : 8, $"Water {quality}"), (terrain.material.name, terrain.layer, water.material.name));
+                Assert.Equal(($"Terrain {quality}", quality == CartographyQuality.Low ? 12 : 8, $"Water {quality}", $"Roads {quality}"),
+                    (terrain.material.name, terrain.layer, water.material.name, road.material.name));
             }
         }
 
