@@ -46,7 +46,7 @@ namespace Cartography.Tests
                     Assert.True(Near(world, c.PointToWorld((float2)p)));
                     Assert.True(Near(world, c.ApplyLean(flat)));
                     Assert.Equal(c.GetElevationAt(p) * step, flat.y, 4);
-                    Assert.Equal(lean && flat.y != 0, world.z != flat.z);
+                    Assert.Equal(flat.z + (lean ? c.GetElevationAt(p) * step / 2 : 0), world.z, 4); // half its height north
                     // Off-centre positions stay on the tile; half a tile east is the east neighbour.
                     Assert.Equal(p, c.WorldToPoint(world + new float3(0.3f, 0, -0.3f)));
                     Assert.Equal(p, c.WorldToPoint(world + new float3(-0.3f, 0, 0.3f)));

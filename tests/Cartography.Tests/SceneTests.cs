@@ -98,14 +98,14 @@ namespace Cartography.Tests
             {
                 CurvedWorld.Update(Curve(true, 2));
                 bent.transform.position = new Vector3(1, 1, 5);
-                bent.AddComponent<CurvedWorldTranslatorBehavior>();
+                bent.AddComponent<CurvedWorldTranslatorBehavior>().Offset = 0.25f;
                 Assert.Equal(new Vector3(1, 0.5f, 5), bent.transform.position);
                 Step(1.5f);
                 CurvedWorld.Update(Curve(true, 4));
-                Assert.Equal(new Vector3(1, 0, 5), bent.transform.position);
+                Assert.Equal(new Vector3(1, 0.25f, 5), bent.transform.position); // dropped 1, then lifted by its offset
 
                 CurvedWorld.Update(Curve(false, 2));
-                Assert.Equal(new Vector3(1, 1, 5), bent.transform.position);
+                Assert.Equal(new Vector3(1, 1.25f, 5), bent.transform.position);
 
                 flat.transform.position = new Vector3(2, 3, 8);
                 flat.AddComponent<CurvedWorldTranslatorBehavior>().Offset = 0.5f;
