@@ -24,9 +24,11 @@ namespace Cartography.Tests
             public readonly MapProvider Provider;
             public readonly CartographyConverter Converter;
             public readonly CartographyRenderer Renderer;
-            public Scene(string[] map, params (string key, TileBrush brush)[] brushes)
+            public Scene(string[] map, params (string key, TileBrush brush)[] brushes) : this(new MapProvider(map), brushes) { }
+
+            public Scene(MapProvider provider, params (string key, TileBrush brush)[] brushes)
             {
-                Provider = new MapProvider(map);
+                Provider = provider;
                 foreach (var group in brushes.GroupBy(b => b.key))
                     Provider.TileBrushes[group.Key] = group.Select(b => b.brush).ToArray();
                 var settings = Game.CreateSettings(Provider.Type);
@@ -74,9 +76,10 @@ namespace Cartography.Tests
             return brush;
         }
 
-        private static Mesh Quad(string name = "Quad") => new Mesh
+        // A quad 0.1 deep and width wide, centred at (x, 0, z).
+        private static Mesh Quad(string name = "Quad", float width = 0.1f, float x = 0, float z = 0) => new Mesh
         {
-            name = name, vertices = new Vector3[] { new(-0.05f, 0, -0.05f), new(-0.05f, 0, 0.05f), new(0.05f, 0, 0.05f), new(0.05f, 0, -0.05f) },
+            name = name, vertices = new Vector3[] { new(x - width / 2, 0, z - 0.05f), new(x - width / 2, 0, z + 0.05f), new(x + width / 2, 0, z + 0.05f), new(x + width / 2, 0, z - 0.05f) },
             triangles = new[] { 0, 1, 2, 0, 2, 3 }, colors = Enumerable.Repeat(Color.white, 4).ToArray(),
         };
 
@@ -97,15 +100,17 @@ namespace Cartography.Tests
             var sizes = new object[] { "_small", Weights(0.1f), "_medium", Weights(0.3f), "_large", Weights(0.5f), "_huge", Weights(0.7f) };
             var flat = AnimationCurve.Linear(0, 0.1f, 1, 0.1f);
             var variants = Array.CreateInstance(typeof(WallsMeshBrush).GetNestedType("Variant", BindingFlags.NonPublic), 1);
-            var pair = Nested<WallsMeshBrush>("VariantPair", "model", Quad(), "decals", Quad());
-            variants.SetValue(Nested<WallsMeshBrush>("Variant", "towerFront", pair, "towerBack", pair, "north", pair, "south", pair, "west", pair, "east", pair), 0);
+            // Each wall piece lies toward its own side of the tile.
+            object Pair(float x, float z) => Nested<WallsMeshBrush>("VariantPair", "model", Quad(x: x, z: z), "decals", Quad(x: x, z: z));
+            variants.SetValue(Nested<WallsMeshBrush>("Variant", "towerFront", Pair(0, 0), "towerBack", Pair(0, 0.1f), "north", Pair(0, 0.3f), "south", Pair(0, -0.3f),
+                "west", Pair(-0.3f, 0), "east", Pair(0.3f, 0)), 0);
             var edge = ScriptableObject.CreateInstance<TileEdgeBrushSettingsObject>();
             edge.settings = Loaded(new TileEdgeBrushSettings { edgeFillChange = 1, edgeMod = 1 });
             object Side() => Nested<WaterfallTileBrush>("Settings", "prefabs", new[] { Prefab("Waterfall") });
             var lod = Set(new LodSettings(), "_modifier", new TileBrush.Modifier { scale = 1, amount = 1 }, "_brushes", new TileBrush[] { kind == "Lod" ? Make("StrictRandom") : null });
             return kind switch
             {
-                "LineSize" => Asset<LineSizeTileBrush>(kind, "_sizes", new[] { 1, 2, 3 }.Select(size => new LineSizeTileBrush.SizeMesh { Size = size, Meshes = new[] { Quad() } }).ToArray()),
+                "LineSize" => Asset<LineSizeTileBrush>(kind, "_sizes", new[] { 1, 2, 3 }.Select(size => new LineSizeTileBrush.SizeMesh { Size = size, Meshes = new[] { Quad(width: 0.1f * size) } }).ToArray()),
                 "RandomMeshType" => Asset<RandomMeshTypeBrush>(kind, "_arid", Weights(), "_water", Weights(), "_dry", Weights(), "_temperate", Weights(), "_wet", Weights()),
                 "RandomMesh" => Asset<RandomMeshBrush>(kind, "_count", new int2(2, 4), "_meshes", Weights(), "_randomness", new TileRandomness { randomness = 0.9f }),
                 "StrictRandom" => Asset<StrictRandomMeshBrush>(kind, "_meshes", new[] { Quad(), Quad(), Quad() }, "_randomness", 0.5f),
@@ -118,7 +123,7 @@ namespace Cartography.Tests
                 "Waterfall" => Asset<WaterfallTileBrush>(kind, "_north", Side(), "_east", Side(), "_west", Side(), "_south", Side()),
                 "Wang" => Asset<WangBrush>(kind, "_containers", Enumerable.Range(1, 15).Select(code => new WangBrush.PrefabContainer { prefabs = new[] { Prefab($"Wang {code}") } }).ToArray()),
                 "Prefab" => Asset<PrefabTileBrush>(kind, "_prefabs", new[] { Prefab("Banner") }, "_count", new int2(1, 3), "_positionRandomness", new TileRandomness { randomness = 0.9f }),
-                "Lid" => Asset<LidTileBrush>(kind, "_material", Brush, "_shortMeshes", new[] { Quad() }, "_tallMeshes", new[] { Quad() }),
+                "Lid" => Asset<LidTileBrush>(kind, "_material", Brush, "_shortMeshes", new[] { Quad() }, "_tallMeshes", new[] { Quad(width: 0.2f) }),
                 _ => Asset<PlayableAreaLodBrush>(kind, "_inside", lod, "_near", lod, "_far", lod, "_distance", 2f),
             };
         }
@@ -173,6 +178,29 @@ namespace Cartography.Tests
             Assert.DoesNotContain(StandInHost.GameObjects, g => g.name.StartsWith("TileBrush"));
         }
 
+        // A game's provider that refuses brushes on tile (0, 0) and shifts every tile's seed one tile east.
+        private sealed class Refusing : MapProvider, ICartographyVisualProvider
+        {
+            public Refusing(string[] map) : base(map) { }
+            bool ICartographyProvider.GetAllowBrushes(int index) => index != 0;
+            int2 ICartographyProvider.GetSeedOffset() => new int2(1, 0);
+        }
+
+        [Fact]
+        public void ProviderRefusesBrushesButEffectsAndShiftsTheSeeds()
+        {
+            var map = Square(3, 1, "effect 1..", "decoration 111");
+            (string, TileBrush)[] Probes() => new[] { ("effect:1", (TileBrush)Asset<Probe>("effect:1")), ("decoration:1", Asset<Probe>("decoration:1")) };
+            Probe.Log.Clear();
+            using (new Scene(map, Probes())) { }
+            var plain = Probe.Log.ToList();
+            Probe.Log.Clear();
+            using (new Scene(new Refusing(map), Probes())) { }
+            // Tile (0, 0) draws its effect only; tile (1, 0) draws what tile (2, 0) drew unshifted.
+            Assert.Equal(new[] { "effect:1 at int2(0, 0)", "decoration:1 at int2(1, 0)", "decoration:1 at int2(2, 0)" }, Probe.Log.Select(l => l.Split(" random ")[0]));
+            Assert.Equal(plain[3].Split(" random ")[1], Probe.Log[1].Split(" random ")[1]);
+        }
+
         private class Probe : TileBrush, IPrefabTileBrush
         {
             public static readonly List<string> Log = new();
@@ -209,6 +237,29 @@ namespace Cartography.Tests
             });
             using var scene = new Scene(Square(3, 3, block, "standalonedecoration ... .1. ..."), ("standalonedecoration:1", probe));
             Assert.Equal((weight, passage, edge), probe.Last);
+        }
+
+        [Fact]
+        public void LineSizeWallsAndLidsFollowTheirOwnRules()
+        {
+            // Six mountain tiles in one chunk take pieces (as wide as their size) that together span them, some wider than one.
+            using (new Scene(Square(8, 3, "decoration ........ 111111.. ........"), ("decoration:1", Make("LineSize"))))
+            {
+                var mesh = Graphics.DrawnMeshes.First(d => d.mesh.name == "Tiled Brush (LineSize)").mesh;
+                var sizes = mesh.vertices.Select((v, i) => (v, i)).GroupBy(p => p.i / 4).Select(g => (int)MathF.Round((g.Max(p => p.v.x) - g.Min(p => p.v.x)) * 10)).ToArray();
+                Assert.Equal(6, sizes.Sum());
+                Assert.Contains(sizes, size => size > 1);
+            }
+            // A wall of three tiles: a tower (mesh, decal, prefab) at each end only, each piece toward its joined neighbour.
+            using (var scene = new Scene(Square(5, 3, "decoration ..... .111. ....."), ("decoration:1", Make("Walls"))))
+                Assert.Equal(new[] { 1, 1, 1, 1.3f, 1.3f, 1.7f, 1.7f, 2.3f, 2.3f, 2.7f, 2.7f, 3, 3, 3 }, Output(scene, "Walls").Select(p => MathF.Round(p.x, 1)).OrderBy(x => x));
+            // A lid is short (0.1 wide) on the ground and tall (0.2) on a raised tile.
+            using (new Scene(Square(2, 1, "elevation .2", "customtype 11"), ("customtype:1", Make("Lid"))))
+            {
+                var lids = StandInHost.GameObjects.Where(g => g.GetComponent<MeshFilter>() != null).OrderBy(g => g.transform.position.x)
+                    .Select(g => g.GetComponent<MeshFilter>().mesh.vertices).Select(v => MathF.Round(v.Max(p => p.x) - v.Min(p => p.x), 2));
+                Assert.Equal(new[] { 0.1f, 0.2f }, lids);
+            }
         }
 
         // A forest over a raised road: no tree within the road's width, trees beside it.
