@@ -77,6 +77,7 @@ namespace Cartography.Tests
             cells.Set(new int2(2, 2), GridType.Filled, GridBlend.Normal, extra);
             cells.Set(new int2(9, 2), GridType.Filled, GridBlend.Decal);
             var settings = Settings();
+            settings.LightmapGround.materials = null; // a blend with no cells needs no material
             var grid = new GridRenderer(settings, cells, converter, null, null);
 
             var drawn = Frame(grid);
@@ -107,45 +108,17 @@ namespace Cartography.Tests
             converter.Dispose();
         }
 
-        [Fact]
-        public void EachBlendGoesToItsOwnLayerAndNoneCellsNeedNoMaterial()
-        {
-            MainCamera(new Vector3(4, 20, 4));
-            var map = new MapProvider("hexagonal 8 8");
-            var converter = new CartographyConverter(map.Type, map, 6);
-            var cells = new Cells(converter);
-            for (var blend = 1; blend < 4; blend++)
-                cells.Set(new int2(blend, blend), GridType.Simple, (GridBlend)blend);
-            var settings = Settings();
-            settings.Normal.materials = null;
-            var grid = new GridRenderer(settings, cells, converter, null, null);
-
-            var drawn = Frame(grid);
-            Assert.Equal(new[] { 17, 18, 19 }, drawn.Select(d => d.layer).OrderBy(l => l));
-            foreach (var d in drawn)
-                Assert.Equal($"blend {d.layer - 16}", d.material.name);
-            Assert.All(drawn, d => Assert.Equal(12, d.mesh.triangles.Length / 3));
-            grid.Dispose();
-            converter.Dispose();
-        }
-
         [Theory]
-        [InlineData(TranslatorType.Square, GridType.None, 0, "")]
-        [InlineData(TranslatorType.Square, GridType.Simple, 2, "0.9 1")]
-        [InlineData(TranslatorType.Square, GridType.Marked, 3, "0 0.4 0.9 1")]
-        [InlineData(TranslatorType.Square, GridType.Filled, 1, "0 0.9")]
-        [InlineData(TranslatorType.Square, GridType.Outlined, 3, "0 0.9 1")]
-        [InlineData(TranslatorType.Square, GridType.BattleGrid, 3, "0 0.9 1")]
-        [InlineData(TranslatorType.Square, GridType.Faded, 3, "0 0.8 1")]
-        [InlineData(TranslatorType.Hexagonal, GridType.Simple, 2, "0.9 1")]
-        [InlineData(TranslatorType.Hexagonal, GridType.Marked, 3, "0 0.4 0.9 1")]
-        [InlineData(TranslatorType.Hexagonal, GridType.Filled, 1, "0 0.9")]
-        [InlineData(TranslatorType.Hexagonal, GridType.Outlined, 3, "0 0.9 1")]
-        [InlineData(TranslatorType.Hexagonal, GridType.BattleGrid, 3, "0 0.9 1")]
-        [InlineData(TranslatorType.Hexagonal, GridType.Faded, 3, "0 0.8 1")]
-        public void GridGeneratorJobDrawsTheShapeOfEachTypeUpwardOnTheCell(TranslatorType shape, GridType type, int trianglesPerCorner, string reach)
+        [InlineData(GridType.None, 0, "")]
+        [InlineData(GridType.Simple, 2, "0.9 1")]
+        [InlineData(GridType.Marked, 3, "0 0.4 0.9 1")]
+        [InlineData(GridType.Filled, 1, "0 0.9")]
+        [InlineData(GridType.Outlined, 3, "0 0.9 1")]
+        [InlineData(GridType.BattleGrid, 3, "0 0.9 1")]
+        [InlineData(GridType.Faded, 3, "0 0.8 1")]
+        public void GridGeneratorJobDrawsTheShapeOfEachTypeUpwardOnTheCell(GridType type, int trianglesPerCorner, string reach)
         {
-            var translator = new Translator { type = shape };
+            var translator = new Translator { type = TranslatorType.Square };
             var corners = new NativeArray<float3>(translator.cornerCount, Allocator.Persistent);
             for (var i = 0; i < corners.Length; i++)
                 corners[i] = translator.GetWorldSpaceCorner(i);

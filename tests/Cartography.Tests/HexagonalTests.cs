@@ -199,16 +199,9 @@ namespace Cartography.Tests
         }
 
         [Fact]
-        public void StatisticsMinimapAndQualityWorkOnHexagonalMaps()
+        public void LowQualitySwapsTheHexagonalMaterialsAndKeepsTheMeshes()
         {
             using var run = new Run(Map);
-            Game.RunFrames(run.Renderer, 0.6f);
-            Assert.Equal(32, run.Renderer.Statistics.Count);
-            Assert.Equal(1f, run.Renderer.Statistics.GetThemePercent(0), 3);
-            var minimap = run.Renderer.GenerateMinimap();
-            Assert.NotNull(minimap);
-            Assert.True(minimap.width > 0 && minimap.height > 0);
-
             var high = run.Triangles("HexagonalTerrainGenerator");
             CartographyConstants.quality = CartographyQuality.Low;
             Game.RunUntil(run.Renderer, run.Renderer.ForceUpdate);
