@@ -137,7 +137,7 @@ namespace Fennelia.Cartography.Grid
 					int2      localPos  = new int2(x, y);
 					int2      globalPos = chunk.LocalToGlobal(localPos);
 					GridEntry entry     = _provider.GetGrid(globalPos);
-					if (entry.point.Blend != _blend || entry.point.Type == GridType.None)
+					if (entry.point.Blend != _blend)
 						continue;
 				
 					// A cell with no material falls back to the first material of this blend; that
@@ -147,8 +147,6 @@ namespace Fennelia.Cartography.Grid
 				
 				foreach (KeyValuePair<Material, NativeList<GridPoint>> item in _materialGrid)
 				{
-					if (item.Value.Length == 0)
-						continue;
 					// The single native mesh is reused for every material, so it is cleared before
 					// each job and copied out with ToMesh before the next one.
 					_nativeMesh.Clear();
