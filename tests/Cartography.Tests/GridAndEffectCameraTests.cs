@@ -53,7 +53,8 @@ namespace Cartography.Tests
         {
             StandInHost.Step(1f / 60f);
             grid.Render();
-            return Graphics.DrawnMeshes.ToList();
+            // Chunks also draw empty meshes: one for their None cells and one per material seen in another chunk.
+            return Graphics.DrawnMeshes.Where(d => d.mesh.triangles.Length > 0).ToList();
         }
 
         // A frame's rebuild budget is one refresh: a slow refresh lets every chunk rebuild in the first frame.
