@@ -237,8 +237,7 @@ namespace Fennelia.Cartography.Common
         } 
         
         /// <summary>
-        /// Four vertices shared by two triangles, with both triangles using start and start + 1 and
-        /// the second ending at start + 3.
+        /// Four vertices shared by two triangles, split along the v1-v3 diagonal.
         /// </summary>
         public static void AddSimpleQuad(this NativeMesh mesh, float3 v1, float3 v2, float3 v3, float3 v4, Color color)
         {
@@ -253,7 +252,7 @@ namespace Fennelia.Cartography.Common
             mesh.Triangles.Add(start + 2);
             
             mesh.Triangles.Add(ref start);
-            mesh.Triangles.Add(start + 1);
+            mesh.Triangles.Add(start + 2);
             mesh.Triangles.Add(start + 3);
             
             mesh.Colors.Add(ref color);

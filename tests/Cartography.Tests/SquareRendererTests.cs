@@ -387,5 +387,17 @@ namespace Cartography.Tests
             Assert.Equal((6, 6, score % 8 * 0.125f, score / 8 * 0.25f), (output[0], output[1], mesh.Uv1[0].x, mesh.Uv1[0].y));
             mesh.Dispose();
         }
+
+        [Fact]
+        public void SimpleQuadCoversItsSquareAndToMeshTakesTheWantedVertexCount()
+        {
+            // Four shared corners, six indices: the second triangle covers the v3-v4 half.
+            var mesh = new NativeMesh(4, Allocator.Persistent);
+            mesh.AddSimpleQuad(new float3(0, 0, 0), new float3(0, 0, 1), new float3(1, 0, 1), new float3(1, 0, 0), Color.black);
+            var m = mesh.ToMesh(30, mesh.vertexCount, mesh.triangleCount);
+            Assert.Equal(4, m.vertexCount);
+            Assert.Equal(new[] { 0, 1, 2, 0, 2, 3 }, m.triangles);
+            mesh.Dispose();
+        }
     }
 }
