@@ -81,6 +81,12 @@ namespace Cartography.Tests
             var (terrain, water, road) = (Scene.Drawn("Terrain", 0), Scene.Drawn("Water", 6), Scene.Drawn("Road", 6));
             Assert.Equal(("Terrain High", 8, 800), (terrain.material.name, terrain.layer, terrain.mesh.triangles.Length / 3));
             Assert.Equal(("Water High", 4, "Roads High", 9), (water.material.name, water.layer, road.material.name, road.layer));
+            // Each road quad's centre texture is its tile's road texture, theme 0's first, even on a tile without road.
+            const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var roads = typeof(CartographyRenderer).GetField("_roadGenerator", hidden).GetValue(scene.Renderer);
+            var mesh = (NativeMesh)typeof(SquareRoadGenerator).GetField("_nativeMesh", hidden).GetValue(roads);
+            Assert.NotEmpty(mesh.Uv2);
+            Assert.All(mesh.Uv2, uv => Assert.Equal(0f, uv.z));
         }
 
         [Fact]
