@@ -329,6 +329,8 @@ namespace Cartography.Tests
                 var tile = utils.GetTile(point);
                 Vertice C(float dx, float dz) => new Vertice { Position = (Vector3)tile.position + new Vector3(dx, 0, dz), Texture = utils.GetTextureSet(tile).Terrain, Alpha = 0.5f };
                 tiled.AddQuad(C(-0.5f, -0.5f), C(-0.5f, 0.5f), C(0.5f, 0.5f), C(0.5f, -0.5f), false, Vector3.up, Vector3.up, Vector3.up, Vector3.up);
+                // A vertex on the tile's raised centre has the tile's edge points.
+                Assert.Equal((utils.GetXPosition(tile), utils.GetYPosition(tile)), (utils.GetXPosition(C(0, 0)), utils.GetYPosition(C(0, 0))));
             }
             var tiles = tiled.Generate();
             Assert.Equal((12, 4, new Color(1, 0, 0, 0.5f)), (tiles.vertexCount, tiles.triangles.Length / 3, tiles.colors[0]));

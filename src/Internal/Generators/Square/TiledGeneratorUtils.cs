@@ -169,8 +169,8 @@ namespace Fennelia.Cartography.Internal.Generators.Square
 
         public Vector2 GetXPosition(Vertice v)
         {
-            // Vertice positions are 2D here, so the y component is used as the map z axis.
-            return new Vector2(v.Position.x + 0.5f, v.Position.y);
+            // Vertice positions are 3D like tile positions, so z is the map's depth axis.
+            return new Vector2(v.Position.x + 0.5f, v.Position.z);
         }
 
         public Vector2 GetYPosition(Tile tile)
@@ -180,7 +180,7 @@ namespace Fennelia.Cartography.Internal.Generators.Square
 
         public Vector2 GetYPosition(Vertice v)
         {
-            return new Vector2(v.Position.x, v.Position.y + 0.5f);
+            return new Vector2(v.Position.x, v.Position.z + 0.5f);
         }
 
         public TextureSet GetTextureSet(Tile tile)
