@@ -734,7 +734,7 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
 
         private bool IsMedium(TerrainPointContainer container)
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < 6; i++)
             {
                 if (math.abs(container.center.elevation - container.GetNeighbour(i).elevation) > 1) return false;
             }

@@ -35,9 +35,8 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             }
 
             type = Type.Tall;
-            // Only neighbours 0 to 4 are checked here; any one of them that is a single step away
-            // makes the wall short.
-            for (int i = 0; i < 5; i++)
+            // Any of the six neighbours that is a single step away makes the wall short.
+            for (int i = 0; i < 6; i++)
             {
                 if (Mathf.Abs(center.elevation - container.GetNeighbour(i).elevation) == 1)
                 {
