@@ -202,16 +202,13 @@ namespace Fennelia.Cartography.Internal.Generators.Square
         {
             //This is a slim noise implementation for roads to differenciate it from terrain noise
 
+            // snoise returns values in -1 to 1, so the offset is already centred on the tile.
             var n1 = noise.snoise(new float2(v.x, v.z) * noiseFrequency);
-            // snoise returns values in -1 to 1, so subtracting 0.5 shifts the offset off centre
-            // rather than centring it.
-            n1 -= 0.5f;
             n1 *= noiseStrength;
             
             // The shifted sample point decorrelates the z offset from the x offset; y is left as
             // it is.
             var n2 = noise.snoise(new float2(v.x + 8, v.z - 8) * noiseFrequency);
-            n2 -= 0.5f;
             n2 *= noiseStrength;
             
             v.x += n1;
