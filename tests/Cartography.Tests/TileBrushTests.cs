@@ -242,14 +242,21 @@ namespace Cartography.Tests
         [Fact]
         public void LineSizeWallsAndLidsFollowTheirOwnRules()
         {
-            // Six mountain tiles in one chunk take pieces (as wide as their size) that together span them, some wider than one.
-            using (new Scene(Square(8, 3, "decoration ........ 111111.. ........"), ("decoration:1", Make("LineSize"))))
-            {
-                var mesh = Graphics.DrawnMeshes.First(d => d.mesh.name == "Tiled Brush (LineSize)").mesh;
-                var sizes = mesh.vertices.Select((v, i) => (v, i)).GroupBy(p => p.i / 4).Select(g => (int)MathF.Round((g.Max(p => p.v.x) - g.Min(p => p.v.x)) * 10)).ToArray();
-                Assert.Equal(6, sizes.Sum());
-                Assert.Contains(sizes, size => size > 1);
-            }
+            // Six mountain tiles in one chunk take pieces (as wide as their size) that together span them, some wider than one
+            // when the brush has more than one size.
+            foreach (var kinds in new[] { new[] { 1, 2, 3 }, new[] { 1, 2 }, new[] { 1 } })
+                using (new Scene(Square(8, 3, "decoration ........ 111111.. ........"), ("decoration:1", (TileBrush)Set(Make("LineSize"), "_sizes",
+                    kinds.Select(size => new LineSizeTileBrush.SizeMesh { Size = size, Meshes = new[] { Quad(width: 0.1f * size) } }).ToArray()))))
+                {
+                    var mesh = Graphics.DrawnMeshes.First(d => d.mesh.name == "Tiled Brush (LineSize)").mesh;
+                    var sizes = mesh.vertices.Select((v, i) => (v, i)).GroupBy(p => p.i / 4).Select(g => (int)MathF.Round((g.Max(p => p.v.x) - g.Min(p => p.v.x)) * 10)).ToArray();
+                    Assert.Equal(6, sizes.Sum());
+                    Assert.Equal(kinds.Length > 1, sizes.Any(size => size > 1));
+                }
+            // A mountain beside a lake of its own elevation (0 or 1) is pulled in on that side as beside a lower tile.
+            foreach (var elevation in "01")
+                using (var scene = new Scene(Square(3, 1, "elevation " + new string(elevation, 3), "decoration .1.", "water ..1"), ("decoration:1", (TileBrush)Set(Make("LineSize"), "_randomness", 0f))))
+                    Assert.Equal(0.67f, Output(scene, "LineSize").Single().x, 3);
             // A wall of three tiles: a tower (mesh, decal, prefab) at each end only, each piece toward its joined neighbour.
             using (var scene = new Scene(Square(5, 3, "decoration ..... .111. ....."), ("decoration:1", Make("Walls"))))
                 Assert.Equal(new[] { 1, 1, 1, 1.3f, 1.3f, 1.7f, 1.7f, 2.3f, 2.3f, 2.7f, 2.7f, 3, 3, 3 }, Output(scene, "Walls").Select(p => MathF.Round(p.x, 1)).OrderBy(x => x));
@@ -283,6 +290,15 @@ namespace Cartography.Tests
             scene.Converter.SetAreaOfInterest(new RectInt(2, 2, 4, 4));
             float Pick(int x, int y) => lod.GetBrush(scene.Renderer.GetTile(new int2(x, y)), scene.Converter).modifier.amount;
             Assert.Equal(new float[] { 1, 2, 2, 2, 3 }, new[] { Pick(3, 3), Pick(11, 0), Pick(3, 6), Pick(3, 7), Pick(3, 8) });
+            // A LOD brush that picks no set for a tile draws nothing there; the tile's other brushes still draw.
+            Probe.Log.Clear();
+            using (new Scene(Square(2, 1, "type 11"), ("type:1", Asset<NoLod>("No LOD")), ("type:1", Asset<Probe>("type:1"))))
+                Assert.Equal(2, Probe.Log.Count);
+        }
+
+        private class NoLod : TileBrush, IPlayableAreaLodBrush
+        {
+            public ILodSettings GetBrush(Tile tile, ICartographyConverter converter) => null;
         }
 
         [Fact]

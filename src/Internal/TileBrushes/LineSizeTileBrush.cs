@@ -164,8 +164,8 @@ namespace Fennelia.Cartography.Internal.TileBrushes
             var minimum = validSizes[0];
             
             // Short runs of up to 5 tiles take end pieces no larger than the second smallest size,
-            // longer runs the third, so at least two or three sizes are needed.
-            var maxLeft = length <= 5 ? validSizes[1] : validSizes[2];
+            // longer runs the third; with fewer sizes the largest there is.
+            var maxLeft = validSizes[math.min(length <= 5 ? 1 : 2, validSizes.Count - 1)];
             var left = Random.Range(minimum, maxLeft + 1);
             var right = Random.Range(minimum, maxLeft + 1);
 

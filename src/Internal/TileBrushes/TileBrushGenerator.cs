@@ -250,8 +250,8 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                 {
                     if (typeBrushes[i] is IPlayableAreaLodBrush lodTileBrush)
                     {
-                        // Here a null LOD pick is not skipped as it is in Generate.
-                        typeBrushes.AddRange(lodTileBrush.GetBrush(tile, _converter).brushes);
+                        // A null LOD pick adds nothing, as Generate skips it.
+                        typeBrushes.AddRange(lodTileBrush.GetBrush(tile, _converter)?.brushes ?? new TileBrush[0]);
                     }
                 }
 
@@ -260,7 +260,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                 {
                     if (decorationBrush[i] is IPlayableAreaLodBrush lodTileBrush)
                     {
-                        decorationBrush.AddRange(lodTileBrush.GetBrush(tile, _converter).brushes);
+                        decorationBrush.AddRange(lodTileBrush.GetBrush(tile, _converter)?.brushes ?? new TileBrush[0]);
                     }
                 }
 
@@ -269,7 +269,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                 {
                     if (effectBrushes[i] is IPlayableAreaLodBrush lodTileBrush)
                     {
-                        effectBrushes.AddRange(lodTileBrush.GetBrush(tile, _converter).brushes);
+                        effectBrushes.AddRange(lodTileBrush.GetBrush(tile, _converter)?.brushes ?? new TileBrush[0]);
                     }
                 }
 
@@ -278,7 +278,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                 {
                     if (decorationBursh[i] is IPlayableAreaLodBrush lodTileBrush)
                     {
-                        decorationBursh.AddRange(lodTileBrush.GetBrush(tile, _converter).brushes);
+                        decorationBursh.AddRange(lodTileBrush.GetBrush(tile, _converter)?.brushes ?? new TileBrush[0]);
                     }
                 }
 
@@ -334,9 +334,9 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                 {
                     int2 point = new int2(x, y);
                     _lineValues[x] = _renderer.GetType(point) == brushData.Type;
-                    // Water tiles count as two elevation steps lower; a byte cast means elevation
-                    // 1 with water wraps to 255.
-                    _lineElevations[x] = (byte)(_renderer.GetElevation(point) - (_renderer.GetWater(point) > 0 ? 2 : 0));
+                    // Water tiles count as two elevation steps lower; every tile is raised by 2, so
+                    // water at elevation 0 or 1 stays lowest instead of wrapping the byte to 254.
+                    _lineElevations[x] = (byte)(_renderer.GetElevation(point) + (_renderer.GetWater(point) > 0 ? 0 : 2));
                 }
 
                 for (int j = 0; j < brushData.Brushes.Length; j++)
@@ -354,7 +354,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                 {
                     int2 point = new int2(x, y);
                     _lineValues[x] = _renderer.GetDecoration(point) == brushData.Type;
-                    _lineElevations[x] = (byte)(_renderer.GetElevation(point) - (_renderer.GetWater(point) > 0 ? 2 : 0));
+                    _lineElevations[x] = (byte)(_renderer.GetElevation(point) + (_renderer.GetWater(point) > 0 ? 0 : 2));
                 }
 
                 for (int j = 0; j < brushData.Brushes.Length; j++)
@@ -372,7 +372,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                 {
                     int2 point = new int2(x, y);
                     _lineValues[x] = _renderer.GetEffect(point) == brushData.Type;
-                    _lineElevations[x] = (byte)(_renderer.GetElevation(point) - (_renderer.GetWater(point) > 0 ? 2 : 0));
+                    _lineElevations[x] = (byte)(_renderer.GetElevation(point) + (_renderer.GetWater(point) > 0 ? 0 : 2));
                 }
 
                 for (int j = 0; j < brushData.Brushes.Length; j++)
@@ -390,7 +390,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                 {
                     int2 point = new int2(x, y);
                     _lineValues[x] = _renderer.GetStandaloneDecoration(point) == brushData.Type;
-                    _lineElevations[x] = (byte)(_renderer.GetElevation(point) - (_renderer.GetWater(point) > 0 ? 2 : 0));
+                    _lineElevations[x] = (byte)(_renderer.GetElevation(point) + (_renderer.GetWater(point) > 0 ? 0 : 2));
                 }
 
                 for (int j = 0; j < brushData.Brushes.Length; j++)
