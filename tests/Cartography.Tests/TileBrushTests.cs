@@ -260,6 +260,9 @@ namespace Cartography.Tests
             // A wall of three tiles: a tower (mesh, decal, prefab) at each end only, each piece toward its joined neighbour.
             using (var scene = new Scene(Square(5, 3, "decoration ..... .111. ....."), ("decoration:1", Make("Walls"))))
                 Assert.Equal(new[] { 1, 1, 1, 1.3f, 1.3f, 1.7f, 1.7f, 2.3f, 2.3f, 2.7f, 2.7f, 3, 3, 3 }, Output(scene, "Walls").Select(p => MathF.Round(p.x, 1)).OrderBy(x => x));
+            // A wall tile sunk between two raised ones joins neither, so it shows a tower as they do.
+            using (new Scene(Square(3, 5, "elevation ... .1. ... .1. ...", "decoration ... .1. .1. .1. ..."), ("decoration:1", Make("Walls"))))
+                Assert.Equal(3, StandInHost.GameObjects.Count(g => g.name == "Tower(Clone)"));
             // A lid is short (0.1 wide) on the ground and tall (0.2) on a raised tile.
             using (new Scene(Square(2, 1, "elevation .2", "customtype 11"), ("customtype:1", Make("Lid"))))
             {

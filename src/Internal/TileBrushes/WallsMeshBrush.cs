@@ -73,8 +73,8 @@ namespace Fennelia.Cartography.Internal.TileBrushes
             byte elevationRight = map.GetElevation(right);
 
             // A tower shows unless the wall runs straight through on an axis: it is hidden only
-            // when both opposite neighbours on each axis match at the same height as each other.
-            bool shouldShowTower = (!(tileAbove && tileBelow) || elevationAbove != elevationBelow) && (!(tileLeft && tileRight) || elevationLeft != elevationRight);
+            // when both opposite neighbours on an axis match at the tile's own height, so both join.
+            bool shouldShowTower = (!(tileAbove && tileBelow) || elevationAbove != tile.Elevation || elevationBelow != tile.Elevation) && (!(tileLeft && tileRight) || elevationLeft != tile.Elevation || elevationRight != tile.Elevation);
 
             if (tileAbove && elevationAbove == tile.Elevation)
             {
