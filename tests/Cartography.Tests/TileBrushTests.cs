@@ -227,6 +227,8 @@ namespace Cartography.Tests
         [Theory]
         [InlineData("type 121 111 111", 0.25f, false, false), InlineData("type 111 111 111", 0, false, false), InlineData("elevation ... .4. ...", 1, false, true)]
         [InlineData("decoration ..1 ... ...", 0, true, false), InlineData("decoration .11 ... ...", 0, false, false)]
+        // A bridge east of that centre, drawn after it, has no passage of its own.
+        [InlineData("decoration ..1 ... ... bridge ... ..1 ... standalonedecoration ... .11 ...", 0, false, false)]
         public void NeighbourWeights(string block, float weight, bool passage, bool edge)
         {
             var probe = Asset<WeightProbe>("Probe");
@@ -235,7 +237,7 @@ namespace Cartography.Tests
                 differentTypeMultiplier = 1, elevationBelowMultiplier = 1,
                 decorations = new[] { new WeightedTileBrushSettings.WeightEntry { Indexes = new byte[] { 1 } } },
             });
-            using var scene = new Scene(Square(3, 3, block, "standalonedecoration ... .1. ..."), ("standalonedecoration:1", probe));
+            using var scene = new Scene(Square(3, 3, "standalonedecoration ... .1. ...", block), ("standalonedecoration:1", probe));
             Assert.Equal((weight, passage, edge), probe.Last);
         }
 
@@ -281,6 +283,17 @@ namespace Cartography.Tests
             var pieces = Scene.Pieces("WeightedDistribution").Select(p => (Vector3)scene.Converter.RemoveLean(p)).ToArray();
             Assert.Contains(pieces, p => math.abs(p.z - 2) < 0.6f);
             Assert.DoesNotContain(pieces, p => math.abs(p.z - 2) < 0.24f);
+        }
+
+        // Below a weight threshold a tile draws as at weight 1, its count between the min curve and the max curve (at least 2 and 4).
+        [Fact]
+        public void WeightThresholdKeepsTheCountCurves()
+        {
+            var brush = Make("WeightedDistribution");
+            Set(Field(typeof(WeightedDistributionTileBrush), "_settings").GetValue(brush), "sameTypeMultiplier", 0f, "countDistributionMin", AnimationCurve.Linear(0, 6, 1, 6), "countDistributionMax", AnimationCurve.Linear(0, 12, 1, 12));
+            Set(brush, "_weightThreshold", 0.5f);
+            using var scene = new Scene(Square(1, 1, "customtype 1"), ("customtype:1", brush));
+            Assert.InRange(Scene.Pieces("WeightedDistribution").Length, 7, 12);
         }
 
         [Fact]

@@ -70,7 +70,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes {
 
                 if (weight >= 1.0f) {
                     min = Math.Max(2.0f, min);
-                    max = Math.Max(4.0f, min);
+                    max = Math.Max(4.0f, max);
                 }
             }
 
@@ -96,8 +96,8 @@ namespace Fennelia.Cartography.Internal.TileBrushes {
                 });
 
             // In threshold mode the noise is sampled once per tile and can reject the whole tile.
-            // Otherwise it is sampled per instance below. Inverted noise is negative and clamps to
-            // 0, so it passes only when the threshold is 0 or below.
+            // Otherwise it is sampled per instance below. The noise is signed around 0, so inverted
+            // noise passes where the plain noise is most negative.
             if (_weightThreshold > 0.0f && _useNoise) {
                 if (Mathf.Clamp01(_noiseGenerator.Sample(converter.PointToWorld(tile.Point, - 1)).x * (_invertNoise ? -1 : 1)) < _noiseThreshold) {
                     return;

@@ -173,7 +173,9 @@ namespace Fennelia.Cartography.Internal.TileBrushes
             NativeSlice<int2> neighbouringPoints = converter.AllNeighbouringPoints(tile.Point);
             float weightPercent = 0;
 
-            // Bridges skip weighting, so their weight starts from zero before the water factors.
+            // Bridges skip weighting, so their weight starts from zero before the water factors
+            // and they have no passages.
+            System.Array.Clear(_diagonalPassageIndex, 0, _diagonalPassageIndex.Length);
             if (_maximumWeight > 0 && tile.Bridge == 0)
             {
                 float maxWeight = 0;
