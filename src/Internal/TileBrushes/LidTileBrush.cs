@@ -62,7 +62,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                 uv = mesh.uv,
                 normals = mesh.normals,
                 
-                colors = Enumerable.Repeat(color, mesh.colors.Length).ToArray(),
+                colors = Enumerable.Repeat(color, mesh.vertexCount).ToArray(),
                 
                 tangents = mesh.tangents,
             };

@@ -127,9 +127,8 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                     }
                     else
                     {
-                        // This return ends the whole draw, so any neighbours not yet handled get
-                        // no meshes.
-                        return;
+                        // Only this point is skipped; the neighbours not yet handled still draw.
+                        continue;
                     }
                 }
                 
