@@ -176,8 +176,11 @@ namespace Fennelia.Cartography.Common
         {
             for (int i = 0; i < chunks.Length; i++)
             {
+                // Counted once, however often a chunk is marked before its rebuild.
+                if (!chunks[i].IsDirty)
+                    _dirtyChunkCount++;
+
                 chunks[i].IsDirty = true;
-                _dirtyChunkCount++;
             }
 
             // Fires right after marking, before any chunk is rebuilt.
@@ -188,11 +191,12 @@ namespace Fennelia.Cartography.Common
         {
             _updateCallback?.Invoke(chunk);
 
+            // A chunk queued by two forced updates is rebuilt twice but counted once.
+            if (chunk.IsDirty)
+                _dirtyChunkCount--;
+
             chunk.IsDirty = false;
 
-            _dirtyChunkCount--;
-            // Clamped at zero: chunks marked dirty by a quality change are not counted, so their
-            // rebuilds would otherwise push the count below zero.
             if (_dirtyChunkCount < 0)
                 _dirtyChunkCount = 0;
         }
@@ -349,7 +353,7 @@ namespace Fennelia.Cartography.Common
                 for (int i = 0; i < All.Length; i++)
                     _culling.AddObject(All[i]);
 
-                _culling.Apply(Camera.main);
+                _culling.Apply(_camera != null ? _camera : Camera.main);
             }
 
 
@@ -374,9 +378,9 @@ namespace Fennelia.Cartography.Common
                         for (int j = 0; j < chunk.Meshes.Count; j++)
                         {
                             chunk.Meshes[j].Render(_camera, _layer, _renderOffset);                            
-
-                            _cullingCallback?.Invoke(chunk, true);
                         }
+
+                        _cullingCallback?.Invoke(chunk, true);
                     }
                 }
                 else
@@ -401,12 +405,18 @@ namespace Fennelia.Cartography.Common
         public bool isDirty => _dirtyChunkCount > 0;
 
         /// <summary>
-        /// Marks all chunks dirty without touching _dirtyChunkCount, so isDirty can stay false.
+        /// Marks all chunks dirty and counts those that were not, so isDirty holds until they are
+        /// rebuilt.
         /// </summary>
         private void HandleQualityChanged()
         {
             for (int i = 0; i < All.Length; i++)
+            {
+                if (!All[i].IsDirty)
+                    _dirtyChunkCount++;
+
                 All[i].IsDirty = true;
+            }
         }
 
         public void Dispose()

@@ -137,6 +137,38 @@ namespace Cartography.Tests
         }
 
         [Fact]
+        public void AChunkManagerCountsEachDirtyChunkOnceAndCullsForItsOwnCamera()
+        {
+            using var scene = new Scene(new[] { "square 12 6" });
+            var away = new GameObject("Away").AddComponent<Camera>();
+            away.transform.position = scene.Camera.transform.position;
+            away.transform.rotation = Quaternion.Euler(-90, 0, 0); // looking at the sky
+            using var manager = new ChunkManager<Chunk>(away, scene.Converter, new int2(6, 6), 16, 0, null, null, null);
+            manager.Update();
+            manager.Update(new int2(1, 1));
+            Assert.True(manager.isDirty);
+            manager.Render(false, false);
+            Assert.False(manager.isDirty);
+            // Two forced updates queue chunk 0 twice; out of sight and not drawing, chunk 6 waits.
+            manager.Update();
+            manager.ForceUpdateBetween(new int2(1, 1), new int2(1, 1), 0, null);
+            manager.ForceUpdateBetween(new int2(1, 1), new int2(1, 1), 0, null);
+            manager.Render(true, false);
+            Assert.True(manager.isDirty);
+            manager.Render(false, false);
+            // A quality change marks every chunk too, and a chunk it marked counts once when an update marks it again.
+            CartographyConstants.quality = CartographyQuality.Medium;
+            manager.Update(new int2(1, 1));
+            Assert.True(manager.isDirty);
+            manager.Render(false, false);
+            Assert.False(manager.isDirty);
+
+            // The main camera sees every chunk; the manager's own camera sees none.
+            manager.Render();
+            Assert.All(manager.All, chunk => Assert.False(chunk.IsVisible));
+        }
+
+        [Fact]
         public void UpdatesRebuildTheMarkedChunksAndCallEachCallbackOnce()
         {
             var field = typeof(CartographyConstants).GetField("onQualityChanged", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
