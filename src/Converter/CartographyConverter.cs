@@ -15,7 +15,7 @@ using Random = Unity.Mathematics.Random;
 namespace Fennelia.Cartography.Converter
 {
     /// <summary>
-    /// Converts between map points and world positions using a Translator rebuilt from the
+    /// Converts between map points and world positions using a Translator resized to the
     /// provider's size on every reload. Owns native buffers, so Dispose must be called.
     /// </summary>
     public class CartographyConverter : ICartographyConverter, IDisposable
@@ -38,7 +38,7 @@ namespace Fennelia.Cartography.Converter
         {
             _translatorType = translatorType;
             // _translator is still default here, so the buffer size comes from a default
-            // Translator, not the one built in HandleProviderReload below.
+            // Translator, not the one set up in HandleProviderReload below.
             _nativeNeighborPoints = new NativeArray<int2>(_translator.diagonalNeighborCount, Allocator.Persistent);
             _nativeLength = new NativeArray<int>(1, Allocator.Persistent);
             _provider = provider;
@@ -46,7 +46,7 @@ namespace Fennelia.Cartography.Converter
             _plane = new Plane(Vector3.up, Vector3.zero);
             _pointToRandomWorld = new PointToRandomWorld(this);
             
-            // Subscribes before the first build so later provider reloads also rebuild the
+            // Subscribes before the first set-up so later provider reloads also resize the
             // translator.
             _provider.OnReload += HandleProviderReload;
             HandleProviderReload();
@@ -67,13 +67,10 @@ namespace Fennelia.Cartography.Converter
 
         private void HandleProviderReload()
         {
-            // Replaces the whole translator, so offset, elevation step, lean setting and random
-            // state set earlier go back to their defaults on each reload.
-            _translator = new()
-            {
-                type = _translatorType,
-                size = new(_provider.Width, _provider.Height)
-            };
+            // Only the type and size are set, so offset, elevation step, lean setting and random
+            // state set earlier are kept on each reload.
+            _translator.type = _translatorType;
+            _translator.size = new(_provider.Width, _provider.Height);
         }
 
         public TranslatorType Type => _translator.type;
@@ -292,9 +289,12 @@ namespace Fennelia.Cartography.Converter
         public bool IsWithinMap(int2 point) => _translator.IsWithinMap(point);
         
         /// <summary>
-        /// Points are in map space, so the area offset is removed before the bounds test.
+        /// Points are in map space, so the area offset is removed before the bounds test. With no
+        /// area set, the area is the whole map.
         /// </summary>
-        public bool IsWithinAreaOfInterest(int2 point) => _areaOfInterestTranslator.IsWithinMap(point - _areaOfInterestTranslator.offset);
+        public bool IsWithinAreaOfInterest(int2 point) => _areaOfInterest.HasValue
+            ? _areaOfInterestTranslator.IsWithinMap(point - _areaOfInterestTranslator.offset)
+            : IsWithinMap(point);
 
         public ICartographyConverter Copy(ICartographyProvider newProvider) =>
             new CartographyConverter(_translator.type, newProvider, _chunkSize);

@@ -183,6 +183,8 @@ namespace Cartography.Tests
             Assert.All(new int2[] { new(-1, 0), new(0, -1), new(4, 0), new(0, 4) }, q => Assert.False(c.IsWithinMap(q)));
             Assert.All(new int2[] { new(0, 0), new(3, 3) }, q => Assert.True(c.IsWithinMap(q)));
             Assert.Equal(new RectInt(0, 0, 4, 4), c.AreaOfInterest);
+            Assert.All(new int2[] { new(0, 0), new(3, 3) }, q => Assert.True(c.IsWithinAreaOfInterest(q)));
+            Assert.False(c.IsWithinAreaOfInterest(new int2(4, 0)));
 
             c.SetAreaOfInterest(new RectInt(1, 1, 2, 2));
             Assert.All(new int2[] { new(1, 1), new(2, 2) }, q => Assert.True(c.IsWithinAreaOfInterest(q)));
@@ -217,10 +219,10 @@ namespace Cartography.Tests
             c.ElevationStep = 2;
             c.EnableLean = false;
             c.Offset = new int2(3, 3);
-            // A reload rebuilds the translator with its defaults: a non-zero step, lean, a usable random state.
+            // A reload keeps the caller's step, lean and offset, and a usable random state.
             map.OnReload();
-            Assert.Equal((0.5f, true, int2.zero), (c.ElevationStep, c.EnableLean, c.Offset));
-            Assert.Equal(1, c.RemoveLean(c.PointToWorld(new int2(1, 2))).y, 4);
+            Assert.Equal((2f, false, new int2(3, 3)), (c.ElevationStep, c.EnableLean, c.Offset));
+            Assert.Equal(4, c.PointToWorld(new int2(1, 2)).y, 4);
             var any = new TileRandomness { randomness = 1 };
             Assert.NotEqual(c.PointToRandomWorld(int2.zero, any), c.PointToRandomWorld(int2.zero, any));
 
