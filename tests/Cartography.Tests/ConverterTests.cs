@@ -91,9 +91,9 @@ namespace Cartography.Tests
             for (var j = i + 1; j < points.Length; j++)
                 Assert.False(math.abs(points[i].x - points[j].x) < 0.3f && math.abs(points[i].z - points[j].z) < 0.3f);
 
-            // Per-count randomness replaces the tile's; a per-count spread too wide leaves one point.
+            // Per-count randomness replaces the tile's; a per-count spread too wide leaves one point, with or without a default spread.
             Assert.All(c.PointToRandomWorld(p, 3, loose, new[] { 0f, 0f, 0f }).ToArray(), w => Assert.True(Near(centre, w)));
-            Assert.Equal(1, c.PointToRandomWorld(p, 3, spaced, null, new[] { new float2(5), new float2(5), new float2(5) }).Length);
+            Assert.All(new[] { spaced, loose }, r => Assert.Equal(1, c.PointToRandomWorld(p, 3, r, null, new[] { new float2(5), new float2(5), new float2(5) }).Length));
         }
 
         [Theory, InlineData("square"), InlineData("hexagonal")]

@@ -99,10 +99,10 @@ namespace Fennelia.Cartography.Converter.Jobs
 
         public void Execute()
         {
-            // Without per-count randomness and with no spacing (or only one point), points are
-            // taken as drawn and no spacing checks run.
+            // Without per-count randomness and with no spacing, default or per count (or only one
+            // point), points are taken as drawn and no spacing checks run.
             if (countRandomness.Length == 0
-            && (math.length(randomness.minSpread) <= 0f || count == 1))
+            && ((math.length(randomness.minSpread) <= 0f && countSpread.Length == 0) || count == 1))
             {
                 for (var i = 0; i < count; i++)
                 {
