@@ -232,6 +232,8 @@ namespace Cartography.Tests
             var texture = (Texture2D)generator.Texture;
             var texel = texture.GetPixel(3, 5);
             Assert.Equal(Mathf.PerlinNoise(3 * 3 / 8f, 5 * 3 / 8f), texel.r, 0.003f);
+            // Layers 1 and 2 share a scale; the offset keeps them apart.
+            Assert.Equal(Mathf.PerlinNoise(0.5f + 3 * 3 / 8f, 5 * 3 / 8f), texel.g, 0.003f);
             Assert.Equal(Mathf.PerlinNoise(0.25f + 3 * 5 / 8f, 0.75f + 5 * 5 / 8f), texel.a, 0.003f);
 
             var sample = generator.Sample(new Vector3(3.5f, 9, 5.5f));

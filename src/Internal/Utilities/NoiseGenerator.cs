@@ -88,7 +88,7 @@ namespace Fennelia.Cartography.Internal.Utilities
 					// The channels use different offsets, so they differ even when their scales
 					// are equal.
 					float r = Mathf.PerlinNoise(   0f + i / width * noise1Scale * globalScale,       0f + j / height * noise1Scale * globalScale);
-					float g = Mathf.PerlinNoise((0.5f + i) / width * (noise2Scale * globalScale),    (0f + j) / height * (noise2Scale * globalScale));
+					float g = Mathf.PerlinNoise( 0.5f + i / width * noise2Scale * globalScale,       0f + j / height * noise2Scale * globalScale);
 					float b = Mathf.PerlinNoise(   0f + i / width * noise3Scale * globalScale, 0.5f + j / height * noise3Scale * globalScale);
 					float a = Mathf.PerlinNoise(0.25f + i / width * noise4Scale * globalScale, 0.75f + j / height * noise4Scale * globalScale);
 
