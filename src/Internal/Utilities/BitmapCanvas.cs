@@ -143,6 +143,8 @@ namespace Fennelia.Cartography.Internal.Utilities
                     texture.SetPixel(x, y, new Color(0, 0, 0, GetValue(x, y)));
                 }
             }
+            // SetPixel writes only the CPU copy; Apply uploads it for rendering.
+            texture.Apply();
             return texture;
         }
     }
