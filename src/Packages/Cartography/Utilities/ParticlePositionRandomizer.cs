@@ -28,19 +28,19 @@ namespace Packages.Cartography.Utilities
             // frame; then repeats every 0.1 s.
             InvokeRepeating(nameof(ChangePosition), Random.Range(0.1f, 0.3f), 0.1f);
 
-            // Sized to the new cap; GetParticles fills only the live ones, and SetParticles writes
-            // the whole array back.
+            // Sized to the new cap; GetParticles fills only the live ones, and only those are
+            // jittered and written back.
             ParticleSystem.Particle[] particles = new ParticleSystem.Particle[_particleSystem.main.maxParticles];
 
-            _particleSystem.GetParticles(particles, particles.Length);
-            for (int i = 0; i < particles.Length; i++)
+            int count = _particleSystem.GetParticles(particles, particles.Length);
+            for (int i = 0; i < count; i++)
             {
                 ParticleSystem.Particle newParticle = particles[i];
                 newParticle.position += GetRandomPosition();
                 particles[i] = newParticle;
             }
 
-            _particleSystem.SetParticles(particles);
+            _particleSystem.SetParticles(particles, count);
         }
 
         private void ChangePosition()
