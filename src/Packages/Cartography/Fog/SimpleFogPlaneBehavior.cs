@@ -22,6 +22,7 @@ namespace Packages.Cartography.Fog
         [SerializeField] private float _alphaMultiplier = 1f;
 
         [SerializeField] private FogSettings _settings;
+        private Mesh _mesh;
 
         private void OnEnable()
         {
@@ -60,8 +61,10 @@ namespace Packages.Cartography.Fog
             handle.Complete();
             
             // ToMesh copies the data out, after which the native buffers are disposed. A new mesh
-            // is created on every enable.
-            GetComponent<MeshFilter>().mesh = mesh.ToMesh(30f);
+            // is created on every enable, and the one the enable before made is destroyed.
+            Destroy(_mesh);
+            _mesh = mesh.ToMesh(30f);
+            GetComponent<MeshFilter>().mesh = _mesh;
             mesh.Dispose();
             worldPositions.Dispose();
         }
