@@ -164,6 +164,10 @@ namespace Fennelia.Cartography.Effects
             // Restores the culling mask that TurnOff may have cleared.
             _camera.cullingMask = _settings.LayerMask;
             _renderTexture.Release();
+            // Release frees only the texture's memory; the object itself is destroyed too, at once
+            // in the editor, where Destroy is not allowed.
+            if (Application.isPlaying) UnityEngine.Object.Destroy(_renderTexture);
+            else UnityEngine.Object.DestroyImmediate(_renderTexture);
             var rtDesc = new RenderTextureDescriptor(size, size)
             {
                 depthBufferBits = 0,
@@ -195,6 +199,8 @@ namespace Fennelia.Cartography.Effects
             if (_renderTexture != null)
             {
                 _renderTexture.Release();
+                if (Application.isPlaying) UnityEngine.Object.Destroy(_renderTexture);
+                else UnityEngine.Object.DestroyImmediate(_renderTexture);
                 _renderTexture = null;
             }
 

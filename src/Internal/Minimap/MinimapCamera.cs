@@ -90,6 +90,9 @@ namespace Fennelia.Cartography.Internal.Minimap
             {
                 _camera.targetTexture = null;
                 _renderTexture.Release();
+                // Release frees only the texture's memory; the object itself is destroyed too.
+                if (Application.isPlaying) Object.Destroy(_renderTexture);
+                else Object.DestroyImmediate(_renderTexture);
                 _renderTexture = null;
 
                 // Destroy is not allowed outside play mode, so the editor path destroys
