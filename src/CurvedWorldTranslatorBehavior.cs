@@ -19,7 +19,7 @@ namespace Fennelia.Cartography
             HandleUpdate();
             // After the delay, the component removes itself if the curve is off; while the curve
             // is on, it stays subscribed.
-            Invoke(nameof(Cleanup), Random.Range(1, 2));
+            Invoke(nameof(Cleanup), Random.Range(1f, 2f));
         }
 
         private void Cleanup()

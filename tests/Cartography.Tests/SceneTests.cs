@@ -100,7 +100,7 @@ namespace Cartography.Tests
                 bent.transform.position = new Vector3(1, 1, 5);
                 bent.AddComponent<CurvedWorldTranslatorBehavior>().Offset = 0.25f;
                 Assert.Equal(new Vector3(1, 0.5f, 5), bent.transform.position);
-                Step(1.5f);
+                Step(2.1f);
                 CurvedWorld.Update(Curve(true, 4));
                 Assert.Equal(new Vector3(1, 0.25f, 5), bent.transform.position); // dropped 1, then lifted by its offset
 
@@ -109,7 +109,7 @@ namespace Cartography.Tests
 
                 flat.transform.position = new Vector3(2, 3, 8);
                 flat.AddComponent<CurvedWorldTranslatorBehavior>().Offset = 0.5f;
-                Step(1.5f);
+                Step(2.1f);
                 Assert.Null(flat.GetComponent<CurvedWorldTranslatorBehavior>());
                 Assert.Equal(new Vector3(2, 3.5f, 8), flat.transform.position);
             }
