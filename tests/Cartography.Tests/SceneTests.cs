@@ -100,7 +100,7 @@ namespace Cartography.Tests
                 bent.transform.position = new Vector3(1, 1, 5);
                 bent.AddComponent<CurvedWorldTranslatorBehavior>().Offset = 0.25f;
                 Assert.Equal(new Vector3(1, 0.5f, 5), bent.transform.position);
-                Step(1.5f);
+                Step(2.1f);
                 CurvedWorld.Update(Curve(true, 4));
                 Assert.Equal(new Vector3(1, 0.25f, 5), bent.transform.position); // dropped 1, then lifted by its offset
 
@@ -109,7 +109,7 @@ namespace Cartography.Tests
 
                 flat.transform.position = new Vector3(2, 3, 8);
                 flat.AddComponent<CurvedWorldTranslatorBehavior>().Offset = 0.5f;
-                Step(1.5f);
+                Step(2.1f);
                 Assert.Null(flat.GetComponent<CurvedWorldTranslatorBehavior>());
                 Assert.Equal(new Vector3(2, 3.5f, 8), flat.transform.position);
             }
@@ -232,6 +232,8 @@ namespace Cartography.Tests
             var texture = (Texture2D)generator.Texture;
             var texel = texture.GetPixel(3, 5);
             Assert.Equal(Mathf.PerlinNoise(3 * 3 / 8f, 5 * 3 / 8f), texel.r, 0.003f);
+            // Layers 1 and 2 share a scale; the offset keeps them apart.
+            Assert.Equal(Mathf.PerlinNoise(0.5f + 3 * 3 / 8f, 5 * 3 / 8f), texel.g, 0.003f);
             Assert.Equal(Mathf.PerlinNoise(0.25f + 3 * 5 / 8f, 0.75f + 5 * 5 / 8f), texel.a, 0.003f);
 
             var sample = generator.Sample(new Vector3(3.5f, 9, 5.5f));
