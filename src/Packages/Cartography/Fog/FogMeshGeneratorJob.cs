@@ -53,7 +53,7 @@ namespace Packages.Cartography.Fog
                     // The hash depends only on the rounded X and Y of the first corner plus the
                     // layer index, so a given tile gets the same colours and UV cells on every
                     // rebuild.
-                    int hash = cash((int)math.round(p1.x), (int)math.round(p1.y)) + j;
+                    int hash = Hash((int)math.round(p1.x), (int)math.round(p1.y)) + j;
                     Color planeColor = Color.Lerp(color1, color2, (hash & 63) / 64f);
                     // Layers rise by instanceDensity each, starting at groundOffset; hash & 3
                     // picks one of four atlas quarters.
@@ -66,7 +66,7 @@ namespace Packages.Cartography.Fog
         /// Integer hash of a grid cell; multiplication wraps on overflow, as C# integer math does
         /// by default.
         /// </summary>
-        static int cash(int x, int y)
+        static int Hash(int x, int y)
         {
             int h = x * 374761393 + y * 668265263;
             h = (h ^ (h >> 13)) * 1274126177;
