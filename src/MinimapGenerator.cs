@@ -26,7 +26,7 @@ namespace Fennelia.Cartography
             // Both palettes are read from the provider once, here; later provider changes are not
             // picked up.
             CreateColorPalette();
-            CreateNativePalette();
+            CreateCustomTypePalette();
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace Fennelia.Cartography
             }
         }
         
-        private void CreateNativePalette()
+        private void CreateCustomTypePalette()
         {
             var palette = new List<float3>();
             for (var index = 0; index < _provider.customTypeCount; index++)
