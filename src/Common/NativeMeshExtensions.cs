@@ -269,9 +269,8 @@ namespace Fennelia.Cartography.Common
         {
             float3 v4 = v3 - v1;
             float3 v5 = v2 - v1;
-            float3 cross = math.cross(v4, v5);
             
-            return cross;
+            return math.cross(v4, v5);
         }
 
         
