@@ -390,8 +390,7 @@ namespace Fennelia.Cartography.Rendering
 			var tiles = new Tile[neighbourPoints.Length];
 			for(var i = 0; i < tiles.Length; i++)
 			{
-				var neighbourPoint = neighbourPoints[i];
-				tiles[i] = GetTile(neighbourPoint);
+				tiles[i] = GetTile(neighbourPoints[i]);
 			}
 
 			// Return tiles
