@@ -165,8 +165,8 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             SplatVertice v1 = new SplatVertice { position = center.positionWithoutLean};
             // Half a corner vector marks the inner solid hexagon. The strip out to the neighbour
             // takes the other half.
-            SplatVertice v2 = new SplatVertice { position = v1.position + corners[(int) direction] * 0.5f };
-            SplatVertice v3 = new SplatVertice { position = v1.position + corners[(int) direction.Next()] * 0.5f };
+            SplatVertice v2 = new SplatVertice { position = v1.position + corners[(int) direction] * solidFactor };
+            SplatVertice v3 = new SplatVertice { position = v1.position + corners[(int) direction.Next()] * solidFactor };
             SplatVertice v4 = new SplatVertice { position = v2.position + bridge };
             SplatVertice v5 = new SplatVertice { position = v3.position + bridge };
             SplatVertice v6 = new SplatVertice { position = v3.position + bridgeNext };
@@ -270,7 +270,7 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
             // The bridge is the midpoint of two adjacent corners. For corners (1,0,0) and (0,0,1)
             // it is (0.5,0,0.5). Added to an inner vertex, it reaches the matching inner vertex of
             // the neighbour.
-            return (corners[(int) direction] + corners[(int) direction.Next()]) * (0.5f);
+            return (corners[(int) direction] + corners[(int) direction.Next()]) * blendFactor;
         }
 
         private const float solidFactor = 0.5f;

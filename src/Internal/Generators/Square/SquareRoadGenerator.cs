@@ -147,8 +147,8 @@ namespace Fennelia.Cartography.Internal.Generators.Square
         private void CreateRoad(Road road, int score)
         {
             //Grab the texture based on the tileset prepared by RoadTileGenerator
-            var x = score % 8;
-            var y = score / 8;
+            var x = score % TileCount;
+            var y = score / TileCount;
             var uv = new float2(TileTexelSize * x, TileTexelSize2 * y);
 
             //Grab verticies
