@@ -160,10 +160,10 @@ namespace Fennelia.Cartography.Internal.Generators.Square
             // A neighbour with no road uses the centre tile's texture, so the quad never blends
             // towards a non-road texture.
             var textures = new int4(
-                (int)(road.south.road > 0 ? road.south.texture : road.center.texture),
+                road.south.road > 0 ? road.south.texture : road.center.texture,
                 road.center.texture,
-                (int)(road.east.road > 0 ? road.east.texture : road.center.texture),
-                (int)(road.southEast.road > 0 ? road.southEast.texture: road.center.texture)
+                road.east.road > 0 ? road.east.texture : road.center.texture,
+                road.southEast.road > 0 ? road.southEast.texture: road.center.texture
             );
             
             southWest = southWest.SetTextures(textures);

@@ -65,7 +65,7 @@ namespace Fennelia.Cartography.Internal.Generators.Square
                 int2 p = tile.Point + NEIGHBOURS[i];
                 // Out-of-map neighbours are replaced by the tile itself, so edge tiles see flat,
                 // same-type surroundings instead of holes.
-                _tmpNeighbourArray[i-1] = _map.IsWithinMap(p) ? _map.GetTile(new int2(p.x, p.y)) : tile;
+                _tmpNeighbourArray[i-1] = _map.IsWithinMap(p) ? _map.GetTile(p) : tile;
             }
 
             return _tmpNeighbourArray;
@@ -91,7 +91,7 @@ namespace Fennelia.Cartography.Internal.Generators.Square
             var p = origin.Point + NEIGHBOURS[(int)direction];
             if (_map.IsWithinMap(p))
             {
-                return _map.GetTile(new int2(p.x, p.y));
+                return _map.GetTile(p);
             }
             else
             {
@@ -273,7 +273,7 @@ namespace Fennelia.Cartography.Internal.Generators.Square
 
         public bool IsWithinMap(int2 point)
         {
-            return _map.IsWithinMap(new int2(point.x, point.y));
+            return _map.IsWithinMap(point);
         }
 
         public void Dispose()
