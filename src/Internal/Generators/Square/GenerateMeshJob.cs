@@ -38,15 +38,15 @@ namespace Fennelia.Cartography.Internal.Generators.Square
 
         public void Execute()
         {
-            int mapWidth = worldLengthAndWidth.x;
-            int mapLength = worldLengthAndWidth.y;
-            for (int x = 0; x < mapWidth; x++)
+            int mapLength = worldLengthAndWidth.x;
+            int mapWidth = worldLengthAndWidth.y;
+            for (int worldIndex = 0; worldIndex < mapLength; worldIndex++)
             {
                 // Texture lookups use map-sized coordinates while grid lookups go through
                 // WorldToGrid, so textures is indexed in map space and grid in grid space.
-                Coordinate worldCoord = new Coordinate(x, mapLength, mapWidth);
-                int gridX = SquareTerrainGenerator.WorldToGrid(x, mapLength, gridWidth);
-                Coordinate gridCoord = new Coordinate(gridX, gridWidth, grid.Length);
+                Coordinate worldCoord = new Coordinate(worldIndex, mapWidth, mapLength);
+                int gridIndex = SquareTerrainGenerator.WorldToGrid(worldIndex, mapWidth, gridWidth);
+                Coordinate gridCoord = new Coordinate(gridIndex, gridWidth, grid.Length);
                 // Skipped points add no quads, but they are still read as neighbours by adjacent
                 // points.
                 if (!grid[gridCoord.center].shouldRender) continue;
