@@ -165,7 +165,7 @@ public class SquareTerrainGenerator : IChunkMeshGenerator, IDisposable {
 
         // Smoothing runs after normals and occlusion, so shading is based on the unsmoothed,
         // unperturbed positions.
-        var smoothJob = new SmoothWorldPositionJob
+        var smoothHandle = new SmoothWorldPositionJob
         {
             smoothStrength = _settings.SmoothStrength,
             worldWidth = _worldWidth,
@@ -180,7 +180,7 @@ public class SquareTerrainGenerator : IChunkMeshGenerator, IDisposable {
             perturbStrength = _settings.PerturbStrength,
             translator = _converter.Translator,
             grid = _nativeGrid
-        }.Schedule(_nativeGrid.Length, 256, smoothJob);
+        }.Schedule(_nativeGrid.Length, 256, smoothHandle);
 
         var easeHandle = new CalculateGridEaseMultiplierJob
         {
