@@ -95,8 +95,8 @@ public struct ConstructGridJob : IJob {
         // even if the diagonal pair alone does not.
         var min = math.min(e0, math.min(e1, math.min(e2, e3)));
         var max = math.max(e0, math.max(e1, math.max(e2, e3)));
-        var setting = max - min;
-        var t = CalculateTexture(i0, i2, forceCliff: setting >= 2);
+        var elevationRange = max - min;
+        var t = CalculateTexture(i0, i2, forceCliff: elevationRange >= 2);
 
         var wp = (p0 + p1 + p2 + p3) * 0.25f;
 
@@ -111,7 +111,7 @@ public struct ConstructGridJob : IJob {
             position = wp,
             texture1 = t.texture1,
             isCliff = t.isCliff,
-            needsDetails = System.Math.Abs(setting) > 0.01f
+            needsDetails = System.Math.Abs(elevationRange) > 0.01f
         };
     }
 
