@@ -126,7 +126,7 @@ namespace Fennelia.Cartography.Internal.Generators.Square
             
             if (_converter.Type == TranslatorType.Square)
             {
-                var job2 = new QuadJob
+                var job = new QuadJob
                 {
                     nativeMesh = _nativeMesh,
                     worldPoints = _nativeWorldPoints,
@@ -135,7 +135,7 @@ namespace Fennelia.Cartography.Internal.Generators.Square
                 };
                 
                 handle = default;
-                handle = job2.Schedule(handle);
+                handle = job.Schedule(handle);
                 
                 // The job is completed right away because ToMesh below reads the native mesh on
                 // the main thread.
@@ -143,7 +143,7 @@ namespace Fennelia.Cartography.Internal.Generators.Square
             }
             else
             {
-                var job2 = new Job
+                var job = new Job
                 {
                     nativeMesh = _nativeMesh,
                     worldPoints = _nativeWorldPoints,
@@ -152,7 +152,7 @@ namespace Fennelia.Cartography.Internal.Generators.Square
                 };
                 
                 handle = default;
-                handle = job2.Schedule(handle);
+                handle = job.Schedule(handle);
                 handle.Complete();
             }
 
