@@ -159,41 +159,41 @@ namespace Fennelia.Cartography.Internal.Generators.Hexagon
 
             // Offsets the side projection by minus the corner height, so side texturing starts
             // from the wedge's top edge.
-            float3 eward1 = new float3(0, -result.v1.position.y, 0);
+            float3 sideOffset1 = new float3(0, -result.v1.position.y, 0);
             if (l.IsConnection()) {
-                eward1.y -= (1.0f / result._settings.uvScale) * 0.5f;
+                sideOffset1.y -= (1.0f / result._settings.uvScale) * 0.5f;
             }
             // Flat neighbours shift the side UV down by 0.9375 of one texture repeat (1 /
             // uvScale).
             if (l.type == ObjectStatstics.Type.Flat) {
-                eward1.y -= (1.0f / result._settings.uvScale) * 0.9375f;
+                sideOffset1.y -= (1.0f / result._settings.uvScale) * 0.9375f;
             }
 
-            float3 eward2 = new float3(0, -result.v2.position.y, 0);
+            float3 sideOffset2 = new float3(0, -result.v2.position.y, 0);
             if (r.IsConnection()) {
-                eward2.y -= (1.0f / result._settings.uvScale) * 0.5f;
+                sideOffset2.y -= (1.0f / result._settings.uvScale) * 0.5f;
             }
             if (r.type == ObjectStatstics.Type.Flat) {
-                eward2.y -= (1.0f / result._settings.uvScale) * 0.9375f;
+                sideOffset2.y -= (1.0f / result._settings.uvScale) * 0.9375f;
             }
 
             // The top uses only an upward projection, while the sides project along the outward
-            // directions d1 and d2 with the eward offsets.
+            // directions d1 and d2 with the side offsets.
             result.v0 = result.v0.SetProjection(up, up, up, up, zero, zero, zero, zero);
             result.v1 = result.v1.SetProjection(up, up, up, up, zero, zero, zero, zero);
             result.v2 = result.v2.SetProjection(up, up, up, up, zero, zero, zero, zero);
-            result.v3 = result.v3.SetProjection(up, d1, d2, up, zero, eward1, eward2, zero);
-            result.v4 = result.v4.SetProjection(up, d1, d2, up, zero, eward1, eward2, zero);
-            result.v5 = result.v5.SetProjection(up, d1, d2, up, zero, eward1, eward2, zero);
-            result.v6 = result.v6.SetProjection(up, d1, d2, up, zero, eward1, eward2, zero);
-            result.v7 = result.v7.SetProjection(d1, up, up, d2, eward1, zero, zero, eward2);
-            result.v8 = result.v8.SetProjection(d1, up, up, d2, eward1, zero, zero, eward2);
-            result.v9 = result.v9.SetProjection(d1, up, up, d2, eward1, zero, zero, eward2);
-            result.v10 = result.v10.SetProjection(d1, up, up, d2, eward1, zero, zero, eward2);
-            result.v11 = result.v11.SetProjection(d1, up, up, d2, eward1, zero, zero, eward2);
-            result.v12 = result.v12.SetProjection(d1, up, up, d2, eward1, zero, zero, eward2);
-            result.v13 = result.v13.SetProjection(d1, up, up, d2, eward1, zero, zero, eward2);
-            result.v14 = result.v14.SetProjection(d1, up, up, d2, eward1, zero, zero, eward2);
+            result.v3 = result.v3.SetProjection(up, d1, d2, up, zero, sideOffset1, sideOffset2, zero);
+            result.v4 = result.v4.SetProjection(up, d1, d2, up, zero, sideOffset1, sideOffset2, zero);
+            result.v5 = result.v5.SetProjection(up, d1, d2, up, zero, sideOffset1, sideOffset2, zero);
+            result.v6 = result.v6.SetProjection(up, d1, d2, up, zero, sideOffset1, sideOffset2, zero);
+            result.v7 = result.v7.SetProjection(d1, up, up, d2, sideOffset1, zero, zero, sideOffset2);
+            result.v8 = result.v8.SetProjection(d1, up, up, d2, sideOffset1, zero, zero, sideOffset2);
+            result.v9 = result.v9.SetProjection(d1, up, up, d2, sideOffset1, zero, zero, sideOffset2);
+            result.v10 = result.v10.SetProjection(d1, up, up, d2, sideOffset1, zero, zero, sideOffset2);
+            result.v11 = result.v11.SetProjection(d1, up, up, d2, sideOffset1, zero, zero, sideOffset2);
+            result.v12 = result.v12.SetProjection(d1, up, up, d2, sideOffset1, zero, zero, sideOffset2);
+            result.v13 = result.v13.SetProjection(d1, up, up, d2, sideOffset1, zero, zero, sideOffset2);
+            result.v14 = result.v14.SetProjection(d1, up, up, d2, sideOffset1, zero, zero, sideOffset2);
 
             // Default occlusion value; GetTop, GetSide and GetBase replace it.
             result.v0.channel1.extras = half;
