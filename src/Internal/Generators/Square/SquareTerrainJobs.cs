@@ -259,8 +259,7 @@ public struct CalculateNormalJob : IJob {
         var c1 = grid[i1].position;
         var c2 = grid[i2].position;
         var c3 = grid[i3].position;
-        var val = CalculateNormal(c0, c1, c2) + CalculateNormal(c0, c2, c3);
-        return math.normalize(val);
+        return math.normalize(CalculateNormal(c0, c1, c2) + CalculateNormal(c0, c2, c3));
     }
     private static float3 CalculateNormal (float3 v0, float3 v1, float3 v2) {
         return math.normalize(math.cross(v1 - v0, v2 - v0));
@@ -381,8 +380,7 @@ public struct PerturbGridJob : IJobParallelFor {
 
     public void Execute (int index) {
         var gridPoint = grid[index];
-        var val = GeneratorTools.Perturb(gridPoint.position, perturbFreq, perturbStrength);
-        gridPoint.position = val;
+        gridPoint.position = GeneratorTools.Perturb(gridPoint.position, perturbFreq, perturbStrength);
         grid[index] = gridPoint;
     }
 
