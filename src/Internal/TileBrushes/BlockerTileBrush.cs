@@ -157,7 +157,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
             // Produces edgeResolution points along each side, starting at its corner and never
             // reaching the next corner, since the next side begins there. With 6 corners and
             // resolution 2 this gives 12 points.
-            var positions = Enumerable.Range(0, (int)converter.Translator.cornerCount)
+            var positions = Enumerable.Range(0, converter.Translator.cornerCount)
                 .SelectMany((i) =>
                 {
                     var startPos = converter.Translator.GetWorldSpaceCorner(i);
