@@ -123,9 +123,9 @@ namespace Fennelia.Cartography.Internal.TileBrushes
             var index1 = (int)math.floor((values.Count - 1) * time);
             var index2 = math.clamp(index1 + 1, 0, values.Count - 1);
 
-            var index2Val = step * index1;
-            var index1Val = step * index2;
-            var value = (time - index2Val) / (index1Val - index2Val);
+            var index1Time = step * index1;
+            var index2Time = step * index2;
+            var value = (time - index1Time) / (index2Time - index1Time);
 
             var a = values[index1];
             var b = values[index2];
