@@ -164,7 +164,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                 return;
             }
 
-            bool culled = false;
+            bool isNextToEdge = false;
 
             TryCalculateMaxWeight(converter);
             _canvas = canvas;
@@ -273,7 +273,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                         mod += elevationDifference < 0 ? _internalWeightSettings.elevationBelowMultiplier : 0;
                         mod += elevationDifference > 0 ? _internalWeightSettings.elevationAboveMultiplier : 0;
 
-                        culled = true;
+                        isNextToEdge = true;
                     }
 
                     float3 neighbourPoint = converter.PointToWorld(point, index);
@@ -309,8 +309,8 @@ namespace Fennelia.Cartography.Internal.TileBrushes
             }
 
             // Both overloads always run, so a subclass overrides whichever one it needs.
-            DrawWeight(tile, converter, _weightPercent, modifier, quality, containsDiagonalPassage, culled);
-            DrawWeight(tile, converter, _weightPercent, modifier, quality, containsDiagonalPassage, culled, map);
+            DrawWeight(tile, converter, _weightPercent, modifier, quality, containsDiagonalPassage, isNextToEdge);
+            DrawWeight(tile, converter, _weightPercent, modifier, quality, containsDiagonalPassage, isNextToEdge, map);
         }
 
         protected virtual void DrawWeight(Tile tile, ICartographyConverter converter, float weight, TileBrush.Modifier modifier, CartographyQuality quality, bool containsDiagonalPassage, bool isNextToEdge)
