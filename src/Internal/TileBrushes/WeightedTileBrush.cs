@@ -120,7 +120,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
         /// Holds one flag per neighbour from the last tile; the square-grid check reads slots 0 to
         /// 7 in order round the tile.
         /// </summary>
-        private bool[] _diagonalPassageIndex = new bool[8];
+        private bool[] _neighbourHasPassage = new bool[8];
 
         protected abstract WeightedTileBrushSettings _internalWeightSettings { get; }
 
@@ -175,7 +175,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
 
             // Bridges skip weighting, so their weight starts from zero before the water factors
             // and they have no passages.
-            System.Array.Clear(_diagonalPassageIndex, 0, _diagonalPassageIndex.Length);
+            System.Array.Clear(_neighbourHasPassage, 0, _neighbourHasPassage.Length);
             if (_maximumWeight > 0 && tile.Bridge == 0)
             {
                 float maxWeight = 0;
@@ -282,7 +282,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                     // Each neighbour's modifier is scaled by its angle weight, then the sum is
                     // divided by the total angle weight and clamped to 0..1.
                     weightPercent += mod * neighbourWeight;
-                    _diagonalPassageIndex[i] = hasPassage;
+                    _neighbourHasPassage[i] = hasPassage;
                 }
 
                 weightPercent = Mathf.Clamp01(weightPercent / maxWeight);
@@ -300,10 +300,10 @@ namespace Fennelia.Cartography.Internal.TileBrushes
             // adjacent sides have none.
             if (converter.Type == TranslatorType.SQUARE)
             {
-                bool containsNorthEast = !_diagonalPassageIndex[0] && _diagonalPassageIndex[1] && !_diagonalPassageIndex[2];
-                bool containsEastSouth = !_diagonalPassageIndex[2] && _diagonalPassageIndex[3] && !_diagonalPassageIndex[4];
-                bool containsSouthWest = !_diagonalPassageIndex[4] && _diagonalPassageIndex[5] && !_diagonalPassageIndex[6];
-                bool containsWestNorth = !_diagonalPassageIndex[6] && _diagonalPassageIndex[7] && !_diagonalPassageIndex[0];
+                bool containsNorthEast = !_neighbourHasPassage[0] && _neighbourHasPassage[1] && !_neighbourHasPassage[2];
+                bool containsEastSouth = !_neighbourHasPassage[2] && _neighbourHasPassage[3] && !_neighbourHasPassage[4];
+                bool containsSouthWest = !_neighbourHasPassage[4] && _neighbourHasPassage[5] && !_neighbourHasPassage[6];
+                bool containsWestNorth = !_neighbourHasPassage[6] && _neighbourHasPassage[7] && !_neighbourHasPassage[0];
 
                 containsDiagonalPassage = containsNorthEast || containsEastSouth || containsSouthWest || containsWestNorth;
             }
