@@ -325,10 +325,8 @@ namespace Fennelia.Cartography.Internal.TileBrushes
         private bool IsPositionFree(Vector3 position)
         {
             position = _converter.RemoveLean(position);
-            float x = position.x;
-            float z = position.z;
             // A position counts as taken once the canvas value there reaches 0.1.
-            return _canvas.GetValue(x, z) < 0.1f;
+            return _canvas.GetValue(position.x, position.z) < 0.1f;
         }
 
         protected void DrawMesh(Mesh mesh, float3 position, float scale, bool mirrored)
