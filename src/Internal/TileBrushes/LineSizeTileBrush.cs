@@ -281,8 +281,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
             // The seed comes from the tile, so the jitter and mesh choice repeat between rebuilds.
             converter.SetRandomSeed(tile.GetRandomSeed(AllowVariations));
             
-            var size1Mesh = _sizeToMesh[size];
-            var mesh = size1Mesh.GetRandomMesh();
+            var mesh = _sizeToMesh[size].GetRandomMesh();
             var position = converter.PointToRandomWorld(tile.Point, new TileRandomness { randomness = offsetX > 0 ? _randomness * 0.25f : _randomness }) + HEIGHT_OFFSET * Random.value;
             // The mesh's pivot moves to the middle of its span, so a size 3 mesh moves 1 tile
             // along x.
