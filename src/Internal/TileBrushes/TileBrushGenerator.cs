@@ -238,7 +238,7 @@ namespace Fennelia.Cartography.Internal.TileBrushes
             List<LineBrushData> types = new List<LineBrushData>();
             List<LineBrushData> decorations = new List<LineBrushData>();
             List<LineBrushData> effects = new List<LineBrushData>();
-            List<LineBrushData> decorationBrushes = new List<LineBrushData>();
+            List<LineBrushData> standaloneDecorations = new List<LineBrushData>();
 
             for (int x = xStart; x < xStart + xSize; x++)
             {
@@ -255,12 +255,12 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                     }
                 }
 
-                List<TileBrush> decorationBrush = _renderer.GetDecorationTileBrushes(tile.Theme, tile.Type, tile.Decoration).ToList();
-                for (int i = 0; i < decorationBrush.Count; i++)
+                List<TileBrush> decorationBrushes = _renderer.GetDecorationTileBrushes(tile.Theme, tile.Type, tile.Decoration).ToList();
+                for (int i = 0; i < decorationBrushes.Count; i++)
                 {
-                    if (decorationBrush[i] is IPlayableAreaLodBrush lodTileBrush)
+                    if (decorationBrushes[i] is IPlayableAreaLodBrush lodTileBrush)
                     {
-                        decorationBrush.AddRange(lodTileBrush.GetBrush(tile, _converter)?.brushes ?? new TileBrush[0]);
+                        decorationBrushes.AddRange(lodTileBrush.GetBrush(tile, _converter)?.brushes ?? new TileBrush[0]);
                     }
                 }
 
@@ -273,12 +273,12 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                     }
                 }
 
-                List<TileBrush> decorationBursh = _renderer.GetStandaloneDecorationTileBrushes(tile.StandaloneDecoration).ToList();
-                for (int i = 0; i < decorationBursh.Count; i++)
+                List<TileBrush> standaloneDecorationBrushes = _renderer.GetStandaloneDecorationTileBrushes(tile.StandaloneDecoration).ToList();
+                for (int i = 0; i < standaloneDecorationBrushes.Count; i++)
                 {
-                    if (decorationBursh[i] is IPlayableAreaLodBrush lodTileBrush)
+                    if (standaloneDecorationBrushes[i] is IPlayableAreaLodBrush lodTileBrush)
                     {
-                        decorationBursh.AddRange(lodTileBrush.GetBrush(tile, _converter)?.brushes ?? new TileBrush[0]);
+                        standaloneDecorationBrushes.AddRange(lodTileBrush.GetBrush(tile, _converter)?.brushes ?? new TileBrush[0]);
                     }
                 }
 
@@ -292,9 +292,9 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                         .ToArray()));
                 }
 
-                if (decorationBrush.Count > 0)
+                if (decorationBrushes.Count > 0)
                 {
-                    decorations.Add(new LineBrushData(tile.Decoration, decorationBrush
+                    decorations.Add(new LineBrushData(tile.Decoration, decorationBrushes
                         .Where(brush => brush is ILineTileBrush)
                         .Cast<ILineTileBrush>()
                         .ToArray()));
@@ -308,9 +308,9 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                         .ToArray()));
                 }
 
-                if (decorationBursh.Count > 0)
+                if (standaloneDecorationBrushes.Count > 0)
                 {
-                    decorationBrushes.Add(new LineBrushData(tile.StandaloneDecoration, decorationBursh
+                    standaloneDecorations.Add(new LineBrushData(tile.StandaloneDecoration, standaloneDecorationBrushes
                         .Where(brush => brush is ILineTileBrush)
                         .Cast<ILineTileBrush>()
                         .ToArray()));
@@ -381,10 +381,10 @@ namespace Fennelia.Cartography.Internal.TileBrushes
                 }
             }
 
-            decorationBrushes = decorationBrushes.Select(p => new LineBrushData(p.Type, p.Brushes)).GroupBy(p => new { p.Type, p.Brushes }, p => p).Select(g => g.First()).ToList();
-            for (int i = 0; i < decorationBrushes.Count; i++)
+            standaloneDecorations = standaloneDecorations.Select(p => new LineBrushData(p.Type, p.Brushes)).GroupBy(p => new { p.Type, p.Brushes }, p => p).Select(g => g.First()).ToList();
+            for (int i = 0; i < standaloneDecorations.Count; i++)
             {
-                LineBrushData brushData = decorationBrushes[i];
+                LineBrushData brushData = standaloneDecorations[i];
 
                 for (int x = 0; x < _lineValues.Length; x++)
                 {
