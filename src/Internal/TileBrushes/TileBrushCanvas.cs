@@ -62,9 +62,9 @@ namespace Fennelia.Cartography.Internal.TileBrushes {
         /// 16 maps the tile at world x 40, z 0 to (128,0). The divide and multiply reduce to
         /// (position - origin) * 16, the origin being the chunk's first tile.
         /// </summary>
-        private int2 TileToCanvas(float3 tile) {
-            var x = tile.x;
-            var y = tile.z;
+        private int2 TileToCanvas(float3 position) {
+            var x = position.x;
+            var y = position.z;
 
             x -= _origin.x;
             y -= _origin.z;
