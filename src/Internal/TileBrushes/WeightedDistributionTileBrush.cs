@@ -111,8 +111,8 @@ namespace Fennelia.Cartography.Internal.TileBrushes {
                     }
                 }
 
-                var meshBrush = _weights.GetRandom();
-                DrawMesh(meshBrush.value, instances[i] + globalOffset + modifier.offset, modifier.scale, meshBrush.mirrorable);
+                var mesh = _weights.GetRandom();
+                DrawMesh(mesh.value, instances[i] + globalOffset + modifier.offset, modifier.scale, mesh.mirrorable);
             }
         }
     }
