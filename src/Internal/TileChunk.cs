@@ -46,7 +46,7 @@ namespace Fennelia.Cartography.Internal
                 _isValid = false;
             }
 
-            public void SetVisibile(bool isVisible)
+            public void SetVisible(bool isVisible)
             {
                 // Cached visibility avoids redundant SetActive calls, and the cache only updates
                 // when the object still exists.

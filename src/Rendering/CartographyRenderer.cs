@@ -330,8 +330,8 @@ namespace Fennelia.Cartography.Rendering
 		/// </summary>
 		private void CullChunk(TileChunk chunk, bool isVisible)
 		{
-			chunk.TileBrushContainer.SetVisibile(isVisible);
-			chunk.ChunkBrushContainer.SetVisibile(isVisible);
+			chunk.TileBrushContainer.SetVisible(isVisible);
+			chunk.ChunkBrushContainer.SetVisible(isVisible);
 		}
 
 		internal Tile GetTile(int2 point)
