@@ -143,7 +143,7 @@ namespace Fennelia.Cartography.Internal.WorldBrushes
                     
                     for (byte decoration = 1; decoration < 16; decoration++)
                     {
-                        var decorationByte = (byte)decoration;
+                        var decorationByte = decoration;
                         var decorationBrushes = _map.GetDecorationWorldBrushes(theme, typeByte, decorationByte);
 
                         if (decorationBrushes != null)
@@ -169,7 +169,7 @@ namespace Fennelia.Cartography.Internal.WorldBrushes
                     continue;
                 }
                 
-                var effectByte = (byte)effect;
+                var effectByte = effect;
                 var effectBrushes = _map.GetEffectWorldBrushes(effectByte);
 
                 if (effectBrushes != null)
@@ -191,7 +191,7 @@ namespace Fennelia.Cartography.Internal.WorldBrushes
                     continue;
                 }
                 
-                var standAloneByte = (byte)standAlone;
+                var standAloneByte = standAlone;
                 var decorationBrushes = _map.GetStandaloneDecorationWorldBrushes(standAloneByte);
 
                 if (decorationBrushes != null)
@@ -213,7 +213,7 @@ namespace Fennelia.Cartography.Internal.WorldBrushes
                     continue;
                 }
                 
-                var customTypeByte = (byte)custom;
+                var customTypeByte = custom;
                 var customTypeBrushes = _map.GetCustomTypeWorldBrushes(customTypeByte);
                 
                 if (customTypeBrushes != null)
