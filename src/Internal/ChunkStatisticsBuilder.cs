@@ -25,35 +25,35 @@ namespace Fennelia.Cartography.Internal
 
             var value = ChunkStatistics.Create(chunk.Size.x * chunk.Size.y);
 
-            for (var theme = 0; theme < 8; theme++)
+            for (var theme = 0; theme < ChunkStatistics.MaxThemeCount; theme++)
             {
                 value.ThemeCounts[theme] = _tiles.Count(x => x.Theme == theme);
                 // Type slot 0 holds water tiles of the theme, and types 1 to 15 count only dry
                 // tiles. Land of type 0 is never counted.
                 value.TypeCounts[theme, 0] = _tiles.Count(x => x.Theme == theme && x.Water > 0);
 
-                for (var type = 1; type < 16; type++)
+                for (var type = 1; type < ChunkStatistics.MaxTypeCount; type++)
                 {
                     value.TypeCounts[theme, type] = _tiles.Count(x => x.Theme == theme && x.Type == type && x.Water == 0);
                 }
 
-                for (var decoration = 0; decoration < 16; decoration++)
+                for (var decoration = 0; decoration < ChunkStatistics.MaxDecorationCount; decoration++)
                 {
                     value.DecorationCounts[theme, decoration] = _tiles.Count(x => x.Theme == theme && x.Decoration == decoration);
                 }
             }
 
-            for (var effect = 0; effect < 16; effect++)
+            for (var effect = 0; effect < ChunkStatistics.MaxEffectCount; effect++)
             {
                 value.EffectCounts[effect] = _tiles.Count(x => x.Effect == effect);
             }
 
-            for (int decoration = 0; decoration < 16; decoration++)
+            for (int decoration = 0; decoration < ChunkStatistics.MaxStandaloneDecorationCount; decoration++)
             {
                 value.StandaloneDecorationCounts[decoration] = _tiles.Count(x => x.StandaloneDecoration == decoration);
             }
 
-            for (int customType = 0; customType < 16; customType++)
+            for (int customType = 0; customType < ChunkStatistics.MaxCustomTypeCount; customType++)
             {
                 value.CustomTypeCounts[customType] = _tiles.Count(x => x.CustomType == customType);
             }

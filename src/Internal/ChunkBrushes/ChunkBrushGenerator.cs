@@ -103,7 +103,7 @@ namespace Fennelia.Cartography.Internal.ChunkBrushes
             chunk.ChunkBrushContainer.TryClear();
 
             // Get themes
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < ChunkStatistics.MaxThemeCount; i++)
             {
                 // Themes start at 0, but types, decorations, effects, standalone decorations and
                 // custom types start at 1, so value 0 of those never gets brushes.
@@ -129,7 +129,7 @@ namespace Fennelia.Cartography.Internal.ChunkBrushes
                 }
 
                 // Get types
-                for (int j = 1; j < 16; j++)
+                for (int j = 1; j < ChunkStatistics.MaxTypeCount; j++)
                 {
                     // Type and decoration filters require CustomType 0, so tiles with a custom
                     // type are matched only by custom-type and other filters.
@@ -152,7 +152,7 @@ namespace Fennelia.Cartography.Internal.ChunkBrushes
                     }
 
                     // Get decorations
-                    for (int k = 1; k < 16; k++)
+                    for (int k = 1; k < ChunkStatistics.MaxDecorationCount; k++)
                     {
                         if (chunk.Statistics.GetDecorationPercent(i, k) <= 0)
                         {
@@ -176,7 +176,7 @@ namespace Fennelia.Cartography.Internal.ChunkBrushes
             }
 
             // Get effects
-            for (int i = 1; i < 16; i++)
+            for (int i = 1; i < ChunkStatistics.MaxEffectCount; i++)
             {
                 if (chunk.Statistics.GetEffectPercent(i) <= 0)
                 {
@@ -198,7 +198,7 @@ namespace Fennelia.Cartography.Internal.ChunkBrushes
             }
 
             // Get standalone Decorations
-            for (int i = 1; i < 16; i++)
+            for (int i = 1; i < ChunkStatistics.MaxStandaloneDecorationCount; i++)
             {
                 if (chunk.Statistics.GetStandaloneDecorationPercent(i) <= 0)
                 {
@@ -220,7 +220,7 @@ namespace Fennelia.Cartography.Internal.ChunkBrushes
             }
 
             // Get custom types
-            for (int i = 1; i < 16; i++)
+            for (int i = 1; i < ChunkStatistics.MaxCustomTypeCount; i++)
             {
                 if (chunk.Statistics.GetCustomTypePercent(i) <= 0)
                 {

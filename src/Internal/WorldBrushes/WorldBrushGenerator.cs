@@ -101,7 +101,7 @@ namespace Fennelia.Cartography.Internal.WorldBrushes
 
             // Themes 0 to 7 are checked and skipped when no tile in any chunk uses them, so unused
             // brushes are never drawn.
-            for (byte theme = 0; theme < 8; theme++)
+            for (byte theme = 0; theme < ChunkStatistics.MaxThemeCount; theme++)
             {
                 if (_combinedStatistics.GetThemeCount(theme) == 0)
                 {
@@ -125,7 +125,7 @@ namespace Fennelia.Cartography.Internal.WorldBrushes
                 }
                 
                 // Type and decoration start at 1, so value 0 never gets a brush of its own here.
-                for (var type = 1; type < 16; type++)
+                for (var type = 1; type < ChunkStatistics.MaxTypeCount; type++)
                 {
                     var typeByte = (byte)type;
                     var typeBrushes = _map.GetTypeWorldBrushes(theme, typeByte);
@@ -141,7 +141,7 @@ namespace Fennelia.Cartography.Internal.WorldBrushes
                         }
                     }
                     
-                    for (byte decoration = 1; decoration < 16; decoration++)
+                    for (byte decoration = 1; decoration < ChunkStatistics.MaxDecorationCount; decoration++)
                     {
                         var decorationByte = decoration;
                         var decorationBrushes = _map.GetDecorationWorldBrushes(theme, typeByte, decorationByte);
@@ -162,7 +162,7 @@ namespace Fennelia.Cartography.Internal.WorldBrushes
             
             // Effects, standalone decorations and custom types are included only when their
             // combined share is above zero.
-            for (byte effect = 1; effect < 16; effect++)
+            for (byte effect = 1; effect < ChunkStatistics.MaxEffectCount; effect++)
             {
                 if (_combinedStatistics.GetEffectPercent(effect) <= 0f)
                 {
@@ -184,7 +184,7 @@ namespace Fennelia.Cartography.Internal.WorldBrushes
                 }
             }
             
-            for (byte standAlone = 1; standAlone < 16; standAlone++)
+            for (byte standAlone = 1; standAlone < ChunkStatistics.MaxStandaloneDecorationCount; standAlone++)
             {
                 if (_combinedStatistics.GetStandaloneDecorationPercent(standAlone) <= 0f)
                 {
@@ -206,7 +206,7 @@ namespace Fennelia.Cartography.Internal.WorldBrushes
                 }
             }
 
-            for (byte custom = 1; custom < 16; custom++)
+            for (byte custom = 1; custom < ChunkStatistics.MaxCustomTypeCount; custom++)
             {
                 if (_combinedStatistics.GetCustomTypePercent(custom) <= 0f)
                 {
