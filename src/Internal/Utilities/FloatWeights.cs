@@ -35,8 +35,7 @@ namespace Fennelia.Cartography.Internal.Utilities
         /// </summary>
         protected override void Initialize()
         {
-            var weights = Values.Cast<IWeightedValue<float, float>>().ToList();
-            _originalValues = weights;
+            _originalValues = Values.Cast<IWeightedValue<float, float>>().ToList();
         }
     }
 }
