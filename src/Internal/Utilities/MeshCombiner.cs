@@ -38,12 +38,11 @@ namespace Fennelia.Cartography.Internal.Utilities
                 color = color,
                 position = position
             });
-            CombineInstance ci = new CombineInstance {
+            combines.Add(new CombineInstance {
                 mesh = mesh,
                 transform = Matrix4x4.TRS(position, rotation, scale * this.scale),
                 subMeshIndex = subMeshIndex
-            };
-            combines.Add(ci);
+            });
         }
 
         public void Add(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale, int subMeshIndex = 0) {
@@ -53,8 +52,7 @@ namespace Fennelia.Cartography.Internal.Utilities
         public Mesh Combine() {
             Mesh mesh = new Mesh();
 
-            CombineInstance[] cArray = combines.ToArray();
-            mesh.CombineMeshes(cArray);
+            mesh.CombineMeshes(combines.ToArray());
             // The lists are cleared after each Combine so the combiner can be reused.
             combines.Clear();
 
