@@ -43,21 +43,10 @@ namespace Fennelia.Cartography.Internal.Utilities
 			noise.z = noise.z - 0.5f;
 			noise.w = noise.w - 0.5f;
 
-			float strength1 = _settings.Noise1.Strength * _settings.GlobalStrength;
-
-			noise.x *= strength1;
-
-			float strength2 = _settings.Noise2.Strength * _settings.GlobalStrength;
-
-			noise.y *= strength2;
-
-			float strength3 = _settings.Noise3.Strength * _settings.GlobalStrength;
-
-			noise.z *= strength3;
-
-			float strength4 = _settings.Noise4.Strength * _settings.GlobalStrength;
-
-			noise.w *= strength4;
+			noise.x *= _settings.Noise1.Strength * _settings.GlobalStrength;
+			noise.y *= _settings.Noise2.Strength * _settings.GlobalStrength;
+			noise.z *= _settings.Noise3.Strength * _settings.GlobalStrength;
+			noise.w *= _settings.Noise4.Strength * _settings.GlobalStrength;
 
 			return noise;
 		}
