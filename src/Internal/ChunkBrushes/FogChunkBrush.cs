@@ -182,9 +182,8 @@ namespace Fennelia.Cartography.Internal.ChunkBrushes
             var topLeft = converter.Translator.PointToWorld(new int2(0, 0), 0);
             var topRight = converter.Translator.PointToWorld(new int2(1, 0), 0);
             var bottomLeft = converter.Translator.PointToWorld(new int2(0, 1), 0);
-            var bottomRight = converter.Translator.PointToWorld(new int2(0, 0), 0);
 
-            return new float3(topRight.x - topLeft.x, 0, bottomLeft.z - bottomRight.z);
+            return new float3(topRight.x - topLeft.x, 0, bottomLeft.z - topLeft.z);
         }
     }
 }
