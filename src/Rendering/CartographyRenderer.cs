@@ -330,8 +330,8 @@ namespace Fennelia.Cartography.Rendering
 		/// </summary>
 		private void CullChunk(TileChunk chunk, bool isVisible)
 		{
-			chunk.TileBrushContainer.SetVisibile(isVisible);
-			chunk.ChunkBrushContainer.SetVisibile(isVisible);
+			chunk.TileBrushContainer.SetVisible(isVisible);
+			chunk.ChunkBrushContainer.SetVisible(isVisible);
 		}
 
 		internal Tile GetTile(int2 point)
@@ -390,8 +390,7 @@ namespace Fennelia.Cartography.Rendering
 			var tiles = new Tile[neighbourPoints.Length];
 			for(var i = 0; i < tiles.Length; i++)
 			{
-				var neighbourPoint = neighbourPoints[i];
-				tiles[i] = GetTile(neighbourPoint);
+				tiles[i] = GetTile(neighbourPoints[i]);
 			}
 
 			// Return tiles

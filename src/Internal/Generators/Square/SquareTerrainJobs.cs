@@ -95,8 +95,8 @@ public struct ConstructGridJob : IJob {
         // even if the diagonal pair alone does not.
         var min = math.min(e0, math.min(e1, math.min(e2, e3)));
         var max = math.max(e0, math.max(e1, math.max(e2, e3)));
-        var setting = max - min;
-        var t = CalculateTexture(i0, i2, forceCliff: setting >= 2);
+        var elevationRange = max - min;
+        var t = CalculateTexture(i0, i2, forceCliff: elevationRange >= 2);
 
         var wp = (p0 + p1 + p2 + p3) * 0.25f;
 
@@ -111,7 +111,7 @@ public struct ConstructGridJob : IJob {
             position = wp,
             texture1 = t.texture1,
             isCliff = t.isCliff,
-            needsDetails = System.Math.Abs(setting) > 0.01f
+            needsDetails = System.Math.Abs(elevationRange) > 0.01f
         };
     }
 
@@ -259,8 +259,7 @@ public struct CalculateNormalJob : IJob {
         var c1 = grid[i1].position;
         var c2 = grid[i2].position;
         var c3 = grid[i3].position;
-        var val = CalculateNormal(c0, c1, c2) + CalculateNormal(c0, c2, c3);
-        return math.normalize(val);
+        return math.normalize(CalculateNormal(c0, c1, c2) + CalculateNormal(c0, c2, c3));
     }
     private static float3 CalculateNormal (float3 v0, float3 v1, float3 v2) {
         return math.normalize(math.cross(v1 - v0, v2 - v0));
@@ -381,8 +380,7 @@ public struct PerturbGridJob : IJobParallelFor {
 
     public void Execute (int index) {
         var gridPoint = grid[index];
-        var val = GeneratorTools.Perturb(gridPoint.position, perturbFreq, perturbStrength);
-        gridPoint.position = val;
+        gridPoint.position = GeneratorTools.Perturb(gridPoint.position, perturbFreq, perturbStrength);
         grid[index] = gridPoint;
     }
 
